@@ -2177,7 +2177,7 @@ namespace GruffyAICompanion
             // Weights are 0.5 for plain jokes and 0.25 each for dark and dirty when enabled. Both
             // on gives 50/25/25%; one on gives two thirds plain.
             float roll = UnityEngine.Random.value * (0.5f + dark + dirty);
-            SpeechType joke = roll < 0.5f ? SpeechType.Joke
+            SpeechType joke = roll < 0.5f ? SpeechType.DadJoke
                 : roll < 0.5f + dark ? SpeechType.DarkJoke
                 : SpeechType.DirtyJoke;
             return voice.Say(joke, 1f, 0f, false);

@@ -2,6 +2,7 @@ using System.IO;
 using System.Runtime.CompilerServices;
 using BepInEx;
 using BepInEx.Configuration;
+using GruffyAICompanion.Patches;
 using HarmonyLib;
 using Photon.Pun;
 using Photon.Realtime;

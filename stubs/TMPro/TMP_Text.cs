@@ -1,0 +1,35 @@
+// Stand-in for the text rendering library's text components, font asset and alignment options, written from how
+// the mod and the menu library use them; plain data for now.
+using UnityEngine;
+
+namespace TMPro
+{
+    public enum TextAlignmentOptions
+    {
+        Center,
+    }
+
+    public class TMP_FontAsset : Object
+    {
+    }
+
+    public class TMP_Text : MonoBehaviour
+    {
+        public string text;
+        public TMP_FontAsset font;
+        public float fontSize;
+        public TextAlignmentOptions alignment;
+        public bool enableWordWrapping;
+        public Color color;
+        public float alpha;
+        public RectTransform rectTransform;
+    }
+
+    public class TextMeshPro : TMP_Text
+    {
+    }
+
+    public class TextMeshProUGUI : TMP_Text
+    {
+    }
+}

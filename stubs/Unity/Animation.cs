@@ -1,0 +1,56 @@
+// Stand-in for Unity's Animator (UnityEngine.AnimationModule): it keeps the values of the parameters its
+// controller declares; setting an undeclared one does nothing, as in Unity.
+using System.Collections.Generic;
+
+namespace UnityEngine
+{
+    public class Animator : Behaviour
+    {
+        public AnimatorControllerParameter[] parameters = new AnimatorControllerParameter[0];
+        public AnimatorCullingMode cullingMode;
+        public bool applyRootMotion;
+        public float speed = 1f;
+        [System.NonSerialized] private Dictionary<string, float> values;
+
+        /// <summary>Host entry: declares the controller's parameters.</summary>
+        public void Declare(AnimatorControllerParameterType type, params string[] names)
+        {
+            var list = new List<AnimatorControllerParameter>(parameters);
+            foreach (string n in names) list.Add(new AnimatorControllerParameter { name = n, type = type });
+            parameters = list.ToArray();
+        }
+
+        private Dictionary<string, float> Values
+        {
+            get
+            {
+                if (values == null)
+                {
+                    values = new Dictionary<string, float>();
+                    foreach (AnimatorControllerParameter p in parameters) values[p.name] = 0f;
+                }
+                return values;
+            }
+        }
+
+        private void Set(string name, float value)
+        {
+            if (Values.ContainsKey(name)) Values[name] = value;
+        }
+
+        public void SetBool(string name, bool value) => Set(name, value ? 1f : 0f);
+        public bool GetBool(string name) => Values.TryGetValue(name, out float v) && v != 0f;
+        public void SetFloat(string name, float value) => Set(name, value);
+        public float GetFloat(string name) => Values.TryGetValue(name, out float v) ? v : 0f;
+        public void SetInteger(string name, int value) => Set(name, value);
+        public void SetTrigger(string name) => Set(name, 1f);
+        public void ResetTrigger(string name) => Set(name, 0f);
+        /// <summary>Host entry: true once a trigger was set; reading it consumes it, as a transition would.</summary>
+        public bool ConsumeTrigger(string name)
+        {
+            bool set = GetBool(name);
+            ResetTrigger(name);
+            return set;
+        }
+    }
+}

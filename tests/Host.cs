@@ -1,0 +1,47 @@
+// Plays the host for the tests: loads MenuLib's stand-in and the mod once per test run through the chainloader,
+// in a fresh game folder, and records every log line.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using BepInEx.Bootstrap;
+using BepInEx.Logging;
+using UnityEngine;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace GruffyAICompanion.Tests
+{
+    internal static class Host
+    {
+        private static readonly List<string> log = new List<string>();
+        private static bool loaded;
+        internal static string GameDir { get; private set; }
+
+        internal static void Load()
+        {
+            if (loaded) return;
+            loaded = true;
+            GameDir = Path.Combine(Path.GetTempPath(), "gruffy-tests-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(GameDir);
+            Directory.SetCurrentDirectory(GameDir);
+            ManualLogSource.LineWritten += line => { lock (log) log.Add(line); };
+            Chainloader.Start(typeof(MenuLib.MenuLibPlugin), typeof(Plugin));
+            Engine.Frame();
+        }
+
+        /// <summary>Log lines written since the mark.</summary>
+        internal static List<string> LogSince(int mark)
+        {
+            lock (log) return log.Skip(mark).ToList();
+        }
+
+        internal static int Mark
+        {
+            get { lock (log) return log.Count; }
+        }
+
+        internal static List<string> AllLog => LogSince(0);
+    }
+}

@@ -21,6 +21,7 @@ namespace Example
             plugins.Add(typeof(GruffyAICompanion.Plugin));
 
             Chainloader.Start(plugins.ToArray());
+            HostGame.Start();
             Engine.Frame();
 
             string line;
@@ -57,9 +58,46 @@ namespace Example
                     Keyboard.current.Press(Enum.Parse<Key>(w[1], true));
                     Engine.Frame();
                     break;
+                case "walk":
+                    PlayerAvatar.instance.WalkTo(new Vector3(Number(w[1]), 0f, Number(w[2])));
+                    break;
+                case "crouch":
+                    PlayerAvatar.instance.Crouch(w[1] == "on");
+                    break;
+                case "level":
+                    HostGame.LoadLevel(w[1]);
+                    Console.WriteLine($"Loaded the {w[1]}.");
+                    break;
+                case "chat":
+                    ChatManager.instance.chatActive = w[1] == "on";
+                    Console.WriteLine(ChatManager.instance.chatActive ? "The chat is open." : "The chat is closed.");
+                    break;
+                case "menu":
+                    MenuPage.Open(w[1] == "main" ? MenuPage.Kind.Main : w[1] == "lobby" ? MenuPage.Kind.Lobby : MenuPage.Kind.Escape);
+                    foreach (var b in MenuPage.Current.GetComponentsInChildren<MenuLib.MonoBehaviors.REPOButton>())
+                        Console.WriteLine($"  button \"{b.labelTMP.text}\" at ({b.transform.localPosition.x:0}, {b.transform.localPosition.y:0})");
+                    Console.WriteLine($"The {w[1]} menu is open.");
+                    break;
+                case "click":
+                    string text = string.Join(" ", w, 1, w.Length - 1);
+                    var button = MenuPage.Current == null ? null : Array.Find(
+                        MenuPage.Current.GetComponentsInChildren<MenuLib.MonoBehaviors.REPOButton>(),
+                        b => b.labelTMP.text.StartsWith(text, StringComparison.OrdinalIgnoreCase));
+                    if (button == null)
+                    {
+                        Console.WriteLine("! no button starting with " + text + " in an open menu");
+                        break;
+                    }
+                    button.menuButton.OnClick();
+                    Console.WriteLine($"  button \"{button.labelTMP.text}\"");
+                    break;
+                case "where":
+                    Where.Print();
+                    break;
                 default:
                     Console.WriteLine("! unknown command: " + w[0] +
-                                      " (wait SECONDS, key NAME, quit)");
+                                      " (wait SECONDS, key NAME, chat on|off, menu main|lobby|escape, click TEXT, walk X Z, crouch on|off," +
+                                      " level level|shop|lobby, where, quit)");
                     break;
             }
             return true;

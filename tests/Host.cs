@@ -28,6 +28,24 @@ namespace GruffyAICompanion.Tests
             Directory.SetCurrentDirectory(GameDir);
             ManualLogSource.LineWritten += line => { lock (log) log.Add(line); };
             Chainloader.Start(typeof(MenuLib.MenuLibPlugin), typeof(Plugin));
+            HostGame.Start();
+            Engine.Frame();
+        }
+
+        /// <summary>A fresh world: the plugin as loaded, Gruffy on, a newly generated level of the kind.</summary>
+        internal static void NewLevel(string kind = Level.KindLevel)
+        {
+            Load();
+            if (!Plugin.GruffyEnabled.Value) GruffyManager.SetEnabled(true);
+            if (ChatManager.instance != null) ChatManager.instance.chatActive = false;
+            HostGame.LoadLevel(kind);
+            Engine.Frame();
+        }
+
+        /// <summary>Presses a key for one frame.</summary>
+        internal static void Press(UnityEngine.InputSystem.Key key)
+        {
+            UnityEngine.InputSystem.Keyboard.current.Press(key);
             Engine.Frame();
         }
 

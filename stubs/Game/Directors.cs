@@ -21,9 +21,12 @@ public class GameDirector : MonoBehaviour
     private void Awake() { instance = this; }
 }
 
-/// <summary>The level the run is on; the mod only null-checks it.</summary>
+/// <summary>The level the run is on: a plain level, the shop or the lobby.</summary>
 public class Level
 {
+    public const string KindLevel = "level", KindShop = "shop", KindLobby = "lobby";
+    public string kind;
+    public string name;
 }
 
 public class RunManager : MonoBehaviour

@@ -1,7 +1,10 @@
-// Stand-in for the host game's level layout types (generator, path points, room volumes and the checks that
-// tell which room volume a thing is in), written from how the mod calls them; plain data for now.
+// Stand-in for the host game's level: LevelGenerator builds a plain level in code (a truck room, a corridor and
+// four rooms with walls tagged Wall, room volumes, connected path points and navmesh rectangles joined through the
+// doorways), a shop with navmesh, or a lobby without; plus the path points, room volumes and the checks that tell
+// which room volume a thing stands in.
 using System.Collections.Generic;
 using UnityEngine;
+using UnityEngine.AI;
 
 public class LevelGenerator : MonoBehaviour
 {
@@ -10,8 +13,149 @@ public class LevelGenerator : MonoBehaviour
     public bool Generated;
     public LevelPoint LevelPathTruck;
     public List<LevelPoint> LevelPathPoints = new List<LevelPoint>();
+    /// <summary>The rooms built, by name (host entry for the example and tests).</summary>
+    public readonly Dictionary<string, RoomVolume> Rooms = new Dictionary<string, RoomVolume>();
 
     private void Awake() { Instance = this; }
+
+    // A room: its floor rectangle, and the doorways in its walls.
+    private struct RoomPlan
+    {
+        public string name;
+        public float x0, x1, z0, z1;
+        public bool truck;
+        public Vector3 Center => new Vector3((x0 + x1) * 0.5f, 0f, (z0 + z1) * 0.5f);
+    }
+
+    // A doorway: a gap in the walls on the line x = at (alongZ) or z = at, from a to b.
+    private struct Door
+    {
+        public bool alongZ;
+        public float at, a, b;
+    }
+
+    /// <summary>Builds the level of the given kind (Level.KindLevel, KindShop or KindLobby) around the player's start.</summary>
+    public void Generate(string kind)
+    {
+        var rooms = new List<RoomPlan>();
+        var doors = new List<Door>();
+        if (kind == Level.KindLevel)
+        {
+            rooms.Add(new RoomPlan { name = "Truck", x0 = -4f, x1 = 4f, z0 = -6f, z1 = 4f, truck = true });
+            rooms.Add(new RoomPlan { name = "Corridor", x0 = -1.5f, x1 = 1.5f, z0 = 4f, z1 = 34f });
+            rooms.Add(new RoomPlan { name = "Kitchen", x0 = 1.5f, x1 = 11.5f, z0 = 6f, z1 = 14f });
+            rooms.Add(new RoomPlan { name = "Library", x0 = -11.5f, x1 = -1.5f, z0 = 6f, z1 = 14f });
+            rooms.Add(new RoomPlan { name = "Bedroom", x0 = 1.5f, x1 = 11.5f, z0 = 18f, z1 = 26f });
+            rooms.Add(new RoomPlan { name = "Hall", x0 = -6f, x1 = 6f, z0 = 34f, z1 = 46f });
+            doors.Add(new Door { alongZ = false, at = 4f, a = -1.5f, b = 1.5f });
+            doors.Add(new Door { alongZ = true, at = 1.5f, a = 9f, b = 11f });
+            doors.Add(new Door { alongZ = true, at = -1.5f, a = 9f, b = 11f });
+            doors.Add(new Door { alongZ = true, at = 1.5f, a = 21f, b = 23f });
+            doors.Add(new Door { alongZ = false, at = 34f, a = -1.5f, b = 1.5f });
+        }
+        else
+        {
+            rooms.Add(new RoomPlan { name = kind == Level.KindShop ? "Shop" : "Lobby", x0 = -6f, x1 = 6f, z0 = -6f, z1 = 6f });
+        }
+
+        HostGame.Box("Floor", transform, new Vector3(0f, -0.5f, 20f), new Vector3(120f, 1f, 120f), 0);
+        foreach (RoomPlan room in rooms)
+        {
+            BuildWalls(room, doors);
+            var volume = HostGame.Box("Room Volume " + room.name, transform, room.Center + Vector3.up * 1.5f,
+                new Vector3(room.x1 - room.x0, 3f, room.z1 - room.z0), LayerMask.NameToLayer("RoomVolume"), trigger: true)
+                .AddComponent<RoomVolume>();
+            volume.Truck = room.truck;
+            volume.name = room.name;
+            Rooms[room.name] = volume;
+            if (kind != Level.KindLobby)
+                NavMesh.AddRectangle(room.Center, room.x1 - room.x0 - 0.8f, room.z1 - room.z0 - 0.8f);
+        }
+        if (kind != Level.KindLobby)
+            foreach (Door d in doors)
+            {
+                float mid = (d.a + d.b) * 0.5f, width = d.b - d.a - 0.6f;
+                if (d.alongZ) NavMesh.AddRectangle(new Vector3(d.at, 0f, mid), 1.4f, width);
+                else NavMesh.AddRectangle(new Vector3(mid, 0f, d.at), width, 1.4f);
+            }
+
+        if (kind == Level.KindLevel)
+        {
+            LevelPoint truck = Point("Truck", new Vector3(0f, 0f, -2f), true);
+            LevelPoint corridorSouth = Point("Corridor", new Vector3(0f, 0f, 10f), false);
+            LevelPoint corridorNorth = Point("Corridor", new Vector3(0f, 0f, 22f), false);
+            LevelPoint kitchen = Point("Kitchen", Rooms["Kitchen"].transform.position, false);
+            LevelPoint library = Point("Library", Rooms["Library"].transform.position, false);
+            LevelPoint bedroom = Point("Bedroom", Rooms["Bedroom"].transform.position, false);
+            LevelPoint hall = Point("Hall", Rooms["Hall"].transform.position, false);
+            Connect(truck, corridorSouth);
+            Connect(corridorSouth, kitchen);
+            Connect(corridorSouth, library);
+            Connect(corridorSouth, corridorNorth);
+            Connect(corridorNorth, bedroom);
+            Connect(corridorNorth, hall);
+            LevelPathTruck = truck;
+            truck.inStartRoom = true;
+            var spawn = new GameObject("Truck Safety Spawn Point");
+            spawn.transform.SetParent(transform, false);
+            spawn.transform.position = new Vector3(0f, 0f, -4f);
+            spawn.AddComponent<TruckSafetySpawnPoint>();
+        }
+        else if (kind == Level.KindShop)
+        {
+            Point("Shop", Vector3.zero, false).inStartRoom = true;
+        }
+        Generated = true;
+    }
+
+    private void BuildWalls(RoomPlan room, List<Door> doors)
+    {
+        Edge(room, doors, false, room.z0, room.x0, room.x1);
+        Edge(room, doors, false, room.z1, room.x0, room.x1);
+        Edge(room, doors, true, room.x0, room.z0, room.z1);
+        Edge(room, doors, true, room.x1, room.z0, room.z1);
+    }
+
+    // One side of a room, with the doorways on it left open.
+    private void Edge(RoomPlan room, List<Door> doors, bool alongZ, float at, float from, float to)
+    {
+        var gaps = doors.FindAll(d => d.alongZ == alongZ && Mathf.Approximately(d.at, at) && d.b > from && d.a < to);
+        gaps.Sort((p, q) => p.a.CompareTo(q.a));
+        float start = from;
+        foreach (Door gap in gaps)
+        {
+            Wall(room, alongZ, at, start, gap.a);
+            start = gap.b;
+        }
+        Wall(room, alongZ, at, start, to);
+    }
+
+    private void Wall(RoomPlan room, bool alongZ, float at, float from, float to)
+    {
+        if (to - from < 0.05f) return;
+        float mid = (from + to) * 0.5f, length = to - from;
+        Vector3 center = alongZ ? new Vector3(at, 1.5f, mid) : new Vector3(mid, 1.5f, at);
+        Vector3 size = alongZ ? new Vector3(0.2f, 3f, length) : new Vector3(length, 3f, 0.2f);
+        HostGame.Box("Wall " + room.name, transform, center, size, 0).tag = "Wall";
+    }
+
+    private LevelPoint Point(string room, Vector3 position, bool truck)
+    {
+        var go = new GameObject("Level Point " + room);
+        go.transform.SetParent(transform, false);
+        go.transform.position = new Vector3(position.x, 0f, position.z);
+        var point = go.AddComponent<LevelPoint>();
+        point.Truck = truck;
+        point.Room = Rooms[room];
+        LevelPathPoints.Add(point);
+        return point;
+    }
+
+    private static void Connect(LevelPoint a, LevelPoint b)
+    {
+        a.ConnectedPoints.Add(b);
+        b.ConnectedPoints.Add(a);
+    }
 }
 
 public class LevelPoint : MonoBehaviour
@@ -26,10 +170,37 @@ public class RoomVolume : MonoBehaviour
 {
     public bool Truck;
     public bool Extraction;
+
+    /// <summary>True when the point lies inside this volume's box.</summary>
+    public bool Contains(Vector3 point)
+    {
+        var box = GetComponent<BoxCollider>();
+        if (box == null) return false;
+        Vector3 local = transform.InverseTransformPoint(point) - box.center;
+        Vector3 half = box.size * 0.5f;
+        return Mathf.Abs(local.x) <= half.x && Mathf.Abs(local.y) <= half.y && Mathf.Abs(local.z) <= half.z;
+    }
 }
 
+/// <summary>Tells whether the object it sits on stands in an extraction point's or the truck's room volume.</summary>
 public class RoomVolumeCheck : MonoBehaviour
 {
     public bool inExtractionPoint;
     public bool inTruck;
+    /// <summary>The point checked; the object's own position unless set.</summary>
+    public Transform checkPoint;
+
+    private void Update()
+    {
+        Vector3 p = (checkPoint != null ? checkPoint : transform).position;
+        bool extraction = false, truck = false;
+        foreach (RoomVolume volume in FindObjectsOfType<RoomVolume>())
+        {
+            if (!volume.Contains(p)) continue;
+            extraction |= volume.Extraction;
+            truck |= volume.Truck;
+        }
+        inExtractionPoint = extraction;
+        inTruck = truck;
+    }
 }

@@ -1,5 +1,6 @@
 // Stand-in for the host game's player types (avatar, controller, health, death head, visuals and rig parts,
-// eyes, materials, cosmetics), written from how the mod calls them; plain data for now.
+// eyes, materials, cosmetics), written from how the mod calls them. PlayerAvatar.Spawn builds an avatar shaped like
+// the game's prefab; WalkTo, Teleport and Crouch are the host entries that move it.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
@@ -8,6 +9,7 @@ public class PlayerAvatar : MonoBehaviour
 {
     /// <summary>The local player.</summary>
     public static PlayerAvatar instance;
+    public const float WalkSpeed = 3f, SprintSpeed = 5f, EyeHeight = 1.5f;
 
     public bool isDisabled;
     public bool isTumbling;
@@ -25,7 +27,100 @@ public class PlayerAvatar : MonoBehaviour
     public GameObject deathSpot;
     public CameraTarget localCamera;
 
-    private void Awake() { instance = this; }
+    private readonly List<Vector3> route = new List<Vector3>();
+
+    private void Awake()
+    {
+        if (isLocal) instance = this;
+    }
+
+    /// <summary>Host entry: builds a player avatar shaped like the game's prefab at the given pose.</summary>
+    public static PlayerAvatar Spawn(string name, Vector3 position, Quaternion rotation, bool local)
+    {
+        var root = new GameObject(name) { layer = LayerMask.NameToLayer("Player") };
+        root.SetActive(false);
+        root.transform.SetPositionAndRotation(position, rotation);
+        var avatar = root.AddComponent<PlayerAvatar>();
+        avatar.isLocal = local;
+        avatar.playerName = name;
+        var body = root.AddComponent<Rigidbody>();
+        body.isKinematic = true;
+        var collider = root.AddComponent<BoxCollider>();
+        collider.center = new Vector3(0f, 0.9f, 0f);
+        collider.size = new Vector3(0.6f, 1.8f, 0.6f);
+        avatar.playerHealth = root.AddComponent<PlayerHealth>();
+        avatar.playerHealth.health = 100;
+        avatar.deathSound = new Sound();
+
+        var grabber = new GameObject("Grabber");
+        grabber.transform.SetParent(root.transform, false);
+        avatar.physGrabber = grabber.AddComponent<PhysGrabber>();
+        var beam = new GameObject("Grab Beam");
+        beam.transform.SetParent(grabber.transform, false);
+        avatar.physGrabber.physGrabBeamComponent = beam.AddComponent<PhysGrabBeam>();
+        var line = beam.AddComponent<LineRenderer>();
+        line.sharedMaterial = new Material(Shader.Find("Beam")) { name = "Grab Beam" };
+        line.enabled = false;
+        avatar.physGrabber.physGrabBeamComponent.lineRenderer = line;
+
+        avatar.playerAvatarVisuals = PlayerAvatarVisuals.Build(avatar, local);
+        if (local)
+        {
+            Camera main = GameDirector.instance != null ? GameDirector.instance.MainCamera : null;
+            if (main != null) avatar.localCamera = main.gameObject.AddComponent<CameraTarget>();
+        }
+        root.SetActive(true);
+        return avatar;
+    }
+
+    /// <summary>Host entry: walks (or sprints) to the point along the navmesh, or straight where there is none.</summary>
+    public void WalkTo(Vector3 target, bool sprint = false)
+    {
+        route.Clear();
+        var path = new UnityEngine.AI.NavMeshPath();
+        var filter = new UnityEngine.AI.NavMeshQueryFilter { areaMask = ~0 };
+        if (UnityEngine.AI.NavMesh.CalculatePath(transform.position, target, filter, path) && path.corners.Length > 1)
+            for (int i = 1; i < path.corners.Length; i++) route.Add(path.corners[i]);
+        else route.Add(target);
+        isSprinting = sprint;
+    }
+
+    /// <summary>Host entry: places the player at once, facing the given yaw.</summary>
+    public void Teleport(Vector3 position, float yaw)
+    {
+        route.Clear();
+        transform.SetPositionAndRotation(position, Quaternion.Euler(0f, yaw, 0f));
+    }
+
+    public bool IsWalking => route.Count > 0;
+
+    /// <summary>Host entry: crouches or stands up.</summary>
+    public void Crouch(bool on) => isCrouching = on;
+
+    private void Update()
+    {
+        bool moving = false;
+        if (route.Count > 0 && !isDisabled)
+        {
+            float speed = isCrouching ? WalkSpeed * 0.5f : isSprinting ? SprintSpeed : WalkSpeed;
+            Vector3 next = route[0];
+            next.y = transform.position.y;
+            Vector3 step = next - transform.position;
+            if (step.sqrMagnitude > 1e-6f) transform.rotation = Quaternion.LookRotation(step);
+            transform.position = Vector3.MoveTowards(transform.position, next, speed * Time.deltaTime);
+            if ((transform.position - next).sqrMagnitude < 1e-4f) route.RemoveAt(0);
+            moving = true;
+        }
+        if (route.Count == 0) isSprinting = false;
+        if (playerAvatarVisuals != null) playerAvatarVisuals.Follow(moving, isSprinting && moving, isCrouching);
+    }
+
+    private void LateUpdate()
+    {
+        if (!isLocal || GameDirector.instance == null || GameDirector.instance.MainCamera == null) return;
+        Transform cam = GameDirector.instance.MainCamera.transform;
+        cam.SetPositionAndRotation(transform.position + Vector3.up * (isCrouching ? EyeHeight * 0.6f : EyeHeight), transform.rotation);
+    }
 }
 
 public class PlayerController : MonoBehaviour
@@ -84,6 +179,127 @@ public class PlayerAvatarVisuals : MonoBehaviour
     public SpringFloat lookUpSpring = new SpringFloat();
 
     public PlayerCosmetics playerCosmetics;
+    /// <summary>The avatar these visuals follow.</summary>
+    public PlayerAvatar playerAvatar;
+
+    /// <summary>Keeps the model on its avatar and drives the animator's locomotion parameters.</summary>
+    public void Follow(bool moving, bool sprinting, bool crouching)
+    {
+        transform.SetPositionAndRotation(playerAvatar.transform.position, playerAvatar.transform.rotation);
+        var animator = GetComponent<Animator>();
+        animator.SetBool("Moving", moving);
+        animator.SetBool("Sprinting", sprinting);
+        animator.SetBool("Crouching", crouching);
+    }
+
+    // The model, shaped like the game's player prefab: a root with the animator, a body with tintable materials,
+    // a head with jaw, eyes, a cosmetic hiding a base mesh and the TTS point, two arms with the grabber parts,
+    // top-layer parts seen only by the player, and physics, audio and scripts for a copy's strip pass to remove.
+    internal static PlayerAvatarVisuals Build(PlayerAvatar avatar, bool local)
+    {
+        var root = new GameObject(avatar.playerName + " Visuals");
+        root.layer = LayerMask.NameToLayer(local ? "PlayerVisualsLocal" : "PlayerVisuals");
+        root.transform.SetPositionAndRotation(avatar.transform.position, avatar.transform.rotation);
+        var visuals = root.AddComponent<PlayerAvatarVisuals>();
+        visuals.playerAvatar = avatar;
+        var animator = root.AddComponent<Animator>();
+        animator.Declare(AnimatorControllerParameterType.Bool, "Moving", "Sprinting", "Turning", "Crouching", "Crawling",
+            "Sliding", "Jumping", "Falling", "Tumbling", "TumblingMove", "Grabbing");
+        animator.Declare(AnimatorControllerParameterType.Trigger, "SprintingImpulse", "TumblingImpulse");
+        root.AddComponent<AudioSource>();
+        root.AddComponent<SphereCollider>().radius = 0.3f;
+        root.AddComponent<Rigidbody>().isKinematic = true;
+
+        Color color = MetaManager.instance != null && MetaManager.instance.colors.Count > 0
+            ? MetaManager.instance.colors[0].color : Color.white;
+        Transform Part(string name, Transform parent, Vector3 local, bool mesh = false, bool tint = false,
+            PlayerMaterial.TintType tintType = PlayerMaterial.TintType.Albedo, bool fresnel = false)
+        {
+            var go = new GameObject(name) { layer = root.layer };
+            go.transform.SetParent(parent, false);
+            go.transform.localPosition = local;
+            if (mesh)
+            {
+                var material = new Material(Shader.Find("Player")) { name = name };
+                material.SetColor(Shader.PropertyToID("_AlbedoColor"), color);
+                material.SetColor(Shader.PropertyToID("_EmissionColor"), new Color(0f, 0f, 0f, 1f));
+                material.SetColor(Shader.PropertyToID("_FresnelColor"), Color.black);
+                go.AddComponent<MeshRenderer>().sharedMaterial = material;
+                var tintable = go.AddComponent<PlayerMaterial>();
+                tintable.tintable = tint;
+                tintable.tintType = tintType;
+                tintable.tintFresnel = fresnel;
+            }
+            return go.transform;
+        }
+
+        visuals.legTwistTransform = Part("ANIM BOT", root.transform, Vector3.zero);
+        Part("mesh_legs", visuals.legTwistTransform, new Vector3(0f, 0.3f, 0f), true, true);
+        visuals.leanTransform = Part("ANIM LEAN", visuals.legTwistTransform, new Vector3(0f, 0.6f, 0f));
+        visuals.tiltTransform = Part("ANIM TILT", visuals.leanTransform, Vector3.zero);
+        visuals.bodyTopUpTransform = Part("ANIM BODY TOP UP", visuals.tiltTransform, new Vector3(0f, 0.2f, 0f));
+        visuals.bodyTopSideTransform = Part("ANIM BODY TOP SIDE", visuals.bodyTopUpTransform, Vector3.zero);
+        Part("mesh_body", visuals.bodyTopSideTransform, new Vector3(0f, 0.2f, 0f), true, true, PlayerMaterial.TintType.Both);
+        visuals.headLookAtTransform = Part("ANIM HEAD LOOK", visuals.bodyTopSideTransform, new Vector3(0f, 0.45f, 0f));
+        visuals.headUpTransform = Part("ANIM HEAD UP", visuals.headLookAtTransform, Vector3.zero);
+        visuals.headSideTransform = Part("ANIM HEAD SIDE", visuals.headUpTransform, Vector3.zero);
+        Transform head = visuals.headSideTransform;
+        Part("mesh_head", head, new Vector3(0f, 0.15f, 0f), true, true, PlayerMaterial.TintType.Albedo, true);
+        Transform jaw = Part("mesh_jaw", head, new Vector3(0f, 0.02f, 0.05f), true, true);
+        head.gameObject.AddComponent<PlayerAvatarTalkAnimation>().objectToRotate = jaw.gameObject;
+        visuals.TTSTransform = Part("TTS", head, new Vector3(0f, 0.2f, 0.1f));
+        var eyes = head.gameObject.AddComponent<PlayerEyes>();
+        eyes.eyeLeft = Part("eye_left", head, new Vector3(-0.06f, 0.2f, 0.12f), true);
+        eyes.eyeRight = Part("eye_right", head, new Vector3(0.06f, 0.2f, 0.12f), true);
+
+        // A hat worn as a cosmetic hides the head's top mesh.
+        Transform top = Part("mesh_head_top", head, new Vector3(0f, 0.3f, 0f), true, true);
+        top.gameObject.SetActive(false);
+        Transform hat = Part("cosmetic_hat", head, new Vector3(0f, 0.35f, 0f), true, true);
+        hat.gameObject.AddComponent<Cosmetic>();
+        visuals.playerCosmetics = root.AddComponent<PlayerCosmetics>();
+        var parent = new CosmeticParent();
+        parent.baseMeshes.Add(top.gameObject);
+        visuals.playerCosmetics.cosmeticParents.Add(parent);
+
+        var curve = AnimationCurve.Linear(0f, 0f, 1f, 1f);
+        Transform rightParent = Part("ARM R PARENT", visuals.bodyTopSideTransform, new Vector3(0.25f, 0.3f, 0f));
+        var right = rightParent.gameObject.AddComponent<PlayerAvatarRightArm>();
+        right.rightArmParentTransform = rightParent;
+        right.rightArmTransform = Part("ARM R", rightParent, Vector3.zero, true, true);
+        right.grabberTransform = Part("Grabber", right.rightArmTransform, new Vector3(0f, -0.1f, 0.45f));
+        right.grabberTransformTarget = Part("Grabber Target", rightParent, new Vector3(0f, -0.1f, 0.45f));
+        right.grabberAimTarget = Part("Grabber Aim Target", rightParent, new Vector3(0f, 0f, 2f));
+        right.grabberClawParent = Part("Claw", right.grabberTransform, Vector3.zero);
+        right.grabberClawChildren = new[]
+        {
+            Part("Claw 1", right.grabberClawParent, new Vector3(0.03f, 0f, 0.05f), true),
+            Part("Claw 2", right.grabberClawParent, new Vector3(-0.03f, 0f, 0.05f), true),
+            Part("Claw 3", right.grabberClawParent, new Vector3(0f, 0.03f, 0.05f), true),
+        };
+        right.grabberOrb = Part("Orb", right.grabberTransform, new Vector3(0f, 0f, 0.08f), true);
+        right.grabberLight = right.grabberOrb.gameObject.AddComponent<Light>();
+        right.grabberLight.range = 1f;
+        right.grabberLight.intensity = 0f;
+        right.poseCurve = curve;
+        right.grabberClawHideCurve = curve;
+        right.grabberClawChildCurve = curve;
+        right.poseSpeed = 2f;
+        right.basePose = new Vector3(10f, 0f, 0f);
+        right.grabberPose = new Vector3(-70f, 0f, 0f);
+        Transform leftParent = Part("ARM L PARENT", visuals.bodyTopSideTransform, new Vector3(-0.25f, 0.3f, 0f));
+        var left = leftParent.gameObject.AddComponent<PlayerAvatarLeftArm>();
+        left.leftArmTransform = Part("ARM L", leftParent, Vector3.zero, true, true);
+        left.poseCurve = curve;
+        left.poseSpeed = 2f;
+        left.basePose = new Vector3(10f, 0f, 0f);
+
+        // Parts only the player's own camera shows, and a second light.
+        Transform overlay = Part("Local Arm Overlay", root.transform, new Vector3(0f, 1.2f, 0.4f), true);
+        overlay.gameObject.layer = LayerMask.NameToLayer("TopLayer");
+        Part("Flashlight", visuals.bodyTopSideTransform, new Vector3(0.1f, 0.3f, 0.2f)).gameObject.AddComponent<Light>();
+        return visuals;
+    }
 }
 
 public class PlayerAvatarLeftArm : MonoBehaviour

@@ -1,5 +1,5 @@
 // Stand-in for the host game's static helper class, its input key enum and its spring objects, written from
-// how the mod calls them. The springs and ClampDirection do real math; the rest returns defaults for now.
+// how the mod calls them. The springs and ClampDirection do real math; the level checks answer from RunManager.levelCurrent.
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
@@ -34,13 +34,14 @@ public class SpringFloat
 
 public static class SemiFunc
 {
-    public static bool IsMultiplayer() => false;
-    public static bool IsMasterClient() => false;
-    public static bool IsMasterClientOrSingleplayer() => false;
+    public static bool IsMultiplayer() => Photon.Pun.PhotonNetwork.InRoom;
+    public static bool IsMasterClient() => Photon.Pun.PhotonNetwork.IsMasterClient;
+    public static bool IsMasterClientOrSingleplayer() => !IsMultiplayer() || IsMasterClient();
 
-    public static bool RunIsLevel() => false;
-    public static bool RunIsShop() => false;
-    public static bool RunIsLobby() => false;
+    private static string LevelKind => RunManager.instance != null ? RunManager.instance.levelCurrent?.kind : null;
+    public static bool RunIsLevel() => LevelKind == Level.KindLevel;
+    public static bool RunIsShop() => LevelKind == Level.KindShop;
+    public static bool RunIsLobby() => LevelKind == Level.KindLobby;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public static Color PlayerGetColorMain(PlayerAvatar _player)
@@ -134,5 +135,5 @@ public static class SemiFunc
     public static float InputScrollY() => 0f;
     public static bool InputDown(InputKey key) => false;
 
-    public static int LayerMaskGetVisionObstruct() => 0;
+    public static int LayerMaskGetVisionObstruct() => LayerMask.GetMask("Default", "PhysGrabObjectHinge");
 }

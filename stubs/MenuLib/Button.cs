@@ -1,5 +1,4 @@
-// Stand-in for the optional menu library mod's button component, written from how the mod uses it; plain data
-// for now.
+// Stand-in for the optional menu library mod's button component: a label and the game's menu button it drives.
 using TMPro;
 using UnityEngine;
 

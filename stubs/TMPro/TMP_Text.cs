@@ -13,6 +13,7 @@ namespace TMPro
     {
     }
 
+    [RequireComponent(typeof(RectTransform))]
     public class TMP_Text : MonoBehaviour
     {
         public string text;
@@ -20,9 +21,9 @@ namespace TMPro
         public float fontSize;
         public TextAlignmentOptions alignment;
         public bool enableWordWrapping;
-        public Color color;
-        public float alpha;
-        public RectTransform rectTransform;
+        public Color color = Color.white;
+        public float alpha { get => color.a; set => color.a = value; }
+        public RectTransform rectTransform => (RectTransform)transform;
     }
 
     public class TextMeshPro : TMP_Text

@@ -1,0 +1,64 @@
+// Stand-in for the host game's own start-up: the managers that live for the whole run, and loading a level
+// (the scene is dropped, the level generated and the local player spawned). HostGame.Start and HostGame.LoadLevel
+// are the host entries the example and the tests call.
+using UnityEngine;
+using UnityEngine.AI;
+
+public static class HostGame
+{
+    private static GameObject managers;
+
+    /// <summary>Creates the run's managers once, then loads the level of the given kind.</summary>
+    public static void Start(string kind = Level.KindLevel)
+    {
+        if (managers == null)
+        {
+            managers = new GameObject("Game Managers");
+            Object.DontDestroyOnLoad(managers);
+            managers.AddComponent<RunManager>();
+            managers.AddComponent<ChatManager>();
+            managers.AddComponent<GameplayManager>();
+            managers.AddComponent<AssetManager>().physDisabledPosition = new Vector3(0f, -1000f, 0f);
+            var meta = managers.AddComponent<MetaManager>();
+            foreach (Color c in new[]
+                     {
+                         new Color(0.85f, 0.85f, 0.85f), new Color(0.9f, 0.3f, 0.3f), new Color(0.3f, 0.6f, 0.95f),
+                         new Color(0.35f, 0.85f, 0.4f), new Color(0.95f, 0.85f, 0.3f), new Color(0.7f, 0.4f, 0.9f),
+                     })
+                meta.colors.Add(new SemiColor { color = c });
+        }
+        LoadLevel(kind);
+    }
+
+    /// <summary>Drops the current level and everything in it, and generates the named one.</summary>
+    public static void LoadLevel(string kind)
+    {
+        Engine.LoadScene();
+        NavMesh.Clear();
+        RunManager.instance.levelCurrent = new Level { kind = kind, name = kind };
+        RunManager.instance.restarting = false;
+
+        var director = new GameObject("Game Director").AddComponent<GameDirector>();
+        var camera = new GameObject("Main Camera");
+        camera.tag = "MainCamera";
+        director.MainCamera = camera.AddComponent<Camera>();
+
+        new GameObject("Level Generator").AddComponent<LevelGenerator>().Generate(kind);
+
+        PlayerAvatar player = PlayerAvatar.Spawn("Player", new Vector3(0f, 0f, 0f), Quaternion.identity, true);
+        director.PlayerList.Add(player);
+        director.currentState = GameDirector.gameState.Play;
+    }
+
+    /// <summary>A box with a box collider, sized by its collider (scale 1), on the given layer.</summary>
+    public static GameObject Box(string name, Transform parent, Vector3 center, Vector3 size, int layer, bool trigger = false)
+    {
+        var go = new GameObject(name) { layer = layer };
+        go.transform.SetParent(parent, false);
+        go.transform.position = center;
+        var box = go.AddComponent<BoxCollider>();
+        box.size = size;
+        box.isTrigger = trigger;
+        return go;
+    }
+}

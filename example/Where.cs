@@ -10,6 +10,9 @@ namespace Example
         private static string F(float v) => v.ToString("0.0", CultureInfo.InvariantCulture);
         private static string P(Vector3 v) => $"({F(v.x)}, {F(v.y)}, {F(v.z)})";
 
+        private static bool FindNamed(Transform root, string name) =>
+            Array.Exists(root.GetComponentsInChildren<Transform>(true), t => t.name == name);
+
         internal static void Print()
         {
             PlayerAvatar player = PlayerAvatar.instance;
@@ -37,6 +40,20 @@ namespace Example
             if (animator != null)
                 Console.WriteLine($"  animator: Moving={animator.GetBool("Moving")} Sprinting={animator.GetBool("Sprinting")} " +
                                   $"Crouching={animator.GetBool("Crouching")}");
+            TMPro.TextMeshPro subtitle = gruffy.GetComponentInChildren<TMPro.TextMeshPro>(true);
+            if (subtitle != null)
+                Console.WriteLine($"  subtitle: \"{subtitle.text}\" {(subtitle.gameObject.activeInHierarchy ? $"showing (alpha {subtitle.alpha:0.00})" : "hidden")}");
+            if (visual != null)
+            {
+                Transform body = visual.Find("ANIM BOT")?.Find("mesh_legs");
+                Renderer renderer = body != null ? body.GetComponent<Renderer>() : null;
+                if (renderer != null)
+                    Console.WriteLine($"  tint: {renderer.material.GetColor(Shader.PropertyToID("_AlbedoColor"))}");
+                Console.WriteLine($"  cosmetic: {(visual.GetComponentInChildren<Cosmetic>(true) != null || FindNamed(visual, "cosmetic_hat") ? "worn" : "none")}");
+            }
+            Light headLight = gruffy.GetComponentsInChildren<Light>(true) is Light[] lights
+                ? Array.Find(lights, l => l.name == "GruffyHeadLight") : null;
+            Console.WriteLine($"  head light: {(headLight != null ? $"on ({headLight.range:0.0} m)" : "none")}");
         }
     }
 }

@@ -1,6 +1,6 @@
 // Stand-in for the host game's audio types (audio manager and its listener follower, surface step sounds, the
 // sound wrapper, the text-to-speech voice, its low-pass rig and the voice chat resource), written from how the
-// mod calls them; plain data for now.
+// mod calls them. The TTS voice talks through its Speech voices and prints what it plays; Materials reports surface sounds.
 using Strobotnik.Klattersynth;
 using UnityEngine;
 
@@ -42,8 +42,12 @@ public class Materials : MonoBehaviour
 
     private void Awake() { Instance = this; }
 
+    /// <summary>Every surface sound played (a footstep when footstep is set): where and how loud.</summary>
+    public static event System.Action<Vector3, SoundType, bool> Played;
+
+    /// <summary>The game's surface sound at a point; the stand-in only reports it.</summary>
     public void Impulse(Vector3 position, Vector3 direction, SoundType soundType, bool footstep, bool footstepParticles,
-        MaterialTrigger materialTrigger, HostType hostType) { }
+        MaterialTrigger materialTrigger, HostType hostType) => Played?.Invoke(position, soundType, footstep);
 }
 
 /// <summary>A playable sound (type of PlayerAvatar.deathSound).</summary>
@@ -54,18 +58,39 @@ public class Sound
         float offscreenFalloffMultiplier) { }
 }
 
+/// <summary>
+/// The game's text-to-speech voice: TTSSpeakNow has each of its Speech voices say the text (even while this
+/// component is disabled) and plays it, which the stand-in shows by printing the line with the voice's pitch.
+/// </summary>
 public class TTSVoice : MonoBehaviour
 {
     public Speech[] voices;
+    /// <summary>Every line played: the voice, the text, the pitch in Hz and the ms per speech frame.</summary>
+    public static event System.Action<TTSVoice, string, int, int> Played;
 
-    public void TTSSpeakNow(string text, bool crouch) { }
+    public void TTSSpeakNow(string text, bool crouch)
+    {
+        if (voices == null || voices.Length == 0 || voices[0] == null) return;
+        foreach (Speech voice in voices)
+            if (voice != null) voice.Speak(text);
+        Speech main = voices[0];
+        System.Console.WriteLine($"[voice {main.voiceBaseFrequency} Hz, {main.msPerSpeechFrame} ms/frame] {name}: \"{text}\"");
+        Played?.Invoke(this, text, main.voiceBaseFrequency, main.msPerSpeechFrame);
+    }
 }
 
+/// <summary>The game's muffling rig for a voice: Setup wires it to the voice's audio source once fetched.</summary>
 public class AudioLowPassLogic : MonoBehaviour
 {
     public bool Fetch;
+    public AudioSource audioSource;
+    public bool setUp;
 
-    public void Setup() { }
+    public void Setup()
+    {
+        if (Fetch) audioSource = GetComponent<AudioSource>();
+        setUp = audioSource != null;
+    }
 }
 
 public class PlayerVoiceChat : MonoBehaviour

@@ -19,6 +19,8 @@ public static class HostGame
             managers.AddComponent<ChatManager>();
             managers.AddComponent<GameplayManager>();
             managers.AddComponent<AssetManager>().physDisabledPosition = new Vector3(0f, -1000f, 0f);
+            managers.AddComponent<Materials>();
+            RegisterVoice();
             var meta = managers.AddComponent<MetaManager>();
             foreach (Color c in new[]
                      {
@@ -28,6 +30,20 @@ public static class HostGame
                 meta.colors.Add(new SemiColor { color = c });
         }
         LoadLevel(kind);
+    }
+
+    // The "Voice" resource: the voice chat whose TTS prefab carries the game's voice, its synth and audio.
+    private static void RegisterVoice()
+    {
+        var tts = new GameObject("TTS Voice");
+        tts.AddComponent<AudioSource>();
+        tts.AddComponent<AudioLowPassLogic>();
+        var speech = tts.AddComponent<Strobotnik.Klattersynth.Speech>();
+        tts.AddComponent<TTSVoice>().voices = new[] { speech };
+        Resources.Register("Voice/TTS", tts);
+        var voice = new GameObject("Voice");
+        voice.AddComponent<PlayerVoiceChat>().TTSprefab = tts;
+        Resources.Register("Voice", voice);
     }
 
     /// <summary>Drops the current level and everything in it, and generates the named one.</summary>
@@ -44,6 +60,9 @@ public static class HostGame
         director.MainCamera = camera.AddComponent<Camera>();
 
         new GameObject("Level Generator").AddComponent<LevelGenerator>().Generate(kind);
+        var sign = new GameObject("Sign").AddComponent<TMPro.TextMeshPro>();
+        sign.font = new TMPro.TMP_FontAsset { name = "Game Font" };
+        sign.text = kind;
 
         PlayerAvatar player = PlayerAvatar.Spawn("Player", new Vector3(0f, 0f, 0f), Quaternion.identity, true);
         director.PlayerList.Add(player);

@@ -18,6 +18,9 @@ namespace GruffyAICompanion.Tests
         private static readonly List<string> log = new List<string>();
         private static bool loaded;
         internal static string GameDir { get; private set; }
+        /// <summary>The log and the config file as the load left them.</summary>
+        internal static List<string> LoadLog { get; private set; }
+        internal static string LoadConfig { get; private set; }
 
         internal static void Load()
         {
@@ -28,6 +31,8 @@ namespace GruffyAICompanion.Tests
             Directory.SetCurrentDirectory(GameDir);
             ManualLogSource.LineWritten += line => { lock (log) log.Add(line); };
             Chainloader.Start(typeof(MenuLib.MenuLibPlugin), typeof(Plugin));
+            LoadLog = AllLog;
+            LoadConfig = File.ReadAllText(Path.Combine(GameDir, "BepInEx", "config", Plugin.Guid + ".cfg"));
             HostGame.Start();
             Engine.Frame();
         }

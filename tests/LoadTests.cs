@@ -17,14 +17,14 @@ namespace GruffyAICompanion.Tests
         public void ChainloaderLoadsThePluginWithSettingsLinesManagerPatchesAndMenu()
         {
             Assert.True(Chainloader.PluginInfos.ContainsKey(Plugin.Guid));
-            string cfg = File.ReadAllText(Path.Combine(Host.GameDir, "BepInEx", "config", "gruffy.aicompanion.cfg"));
+            string cfg = Host.LoadConfig;
             foreach (string key in new[] { "GruffyEnabled = true", "ToggleKey = F8", "FollowMinDistance = 5", "GruffyMaxHealth = 100",
                          "PauseMenuButtonPosition = {\"x\":126,\"y\":124}", "ConfigVersion = 3" })
                 Assert.Contains(key, cfg);
             Assert.Contains("## Gruffy's health.", cfg);
             Assert.Contains("# Acceptable value range: From 10 to 1000", cfg);
 
-            var log = Host.AllLog;
+            var log = Host.LoadLog;
             Assert.Contains(log, l => l.Contains("Loaded Gruffy's lines from") && l.Contains("(23 categories)"));
             Assert.Contains(log, l => l.Contains("MenuLib found: Gruffy buttons added"));
             Assert.Contains(log, l => l.Contains("Gruffy AI Companion 1.2.1 loaded. Gruffy is ON."));

@@ -19,6 +19,15 @@ namespace Example
             if (player != null)
                 Console.WriteLine($"player at {P(player.transform.position)} facing {F(player.transform.eulerAngles.y)}" +
                                   $"{(player.isCrouching ? ", crouching" : "")}{(player.isDisabled ? ", dead" : "")}");
+            if (ValuableDirector.instance != null)
+                foreach (ValuableObject v in ValuableDirector.instance.valuableList)
+                    Console.WriteLine($"valuable {v.name} ({v.volumeType}, ${v.dollarValueCurrent}) at {P(v.transform.position)}" +
+                                      $"{(v.physGrabObject.impactDetector.inCart ? ", in the cart" : "")}" +
+                                      $"{(v.roomVolumeCheck.inExtractionPoint ? ", in an extraction point" : "")}{(v.discovered ? "" : ", undiscovered")}");
+            foreach (PhysGrabCart cart in UnityEngine.Object.FindObjectsOfType<PhysGrabCart>())
+                Console.WriteLine($"cart at {P(cart.transform.position)}: {cart.itemsInCartCount} items, ${cart.haulCurrent}");
+            foreach (PhysGrabHinge hinge in UnityEngine.Object.FindObjectsOfType<PhysGrabHinge>())
+                Console.WriteLine($"{hinge.name}: {(hinge.closed ? "closed" : "open")}");
             GameObject gruffy = GameObject.Find("Gruffy");
             if (gruffy == null)
             {

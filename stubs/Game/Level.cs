@@ -24,6 +24,8 @@ public class LevelGenerator : MonoBehaviour
         public string name;
         public float x0, x1, z0, z1;
         public bool truck;
+        // A cupboard against the east wall at this z (0: none); the room's navmesh keeps clear of it.
+        public float cupboardZ;
         public Vector3 Center => new Vector3((x0 + x1) * 0.5f, 0f, (z0 + z1) * 0.5f);
     }
 
@@ -43,9 +45,9 @@ public class LevelGenerator : MonoBehaviour
         {
             rooms.Add(new RoomPlan { name = "Truck", x0 = -4f, x1 = 4f, z0 = -6f, z1 = 4f, truck = true });
             rooms.Add(new RoomPlan { name = "Corridor", x0 = -1.5f, x1 = 1.5f, z0 = 4f, z1 = 34f });
-            rooms.Add(new RoomPlan { name = "Kitchen", x0 = 1.5f, x1 = 11.5f, z0 = 6f, z1 = 14f });
+            rooms.Add(new RoomPlan { name = "Kitchen", x0 = 1.5f, x1 = 11.5f, z0 = 6f, z1 = 14f, cupboardZ = 7.5f });
             rooms.Add(new RoomPlan { name = "Library", x0 = -11.5f, x1 = -1.5f, z0 = 6f, z1 = 14f });
-            rooms.Add(new RoomPlan { name = "Bedroom", x0 = 1.5f, x1 = 11.5f, z0 = 18f, z1 = 26f });
+            rooms.Add(new RoomPlan { name = "Bedroom", x0 = 1.5f, x1 = 11.5f, z0 = 18f, z1 = 26f, cupboardZ = 24f });
             rooms.Add(new RoomPlan { name = "Hall", x0 = -6f, x1 = 6f, z0 = 34f, z1 = 46f });
             doors.Add(new Door { alongZ = false, at = 4f, a = -1.5f, b = 1.5f });
             doors.Add(new Door { alongZ = true, at = 1.5f, a = 9f, b = 11f });
@@ -68,8 +70,11 @@ public class LevelGenerator : MonoBehaviour
             volume.Truck = room.truck;
             volume.name = room.name;
             Rooms[room.name] = volume;
-            if (kind != Level.KindLobby)
-                NavMesh.AddRectangle(room.Center, room.x1 - room.x0 - 0.8f, room.z1 - room.z0 - 0.8f);
+            if (kind == Level.KindLobby) continue;
+            float east = room.cupboardZ != 0f ? 1.2f : 0.4f;
+            NavMesh.AddRectangle(new Vector3((room.x0 + 0.4f + room.x1 - east) * 0.5f, 0f, room.Center.z),
+                room.x1 - room.x0 - 0.4f - east, room.z1 - room.z0 - 0.8f);
+            if (room.cupboardZ != 0f) Cupboard(room.name, room.x1, room.cupboardZ);
         }
         if (kind != Level.KindLobby)
             foreach (Door d in doors)
@@ -105,7 +110,75 @@ public class LevelGenerator : MonoBehaviour
         {
             Point("Shop", Vector3.zero, false).inStartRoom = true;
         }
+        if (kind == Level.KindLevel) Furnish();
         Generated = true;
+    }
+
+    // The loot, the cart by the truck, and what the cupboards hold.
+    private void Furnish()
+    {
+        new GameObject("Valuable Director").AddComponent<ValuableDirector>().transform.SetParent(transform, false);
+        Cart(new Vector3(2.5f, 0f, -2f));
+        ValuableObject.Create("Gold Watch", ValuableVolume.Tiny, 350, new Vector3(4.5f, 0f, 7.5f), transform);
+        ValuableObject.Create("Porcelain Vase", ValuableVolume.Small, 1200, new Vector3(7.5f, 0f, 12.5f), transform);
+        ValuableObject.Create("Silver Goblet", ValuableVolume.Small, 950, new Vector3(10.95f, 0.05f, 7.5f), transform);
+        ValuableObject.Create("Oil Painting", ValuableVolume.Medium, 1800, new Vector3(-5f, 0f, 8f), transform);
+        ValuableObject.Create("Grandfather Clock", ValuableVolume.Big, 4800, new Vector3(-9.5f, 0f, 12f), transform);
+        ValuableObject.Create("Jewelry Box", ValuableVolume.Tiny, 700, new Vector3(5f, 0f, 19.5f), transform);
+        ValuableObject.Create("Music Box", ValuableVolume.Small, 900, new Vector3(10.95f, 0.05f, 24f), transform);
+        ValuableObject.Create("Marble Bust", ValuableVolume.Medium, 2400, new Vector3(3f, 0f, 40f), transform);
+        ValuableObject.Create("Grand Mirror", ValuableVolume.Tall, 3000, new Vector3(-4f, 0f, 42f), transform);
+    }
+
+    /// <summary>Host entry: a cart (body, loading box, handle, slippery materials) standing at the point.</summary>
+    public PhysGrabCart Cart(Vector3 at)
+    {
+        var go = new GameObject("Cart") { layer = LayerMask.NameToLayer("PhysGrabObject") };
+        go.SetActive(false);
+        go.transform.SetParent(transform, false);
+        go.transform.position = at + Vector3.up * 0.26f;
+        var box = go.AddComponent<BoxCollider>();
+        box.size = new Vector3(1f, 0.5f, 1.4f);
+        var cart = go.AddComponent<PhysGrabCart>();
+        cart.rb = go.AddComponent<Rigidbody>();
+        cart.rb.mass = 8f;
+        cart.physGrabObject = go.AddComponent<PhysGrabObject>();
+        cart.physGrabObject.rb = cart.rb;
+        cart.physGrabObject.roomVolumeCheck = go.AddComponent<RoomVolumeCheck>();
+        cart.inCart = new GameObject("In Cart").transform;
+        cart.inCart.SetParent(go.transform, false);
+        cart.inCart.localPosition = new Vector3(0f, 0.55f, 0f);
+        cart.inCart.localScale = new Vector3(0.9f, 0.6f, 1.3f);
+        cart.handlePoint = new GameObject("Handle").transform;
+        cart.handlePoint.SetParent(go.transform, false);
+        cart.handlePoint.localPosition = new Vector3(0f, 0.65f, -0.85f);
+        cart.physMaterialALilSlippery = new PhysicMaterial { name = "A Lil Slippery", dynamicFriction = 0.2f, staticFriction = 0.2f };
+        cart.physMaterialSlippery = new PhysicMaterial { name = "Slippery", dynamicFriction = 0.05f, staticFriction = 0.05f };
+        go.SetActive(true);
+        return cart;
+    }
+
+    // A cupboard against the east wall at x = wall, facing west: a small closed space with a hinged door.
+    private void Cupboard(string room, float wall, float z)
+    {
+        const float depth = 1.1f, width = 1.1f, height = 1.1f;
+        float mid = wall - depth * 0.5f;
+        HostGame.Box("Cupboard Floor " + room, transform, new Vector3(mid, 0.025f, z), new Vector3(depth, 0.05f, width + 0.1f), 0);
+        HostGame.Box("Cupboard Top " + room, transform, new Vector3(mid, height - 0.025f, z), new Vector3(depth, 0.05f, width + 0.1f), 0);
+        HostGame.Box("Cupboard Side " + room, transform, new Vector3(mid, height * 0.5f, z - width * 0.5f - 0.025f), new Vector3(depth, height, 0.05f), 0);
+        HostGame.Box("Cupboard Side " + room, transform, new Vector3(mid, height * 0.5f, z + width * 0.5f + 0.025f), new Vector3(depth, height, 0.05f), 0);
+
+        var door = new GameObject("Cupboard Door " + room) { layer = LayerMask.NameToLayer("PhysGrabObjectHinge") };
+        door.SetActive(false);
+        door.transform.SetParent(transform, false);
+        door.transform.position = new Vector3(wall - depth - 0.03f, height * 0.5f, z - width * 0.5f);
+        var panel = HostGame.Box("Door Panel", door.transform, door.transform.position + new Vector3(0f, 0f, width * 0.5f),
+            new Vector3(0.05f, height - 0.1f, width), door.layer);
+        var body = door.AddComponent<Rigidbody>();
+        body.mass = 4f;
+        body.SetHinge(door.transform.position, Vector3.up, -110f, 0f);
+        door.AddComponent<PhysGrabHinge>();
+        door.SetActive(true);
     }
 
     private void BuildWalls(RoomPlan room, List<Door> doors)

@@ -1,0 +1,177 @@
+using System.Linq;
+using UnityEngine;
+using Xunit;
+
+namespace GruffyAICompanion.Tests
+{
+    public class CollectTests
+    {
+        public CollectTests() => Host.NewLevel();
+
+        private static ValuableObject Valuable(string name) =>
+            ValuableDirector.instance.valuableList.First(v => v != null && v.name == name);
+
+        private static PhysGrabCart Cart => Object.FindObjectOfType<PhysGrabCart>();
+
+        private static void Debugging(bool on) => Plugin.DebugLogging.Value = on;
+
+        [Fact]
+        public void AValuableNearThePlayerEndsInTheCart()
+        {
+            ValuableObject watch = Valuable("Gold Watch");
+            watch.discovered = true;
+            Engine.Run(40f);
+            Assert.True(watch.physGrabObject.impactDetector.inCart);
+            Assert.True(Cart.Holds(watch.transform.position));
+            Assert.True(Cart.haulCurrent >= 350);
+        }
+
+        [Fact]
+        public void StandingInARoomHeScoutsOtherRoomsAndLooksInsideACupboard()
+        {
+            Debugging(true);
+            try
+            {
+                PlayerAvatar.instance.Teleport(new Vector3(7f, 0f, 10f), 90f);
+                int mark = Host.Mark;
+                Engine.Run(60f);
+                var log = Host.LogSince(mark);
+                Assert.Contains(log, l => l.Contains("Gruffy is going to search"));
+                Assert.Contains(log, l => l.Contains("Gruffy is checking inside Cupboard Door"));
+                Assert.Contains(Object.FindObjectsOfType<PhysGrabHinge>(), h => !h.closed);
+            }
+            finally { Debugging(false); }
+        }
+
+        [Fact]
+        public void WithScoutingOffHeMakesNoRoomDetours()
+        {
+            Debugging(true);
+            Plugin.Scouting.Value = false;
+            try
+            {
+                int mark = Host.Mark;
+                Engine.Run(40f);
+                Assert.DoesNotContain(Host.LogSince(mark), l => l.Contains("Gruffy is going to search"));
+            }
+            finally
+            {
+                Plugin.Scouting.Value = true;
+                Debugging(false);
+            }
+        }
+
+        [Fact]
+        public void OnlyAllowedSizesWithinTheCollectRadiusAndNotAlreadyInTheCartAreTaken()
+        {
+            foreach (ValuableObject v in ValuableDirector.instance.valuableList) v.discovered = true;
+            ValuableObject clock = Valuable("Grandfather Clock"), bust = Valuable("Marble Bust"), painting = Valuable("Oil Painting");
+            Vector3 clockAt = clock.transform.position, bustAt = bust.transform.position;
+            // The painting already lies in the cart.
+            painting.physGrabObject.Teleport(Cart.inCart.position, Quaternion.identity);
+            Engine.Run(1f);
+            Vector3 paintingAt = painting.transform.position;
+            Plugin.CollectSizes.Value = "Tiny";
+            try
+            {
+                Engine.Run(45f);
+                Assert.True(Valuable("Gold Watch").physGrabObject.impactDetector.inCart);
+                Assert.False(Valuable("Porcelain Vase").physGrabObject.impactDetector.inCart);
+                Assert.True(Vector3.Distance(clockAt, clock.transform.position) < 0.05f);
+                Assert.True(Vector3.Distance(bustAt, bust.transform.position) < 0.05f);
+                Assert.True(Vector3.Distance(paintingAt, painting.transform.position) < 0.2f);
+            }
+            finally { Plugin.CollectSizes.Value = "Tiny,Small,Medium"; }
+        }
+
+        [Fact]
+        public void ADoorThatWontOpenIsTriedFourTimesThenTheItemIsSetAside()
+        {
+            Debugging(true);
+            try
+            {
+                PhysGrabHinge door = Object.FindObjectsOfType<PhysGrabHinge>().First(h => h.name.EndsWith("Kitchen"));
+                door.GetComponent<Rigidbody>().hingeMin = 0f;
+                ValuableObject goblet = Valuable("Silver Goblet");
+                goblet.discovered = true;
+                PlayerAvatar.instance.Teleport(new Vector3(6f, 0f, 8f), 90f);
+                int mark = Host.Mark;
+                Engine.Run(30f);
+                var log = Host.LogSince(mark);
+                Assert.Contains(log, l => l.Contains("Gruffy is opening Cupboard Door Kitchen to reach Silver Goblet (try 4)."));
+                Assert.DoesNotContain(log, l => l.Contains("(try 5)"));
+                Assert.Contains(log, l => l.Contains("Gruffy gave up on Silver Goblet") && l.Contains("blocked True"));
+                Assert.False(goblet.physGrabObject.impactDetector.inCart);
+            }
+            finally { Debugging(false); }
+        }
+
+        [Fact]
+        public void AnUnreachableItemIsLeftAlone()
+        {
+            Debugging(true);
+            try
+            {
+                foreach (ValuableObject v in ValuableDirector.instance.valuableList) v.gameObject.SetActive(false);
+                ValuableObject stray = ValuableObject.Create("Stray Coin", ValuableVolume.Tiny, 100, new Vector3(0f, 0f, -8.5f),
+                    LevelGenerator.Instance.transform);
+                stray.discovered = true;
+                Vector3 at = stray.transform.position;
+                int mark = Host.Mark;
+                Engine.Run(12f);
+                Assert.True(Vector3.Distance(at, stray.transform.position) < 0.05f);
+                Assert.DoesNotContain(Host.LogSince(mark), l => l.Contains("-> Seek"));
+            }
+            finally { Debugging(false); }
+        }
+
+        // Gruffy holds the vase with his beam while it is thrown at the wall beside him.
+        private static int SlamHeldVaseIntoAWall()
+        {
+            Engine.Run(3f);
+            GruffyCarrier carrier = GruffyManager.Current.GetComponent<GruffyCarrier>();
+            ValuableObject vase = Valuable("Porcelain Vase");
+            vase.physGrabObject.Teleport(new Vector3(-2.5f, 1.2f, -3f), Quaternion.identity);
+            carrier.Begin(vase);
+            carrier.HoldPoint = new Vector3(-2.5f, 1.2f, -3f);
+            Engine.Run(0.5f);
+            vase.physGrabObject.rb.velocity = new Vector3(-12f, 0f, 0f);
+            Engine.Run(0.5f);
+            return vase == null ? 0 : vase.dollarValueCurrent;
+        }
+
+        [Fact]
+        public void ProtectCarriedItemsKeepsAHeldValuableWhole()
+        {
+            Assert.Equal(1200, SlamHeldVaseIntoAWall());
+            Host.NewLevel();
+            Plugin.ProtectCarriedItems.Value = false;
+            try
+            {
+                Assert.True(SlamHeldVaseIntoAWall() < 1200);
+            }
+            finally { Plugin.ProtectCarriedItems.Value = true; }
+        }
+
+        [Fact]
+        public void TheHoldServoBringsTheItemToTheHoldPointButStopsShortOfAWall()
+        {
+            Engine.Run(3f);
+            GruffyBrain gruffy = GruffyManager.Current;
+            GruffyCarrier carrier = gruffy.GetComponent<GruffyCarrier>();
+            ValuableObject watch = Valuable("Gold Watch");
+            watch.physGrabObject.Teleport(gruffy.transform.position + new Vector3(1.5f, 0.2f, 1f), Quaternion.identity);
+            carrier.Begin(watch);
+            Vector3 hold = gruffy.transform.position + new Vector3(0f, 1.2f, 0.8f);
+            carrier.HoldPoint = hold;
+            Engine.Run(2f);
+            Assert.True(Vector3.Distance(watch.physGrabObject.rb.worldCenterOfMass, hold) < 0.2f);
+
+            // A hold point through the truck's south wall (z = -6) is pulled back to this side of it.
+            carrier.HoldPoint = new Vector3(gruffy.transform.position.x, 1.2f, -7.5f);
+            Engine.Run(3f);
+            float z = watch.physGrabObject.rb.worldCenterOfMass.z;
+            Assert.InRange(z, -6f, -5.2f);
+        }
+    }
+}

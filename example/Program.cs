@@ -91,13 +91,21 @@ namespace Example
                     button.menuButton.OnClick();
                     Console.WriteLine($"  button \"{button.labelTMP.text}\"");
                     break;
+                case "hurt":
+                    PlayerAvatar.instance.Hurt((int)Number(w[1]));
+                    Engine.Frame();
+                    break;
+                case "die":
+                    PlayerAvatar.instance.Die();
+                    Engine.Frame();
+                    break;
                 case "where":
                     Where.Print();
                     break;
                 default:
                     Console.WriteLine("! unknown command: " + w[0] +
                                       " (wait SECONDS, key NAME, chat on|off, menu main|lobby|escape, click TEXT, walk X Z, crouch on|off," +
-                                      " level level|shop|lobby, where, quit)");
+                                      " level level|shop|lobby, hurt N, die, where, quit)");
                     break;
             }
             return true;

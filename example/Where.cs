@@ -28,6 +28,15 @@ namespace Example
                 Console.WriteLine($"cart at {P(cart.transform.position)}: {cart.itemsInCartCount} items, ${cart.haulCurrent}");
             foreach (PhysGrabHinge hinge in UnityEngine.Object.FindObjectsOfType<PhysGrabHinge>())
                 Console.WriteLine($"{hinge.name}: {(hinge.closed ? "closed" : "open")}");
+            foreach (ExtractionPoint point in UnityEngine.Object.FindObjectsOfType<ExtractionPoint>())
+                Console.WriteLine($"{point.name}: {point.currentState}, ${point.haulCurrent}/{point.haulGoal}");
+            foreach (PlayerDeathHead head in UnityEngine.Object.FindObjectsOfType<PlayerDeathHead>())
+                if (head.triggered)
+                    Console.WriteLine($"{head.name} at {P(head.transform.position)}{(head.roomVolumeCheck.inExtractionPoint ? ", in an extraction point" : "")}" +
+                                      $"{(head.roomVolumeCheck.inTruck ? ", in the truck" : "")}");
+            SpectateCamera spectate = UnityEngine.Object.FindObjectOfType<SpectateCamera>();
+            if (spectate != null && spectate.spectating)
+                Console.WriteLine($"spectate camera: {spectate.currentState} at {P(spectate.transform.position)} looking along {P(spectate.transform.forward)}");
             GameObject gruffy = GameObject.Find("Gruffy");
             if (gruffy == null)
             {

@@ -1,5 +1,6 @@
 // Stand-in for the host game's directors and managers (game, run, round, valuables, colours, assets, chat,
-// gameplay settings), written from how the mod calls them; plain data for now.
+// gameplay settings), written from how the mod calls them. RunManager restarts the level when every player is dead
+// unless its check is disabled.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
@@ -39,8 +40,27 @@ public class RunManager : MonoBehaviour
 
     private void Awake() { instance = this; }
 
+    public const float RestartDelay = 3f;
+    private float restartTimer;
+
+    /// <summary>Restarts the level once every player is dead, unless the check is disabled.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void Update() { }
+    public void Update()
+    {
+        if (restarting)
+        {
+            restartTimer -= Time.deltaTime;
+            if (restartTimer <= 0f) HostGame.LoadLevel(levelCurrent.kind);
+            return;
+        }
+        List<PlayerAvatar> players = GameDirector.instance != null ? GameDirector.instance.PlayerList : null;
+        if (allPlayersDeadCheckDisabled || players == null || players.Count == 0) return;
+        foreach (PlayerAvatar player in players)
+            if (player != null && !player.isDisabled) return;
+        restarting = true;
+        restartTimer = RestartDelay;
+        Debug.Log("All players are dead: restarting the level.");
+    }
 }
 
 public class RoundDirector : MonoBehaviour

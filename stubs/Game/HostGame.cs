@@ -7,6 +7,8 @@ using UnityEngine.AI;
 public static class HostGame
 {
     private static GameObject managers;
+    /// <summary>Levels ended by the truck so far.</summary>
+    public static int LevelsCompleted;
 
     /// <summary>Creates the run's managers once, then loads the level of the given kind.</summary>
     public static void Start(string kind = Level.KindLevel)
@@ -20,6 +22,13 @@ public static class HostGame
             managers.AddComponent<GameplayManager>();
             managers.AddComponent<AssetManager>().physDisabledPosition = new Vector3(0f, -1000f, 0f);
             managers.AddComponent<Materials>();
+            managers.AddComponent<CameraAim>().AimSpeedMouse = 1f;
+            managers.AddComponent<CameraNoise>();
+            managers.AddComponent<CameraGlitch>();
+            managers.AddComponent<CameraZoom>().playerZoomDefault = 70f;
+            var listener = new GameObject("Audio Listener");
+            listener.transform.SetParent(managers.transform, false);
+            managers.AddComponent<AudioManager>().AudioListener = listener.AddComponent<AudioListenerFollow>();
             RegisterVoice();
             var meta = managers.AddComponent<MetaManager>();
             foreach (Color c in new[]
@@ -66,6 +75,13 @@ public static class HostGame
 
         PlayerAvatar player = PlayerAvatar.Spawn("Player", new Vector3(0f, 0f, 0f), Quaternion.identity, true);
         director.PlayerList.Add(player);
+        var controller = new GameObject("Player Controller").AddComponent<PlayerController>();
+        controller.playerAvatarScript = player;
+        var spectate = new GameObject("Spectate Camera").AddComponent<SpectateCamera>();
+        spectate.MainCamera = director.MainCamera;
+        var top = new GameObject("Top Camera");
+        top.transform.SetParent(spectate.transform, false);
+        spectate.TopCamera = top.AddComponent<Camera>();
         director.currentState = GameDirector.gameState.Play;
     }
 

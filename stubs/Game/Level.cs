@@ -44,16 +44,16 @@ public class LevelGenerator : MonoBehaviour
         if (kind == Level.KindLevel)
         {
             rooms.Add(new RoomPlan { name = "Truck", x0 = -4f, x1 = 4f, z0 = -6f, z1 = 4f, truck = true });
-            rooms.Add(new RoomPlan { name = "Corridor", x0 = -1.5f, x1 = 1.5f, z0 = 4f, z1 = 34f });
-            rooms.Add(new RoomPlan { name = "Kitchen", x0 = 1.5f, x1 = 11.5f, z0 = 6f, z1 = 14f, cupboardZ = 7.5f });
-            rooms.Add(new RoomPlan { name = "Library", x0 = -11.5f, x1 = -1.5f, z0 = 6f, z1 = 14f });
-            rooms.Add(new RoomPlan { name = "Bedroom", x0 = 1.5f, x1 = 11.5f, z0 = 18f, z1 = 26f, cupboardZ = 24f });
+            rooms.Add(new RoomPlan { name = "Corridor", x0 = -2.5f, x1 = 2.5f, z0 = 4f, z1 = 34f });
+            rooms.Add(new RoomPlan { name = "Kitchen", x0 = 2.5f, x1 = 12.5f, z0 = 6f, z1 = 14f, cupboardZ = 7.5f });
+            rooms.Add(new RoomPlan { name = "Library", x0 = -12.5f, x1 = -2.5f, z0 = 6f, z1 = 14f });
+            rooms.Add(new RoomPlan { name = "Bedroom", x0 = 2.5f, x1 = 12.5f, z0 = 18f, z1 = 26f, cupboardZ = 24f });
             rooms.Add(new RoomPlan { name = "Hall", x0 = -6f, x1 = 6f, z0 = 34f, z1 = 46f });
-            doors.Add(new Door { alongZ = false, at = 4f, a = -1.5f, b = 1.5f });
-            doors.Add(new Door { alongZ = true, at = 1.5f, a = 9f, b = 11f });
-            doors.Add(new Door { alongZ = true, at = -1.5f, a = 9f, b = 11f });
-            doors.Add(new Door { alongZ = true, at = 1.5f, a = 21f, b = 23f });
-            doors.Add(new Door { alongZ = false, at = 34f, a = -1.5f, b = 1.5f });
+            doors.Add(new Door { alongZ = false, at = 4f, a = -2.5f, b = 2.5f });
+            doors.Add(new Door { alongZ = true, at = 2.5f, a = 8f, b = 12f });
+            doors.Add(new Door { alongZ = true, at = -2.5f, a = 8f, b = 12f });
+            doors.Add(new Door { alongZ = true, at = 2.5f, a = 20f, b = 24f });
+            doors.Add(new Door { alongZ = false, at = 34f, a = -2.5f, b = 2.5f });
         }
         else
         {
@@ -79,7 +79,8 @@ public class LevelGenerator : MonoBehaviour
         if (kind != Level.KindLobby)
             foreach (Door d in doors)
             {
-                float mid = (d.a + d.b) * 0.5f, width = d.b - d.a - 0.6f;
+                // Paths keep 1.2 m from the door frame, so a towed cart clears it.
+                float mid = (d.a + d.b) * 0.5f, width = d.b - d.a - 2.4f;
                 if (d.alongZ) NavMesh.AddRectangle(new Vector3(d.at, 0f, mid), 1.4f, width);
                 else NavMesh.AddRectangle(new Vector3(mid, 0f, d.at), width, 1.4f);
             }
@@ -118,27 +119,61 @@ public class LevelGenerator : MonoBehaviour
     private void Furnish()
     {
         new GameObject("Valuable Director").AddComponent<ValuableDirector>().transform.SetParent(transform, false);
+        var round = new GameObject("Round Director").AddComponent<RoundDirector>();
+        round.transform.SetParent(transform, false);
+        Extraction("Extraction Library", new Vector3(-8.5f, 0f, 8.5f), 2000, round);
+        Extraction("Extraction Hall", new Vector3(0f, 0f, 43f), 2500, round);
+        var screen = new GameObject("Truck Screen") { layer = 0 };
+        screen.transform.SetParent(transform, false);
+        screen.transform.position = new Vector3(0f, 1.5f, -5.5f);
+        screen.AddComponent<TruckScreenText>().photonView = screen.AddComponent<Photon.Pun.PhotonView>();
         Cart(new Vector3(2.5f, 0f, -2f));
         ValuableObject.Create("Gold Watch", ValuableVolume.Tiny, 350, new Vector3(4.5f, 0f, 7.5f), transform);
         ValuableObject.Create("Porcelain Vase", ValuableVolume.Small, 1200, new Vector3(7.5f, 0f, 12.5f), transform);
-        ValuableObject.Create("Silver Goblet", ValuableVolume.Small, 950, new Vector3(10.95f, 0.05f, 7.5f), transform);
+        ValuableObject.Create("Silver Goblet", ValuableVolume.Small, 950, new Vector3(11.95f, 0.05f, 7.5f), transform);
         ValuableObject.Create("Oil Painting", ValuableVolume.Medium, 1800, new Vector3(-5f, 0f, 8f), transform);
         ValuableObject.Create("Grandfather Clock", ValuableVolume.Big, 4800, new Vector3(-9.5f, 0f, 12f), transform);
         ValuableObject.Create("Jewelry Box", ValuableVolume.Tiny, 700, new Vector3(5f, 0f, 19.5f), transform);
-        ValuableObject.Create("Music Box", ValuableVolume.Small, 900, new Vector3(10.95f, 0.05f, 24f), transform);
+        ValuableObject.Create("Music Box", ValuableVolume.Small, 900, new Vector3(11.95f, 0.05f, 24f), transform);
         ValuableObject.Create("Marble Bust", ValuableVolume.Medium, 2400, new Vector3(3f, 0f, 40f), transform);
         ValuableObject.Create("Grand Mirror", ValuableVolume.Tall, 3000, new Vector3(-4f, 0f, 42f), transform);
+    }
+
+    // An extraction point: its volume (a 4 x 2.5 x 4 m box on the floor) and its haul goal.
+    private void Extraction(string name, Vector3 at, int goal, RoundDirector round)
+    {
+        var go = new GameObject(name);
+        go.transform.SetParent(transform, false);
+        go.transform.position = at;
+        var point = go.AddComponent<ExtractionPoint>();
+        point.haulGoal = goal;
+        point.volume = HostGame.Box("Extraction Volume", go.transform, at + Vector3.up * 1.25f, new Vector3(4f, 2.5f, 4f),
+            LayerMask.NameToLayer("RoomVolume"), trigger: true).AddComponent<RoomVolume>();
+        point.volume.Extraction = true;
+        round.extractionPointList.Add(go);
+        round.extractionPoints++;
     }
 
     /// <summary>Host entry: a cart (body, loading box, handle, slippery materials) standing at the point.</summary>
     public PhysGrabCart Cart(Vector3 at)
     {
-        var go = new GameObject("Cart") { layer = LayerMask.NameToLayer("PhysGrabObject") };
+        var go = new GameObject("Cart") { layer = LayerMask.NameToLayer("PhysGrabObjectCart") };
         go.SetActive(false);
         go.transform.SetParent(transform, false);
         go.transform.position = at + Vector3.up * 0.26f;
-        var box = go.AddComponent<BoxCollider>();
-        box.size = new Vector3(1f, 0.5f, 1.4f);
+        go.AddComponent<BoxCollider>().size = new Vector3(1f, 0.5f, 1.4f);
+        // The basket's four walls around the loading box.
+        foreach ((Vector3 center, Vector3 size) in new[]
+                 {
+                     (new Vector3(0.475f, 0.5f, 0f), new Vector3(0.05f, 0.5f, 1.4f)), (new Vector3(-0.475f, 0.5f, 0f), new Vector3(0.05f, 0.5f, 1.4f)),
+                     (new Vector3(0f, 0.5f, 0.675f), new Vector3(1f, 0.5f, 0.05f)), (new Vector3(0f, 0.5f, -0.675f), new Vector3(1f, 0.5f, 0.05f)),
+                 })
+        {
+            var wall = new GameObject("Cart Wall") { layer = go.layer };
+            wall.transform.SetParent(go.transform, false);
+            wall.transform.localPosition = center;
+            wall.AddComponent<BoxCollider>().size = size;
+        }
         var cart = go.AddComponent<PhysGrabCart>();
         cart.rb = go.AddComponent<Rigidbody>();
         cart.rb.mass = 8f;

@@ -164,12 +164,12 @@ public enum ValuableVolume
 }
 
 /// <summary>
-/// A valuable: discovered once the player has come within 6 m; a hit harder than 3 m/s against the level, while
+/// A valuable: discovered once the player has come within 6 m; a hit harder than 6 m/s (a fall from 1.8 m) against the level, while
 /// not indestructible, costs it value, and at nothing left it breaks apart.
 /// </summary>
 public class ValuableObject : MonoBehaviour
 {
-    public const float DiscoverDistance = 6f, BreakSpeed = 3f;
+    public const float DiscoverDistance = 6f, BreakSpeed = 6f;
 
     public PhysGrabObject physGrabObject;
     public RoomVolumeCheck roomVolumeCheck;

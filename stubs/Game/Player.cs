@@ -18,6 +18,8 @@ public class PlayerAvatar : MonoBehaviour
     public bool isSprinting;
     public bool isLocal;
     public string playerName;
+    /// <summary>Index of the player's colour in MetaManager.colors.</summary>
+    public int colorIndex;
 
     public PlayerAvatarVisuals playerAvatarVisuals;
     public PlayerDeathHead playerDeathHead;
@@ -64,6 +66,7 @@ public class PlayerAvatar : MonoBehaviour
         avatar.physGrabber.physGrabBeamComponent.lineRenderer = line;
 
         avatar.playerAvatarVisuals = PlayerAvatarVisuals.Build(avatar, local);
+        avatar.playerDeathHead = PlayerDeathHead.Build(avatar);
         if (local)
         {
             Camera main = GameDirector.instance != null ? GameDirector.instance.MainCamera : null;
@@ -97,6 +100,41 @@ public class PlayerAvatar : MonoBehaviour
     /// <summary>Host entry: crouches or stands up.</summary>
     public void Crouch(bool on) => isCrouching = on;
 
+    /// <summary>Host entry: takes damage; at no health left the player dies.</summary>
+    public void Hurt(int damage)
+    {
+        if (isDisabled) return;
+        playerHealth.health = Mathf.Max(0, playerHealth.health - damage);
+        Debug.Log($"{playerName} took {damage} damage ({playerHealth.health} left).");
+        if (playerHealth.health == 0) Die();
+    }
+
+    /// <summary>Host entry: the player dies: the avatar is hidden and its death head drops where the head was.</summary>
+    public void Die()
+    {
+        if (isDisabled) return;
+        isDisabled = true;
+        playerHealth.health = 0;
+        route.Clear();
+        playerAvatarVisuals.gameObject.SetActive(false);
+        playerDeathHead.triggeredPosition = transform.position + Vector3.up * EyeHeight;
+        playerDeathHead.triggeredRotation = transform.rotation;
+        playerDeathHead.Trigger();
+        Debug.Log($"{playerName} died.");
+    }
+
+    /// <summary>The player comes back to life at the point, with a quarter of their health.</summary>
+    public void Revive(Vector3 at)
+    {
+        if (!isDisabled) return;
+        isDisabled = false;
+        playerHealth.health = 25;
+        Teleport(at, transform.eulerAngles.y);
+        playerAvatarVisuals.gameObject.SetActive(true);
+        playerDeathHead.Park();
+        Debug.Log($"{playerName} was revived.");
+    }
+
     private void Update()
     {
         bool moving = false;
@@ -117,7 +155,7 @@ public class PlayerAvatar : MonoBehaviour
 
     private void LateUpdate()
     {
-        if (!isLocal || GameDirector.instance == null || GameDirector.instance.MainCamera == null) return;
+        if (!isLocal || isDisabled || GameDirector.instance == null || GameDirector.instance.MainCamera == null) return;
         Transform cam = GameDirector.instance.MainCamera.transform;
         cam.SetPositionAndRotation(transform.position + Vector3.up * (isCrouching ? EyeHeight * 0.6f : EyeHeight), transform.rotation);
     }
@@ -137,26 +175,88 @@ public class PlayerHealth : MonoBehaviour
     public int health;
 }
 
+/// <summary>
+/// A player's death head: parked out of the world while the player lives; dropped (triggered) as a grabbable head
+/// when they die. It sets itself up shortly after it wakes.
+/// </summary>
 public class PlayerDeathHead : MonoBehaviour
 {
+    public const float SetupTime = 0.2f;
+
     public PhysGrabObject physGrabObject;
     public RoomVolumeCheck roomVolumeCheck;
     public PlayerAvatar playerAvatar;
 
     public bool triggered;
     public bool inExtractionPoint;
-    public bool setup;
+    [System.NonSerialized] public bool setup;
     public bool overrideSpectated;
+    public bool spectated;
+    public Color eyeColor;
 
     public Vector3 triggeredPosition;
     public Quaternion triggeredRotation;
+    [System.NonSerialized] private float setupTimer;
 
-    public void Trigger() { }
+    internal static PlayerDeathHead Build(PlayerAvatar avatar)
+    {
+        var go = new GameObject(avatar.playerName + " Death Head") { layer = LayerMask.NameToLayer("PhysGrabObject") };
+        go.SetActive(false);
+        go.AddComponent<SphereCollider>().radius = 0.25f;
+        var rb = go.AddComponent<Rigidbody>();
+        rb.mass = 1f;
+        var head = go.AddComponent<PlayerDeathHead>();
+        head.playerAvatar = avatar;
+        head.physGrabObject = go.AddComponent<PhysGrabObject>();
+        head.physGrabObject.rb = rb;
+        head.roomVolumeCheck = go.AddComponent<RoomVolumeCheck>();
+        head.physGrabObject.roomVolumeCheck = head.roomVolumeCheck;
+        go.AddComponent<Photon.Pun.PhotonView>();
+        head.Park();
+        go.SetActive(true);
+        return head;
+    }
 
-    public void SpectatedSet(bool spectated) { }
+    private void Update()
+    {
+        if (!setup)
+        {
+            setupTimer += Time.deltaTime;
+            if (setupTimer >= SetupTime)
+            {
+                setup = true;
+                SetupDone();
+            }
+        }
+        inExtractionPoint = triggered && roomVolumeCheck != null && roomVolumeCheck.inExtractionPoint;
+    }
 
+    /// <summary>Drops the head, live and grabbable, at its triggered pose.</summary>
+    public void Trigger()
+    {
+        triggered = true;
+        physGrabObject.rb.isKinematic = false;
+        physGrabObject.Teleport(triggeredPosition, triggeredRotation);
+    }
+
+    /// <summary>Takes the head out of the world again.</summary>
+    public void Park()
+    {
+        triggered = false;
+        inExtractionPoint = false;
+        physGrabObject.rb.isKinematic = true;
+        physGrabObject.Teleport(AssetManager.instance.physDisabledPosition, Quaternion.identity);
+    }
+
+    public void SpectatedSet(bool value) => spectated = value;
+
+    /// <summary>Finishes the head's set-up for its player: their colour in its eyes and their name.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void SetupDone() { }
+    public void SetupDone()
+    {
+        eyeColor = SemiFunc.PlayerGetColorMain(playerAvatar);
+        name = playerAvatar.playerName + " Death Head";
+    }
 }
 
 public class PlayerAvatarVisuals : MonoBehaviour

@@ -43,10 +43,11 @@ public static class SemiFunc
     public static bool RunIsShop() => LevelKind == Level.KindShop;
     public static bool RunIsLobby() => LevelKind == Level.KindLobby;
 
+    /// <summary>The player's colour from the game's colour list.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public static Color PlayerGetColorMain(PlayerAvatar _player)
     {
-        return default;
+        return MetaManager.instance.colors[_player.colorIndex].color;
     }
 
     // One step of a damped spring (semi-implicit Euler on the rotation error, in degrees).
@@ -127,13 +128,21 @@ public static class SemiFunc
         return Quaternion.AngleAxis(Mathf.Max(0f, maxAngleDeg), axis) * f * length;
     }
 
-    public static void LightManagerSetCullTargetTransform(Transform target) { }
-    public static void UIShowSpectate() { }
+    /// <summary>Where the light manager culls lights around, and the last frame the spectate UI was shown.</summary>
+    public static Transform lightCullTarget;
+    public static int spectateUiFrame;
 
-    public static float InputMouseX() => 0f;
-    public static float InputMouseY() => 0f;
-    public static float InputScrollY() => 0f;
-    public static bool InputDown(InputKey key) => false;
+    public static void LightManagerSetCullTargetTransform(Transform target) => lightCullTarget = target;
+    public static void UIShowSpectate() => spectateUiFrame = Time.frameCount;
+
+    /// <summary>Host entries: the mouse movement, scroll and jump key the player gives this frame.</summary>
+    public static float hostMouseX, hostMouseY, hostScrollY;
+    public static bool hostJump;
+
+    public static float InputMouseX() => hostMouseX;
+    public static float InputMouseY() => hostMouseY;
+    public static float InputScrollY() => hostScrollY;
+    public static bool InputDown(InputKey key) => key == InputKey.Jump && hostJump;
 
     public static int LayerMaskGetVisionObstruct() => LayerMask.GetMask("Default", "PhysGrabObjectHinge");
 }

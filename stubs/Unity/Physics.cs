@@ -10,8 +10,9 @@
 //   drag, then moves and turns. Its own colliders (as world AABBs) are pushed out of static colliders (non-trigger,
 //   enabled, active, with no Rigidbody above them) along the shallowest axis (a push of up to 5 cm upward is
 //   preferred, so bodies ride over seams and lips), losing the speed into the surface, with friction on floors.
-//   Collided reports each such hit faster than 0.5 m/s along the normal. Colliders under any Rigidbody (kinematic
-//   ones too) are no obstacle: bodies pass through each other and through doors.
+//   Collided reports each such hit faster than 0.5 m/s along the normal. Free bodies whose colliders overlap are
+//   then pushed apart (collider by collider, as world AABBs, the lighter one moving more); kinematic and hinged
+//   bodies are no obstacle to them.
 // - Hinges: a body with hinged set turns only about the world axis hingeAxis through hingeAnchor, hingeMin to
 //   hingeMax degrees (left-hand rule, as Quaternion.AngleAxis) from its rest pose: the pose it has when SetHinge is
 //   called or, failing that, when first stepped. Its forces act through their torque about the axis (inertia of a
@@ -628,8 +629,55 @@ namespace UnityEngine
             foreach (Collider c in colliders)
                 if (c.enabled && !c.isTrigger && c.Solid && c.gameObject.activeInHierarchy && c.attachedRigidbody == null)
                     statics.Add((c, c.bounds));
+            var moving = new List<(Rigidbody body, Bounds[] boxes)>();
             foreach (Rigidbody body in bodies.ToArray())
-                if (body != null && !body.isKinematic && body.gameObject.activeInHierarchy) body.Step(dt, statics);
+            {
+                if (body == null || body.isKinematic || !body.gameObject.activeInHierarchy) continue;
+                body.Step(dt, statics);
+                if (body == null || body.hinged) continue;
+                Collider[] own = body.OwnColliders();
+                if (own.Length > 0) moving.Add((body, Array.ConvertAll(own, c => c.bounds)));
+            }
+            Separate(moving);
+        }
+
+        // Free bodies whose colliders overlap are pushed apart along the world axis they overlap least on, the
+        // lighter one moving more, and stop closing in on each other along it. Each collider counts on its own, so
+        // a body made of a floor and walls (a cart) holds what lies inside it.
+        private static void Separate(List<(Rigidbody body, Bounds[] boxes)> moving)
+        {
+            for (int i = 0; i < moving.Count; i++)
+            for (int j = i + 1; j < moving.Count; j++)
+            foreach (Bounds ab in moving[i].boxes)
+            foreach (Bounds bb in moving[j].boxes)
+            {
+                if (!ab.Intersects(bb)) continue;
+                float best = float.MaxValue;
+                Vector3 n = Vector3.zero;
+                for (int k = 0; k < 3; k++)
+                {
+                    float pen = Math.Min(ab.max[k] - bb.min[k], bb.max[k] - ab.min[k]);
+                    if (pen >= best) continue;
+                    best = pen;
+                    n = Vector3.zero;
+                    n[k] = ab.center[k] >= bb.center[k] ? 1f : -1f;
+                }
+                if (best <= 1e-4f) continue;
+                Rigidbody a = moving[i].body, b = moving[j].body;
+                float ma = Math.Max(a.mass, 1e-4f), mb = Math.Max(b.mass, 1e-4f), share = mb / (ma + mb);
+                Move(moving[i], n * (best * share));
+                Move(moving[j], -n * (best * (1f - share)));
+                float closing = Vector3.Dot(a.velocity - b.velocity, n);
+                if (closing >= 0f) continue;
+                a.velocity -= n * (closing * share);
+                b.velocity += n * (closing * (1f - share));
+            }
+        }
+
+        private static void Move((Rigidbody body, Bounds[] boxes) entry, Vector3 by)
+        {
+            entry.body.transform.position += by;
+            for (int i = 0; i < entry.boxes.Length; i++) entry.boxes[i].center += by;
         }
 
         /// <summary>

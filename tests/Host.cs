@@ -30,7 +30,8 @@ namespace GruffyAICompanion.Tests
             Directory.CreateDirectory(GameDir);
             Directory.SetCurrentDirectory(GameDir);
             ManualLogSource.LineWritten += line => { lock (log) log.Add(line); };
-            Chainloader.Start(typeof(MenuLib.MenuLibPlugin), typeof(Plugin));
+            Chainloader.Start(typeof(MenuLib.MenuLibPlugin),
+                typeof(com.github.zehsteam.ExtractionPointConfirmButton.ConfirmButtonPlugin), typeof(Plugin));
             LoadLog = AllLog;
             LoadConfig = File.ReadAllText(Path.Combine(GameDir, "BepInEx", "config", Plugin.Guid + ".cfg"));
             HostGame.Start();
@@ -43,6 +44,10 @@ namespace GruffyAICompanion.Tests
             Load();
             if (!Plugin.GruffyEnabled.Value) GruffyManager.SetEnabled(true);
             if (ChatManager.instance != null) ChatManager.instance.chatActive = false;
+            // The confirm-button mod is loaded, but only the tests of it make a met goal wait for its button.
+            ExtractionPoint.HoldCashOut = null;
+            SemiFunc.hostMouseX = SemiFunc.hostMouseY = SemiFunc.hostScrollY = 0f;
+            SemiFunc.hostJump = false;
             HostGame.LoadLevel(kind);
             Engine.Frame();
         }

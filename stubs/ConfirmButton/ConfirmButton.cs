@@ -24,7 +24,7 @@ namespace com.github.zehsteam.ExtractionPointConfirmButton.Patches
             new Dictionary<ExtractionPoint, ConfirmButton>();
 
         // A met goal waits for the point's button, which appears beside the point until it is pressed.
-        internal static bool Hold(ExtractionPoint point)
+        public static bool Hold(ExtractionPoint point)
         {
             if (!ConfirmButtons.TryGetValue(point, out ConfirmButton button) || button == null)
             {

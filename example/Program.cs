@@ -99,13 +99,19 @@ namespace Example
                     PlayerAvatar.instance.Die();
                     Engine.Frame();
                     break;
+                case "monster":
+                    EnemyParent monster = EnemyDirector.instance.Spawn(w[1].ToLowerInvariant(),
+                        new Vector3(Number(w[2]), 0f, Number(w[3])), w.Length > 4 ? w[4] : null);
+                    Console.WriteLine($"A {monster.enemyName} appeared ({monster.Enemy.CurrentState}).");
+                    break;
                 case "where":
                     Where.Print();
                     break;
                 default:
                     Console.WriteLine("! unknown command: " + w[0] +
                                       " (wait SECONDS, key NAME, chat on|off, menu main|lobby|escape, click TEXT, walk X Z, crouch on|off," +
-                                      " level level|shop|lobby, hurt N, die, where, quit)");
+                                      " level level|shop|lobby, hurt N, die," +
+                                      " monster KIND X Z [STATE], where, quit)");
                     break;
             }
             return true;

@@ -34,6 +34,14 @@ namespace Example
                 if (head.triggered)
                     Console.WriteLine($"{head.name} at {P(head.transform.position)}{(head.roomVolumeCheck.inExtractionPoint ? ", in an extraction point" : "")}" +
                                       $"{(head.roomVolumeCheck.inTruck ? ", in the truck" : "")}");
+            if (EnemyDirector.instance != null)
+                foreach (EnemyParent parent in EnemyDirector.instance.enemiesSpawned)
+                {
+                    Enemy e = parent.Enemy;
+                    MonoBehaviour kind = Array.Find(e.GetComponents<MonoBehaviour>(), m => m.GetType().GetField("currentState") != null);
+                    string own = kind != null ? "/" + kind.GetType().GetField("currentState").GetValue(kind) : "";
+                    Console.WriteLine($"monster {parent.enemyName} ({e.CurrentState}{own}) at {P(e.transform.position)}, health {e.Health.health}{(e.Health.dead ? ", dead" : "")}");
+                }
             SpectateCamera spectate = UnityEngine.Object.FindObjectOfType<SpectateCamera>();
             if (spectate != null && spectate.spectating)
                 Console.WriteLine($"spectate camera: {spectate.currentState} at {P(spectate.transform.position)} looking along {P(spectate.transform.forward)}");
@@ -46,6 +54,12 @@ namespace Example
             Transform visual = gruffy.transform.Find("Gruffy Visuals");
             float yaw = (visual != null ? visual : gruffy.transform).eulerAngles.y;
             string line = $"Gruffy at {P(gruffy.transform.position)} facing {F(yaw)}";
+            // The brain is the first script on him; its state is shown when the mod logs its decisions.
+            MonoBehaviour brain = gruffy.GetComponents<MonoBehaviour>()[0];
+            var stateField = brain.GetType().GetField("state", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+            var debugField = typeof(GruffyAICompanion.Plugin).GetField("DebugLogging", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
+            if (stateField != null && debugField?.GetValue(null) is BepInEx.Configuration.ConfigEntry<bool> debug && debug.Value)
+                line += $", state {stateField.GetValue(brain)}";
             if (player != null)
             {
                 Vector3 to = player.transform.position - gruffy.transform.position;

@@ -64,6 +64,7 @@ public static class HostGame
         RunManager.instance.restarting = false;
 
         var director = new GameObject("Game Director").AddComponent<GameDirector>();
+        new GameObject("Enemy Director").AddComponent<EnemyDirector>();
         var camera = new GameObject("Main Camera");
         camera.tag = "MainCamera";
         director.MainCamera = camera.AddComponent<Camera>();

@@ -150,12 +150,15 @@ namespace GruffyAICompanion.Tests
             finally { Plugin.SmashGnomes.Value = true; }
         }
 
-        // Puts the standing monster at the offset from him and watches for a flee over the next half second.
+        // Keeps the standing monster at the offset from him and watches for a flee over the next half second.
         private static bool FleesFrom(Enemy monster, Vector3 offset)
         {
-            monster.transform.position = Feet + offset + Vector3.up * 0.9f;
             int mark = Host.Mark;
-            Engine.Run(0.5f);
+            for (float t = 0f; t < 0.5f; t += Engine.FrameTime)
+            {
+                monster.transform.position = Feet + offset + Vector3.up * 0.9f;
+                Engine.Frame();
+            }
             return Fled(mark);
         }
 

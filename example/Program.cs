@@ -1,9 +1,13 @@
 // The host's part: loads MenuLib's stand-in (unless --no-menulib), the confirm-button stand-in (with
 // --confirm-button) and the mod through the chainloader stand-in, keeps the game's folder in the current
-// directory, runs frames at 60 per second of game time and reads commands from standard input.
+// directory, runs frames at 60 per second of game time and reads commands from standard input. With --host PORT or
+// --join PORT it plays one side of a multiplayer session over this machine's loopback, in real time.
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Globalization;
+using System.Threading;
 using BepInEx.Bootstrap;
 using UnityEngine;
 using UnityEngine.InputSystem;
@@ -12,6 +16,11 @@ namespace Example
 {
     public static class Program
     {
+        // With --host or --join the game runs in real time, so two processes keep pace with each other; offline it runs
+        // as fast as it can.
+        private static bool realTime;
+        private static DateTime waitUntil;
+
         public static int Main(string[] args)
         {
             var plugins = new List<Type>();
@@ -19,27 +28,64 @@ namespace Example
             if (Array.IndexOf(args, "--confirm-button") >= 0)
                 plugins.Add(typeof(com.github.zehsteam.ExtractionPointConfirmButton.ConfirmButtonPlugin));
             plugins.Add(typeof(GruffyAICompanion.Plugin));
+            int host = Array.IndexOf(args, "--host"), join = Array.IndexOf(args, "--join");
+            if (host >= 0) Photon.Pun.PhotonNetwork.HostRoom(int.Parse(args[host + 1]));
+            else if (join >= 0) Photon.Pun.PhotonNetwork.JoinRoom(int.Parse(args[join + 1]));
+            if (Photon.Pun.PhotonNetwork.InRoom)
+                Console.WriteLine($"In the room as player {Photon.Pun.PhotonNetwork.LocalActor}" +
+                                  $"{(Photon.Pun.PhotonNetwork.IsMasterClient ? " (host)" : "")}.");
+            realTime = Photon.Pun.PhotonNetwork.InRoom;
 
             Chainloader.Start(plugins.ToArray());
             HostGame.Start();
             Engine.Frame();
 
-            string line;
-            while ((line = Console.ReadLine()) != null)
+            var lines = new BlockingCollection<string>();
+            var reader = new Thread(() =>
             {
-                string[] words = line.Trim().Split(' ', StringSplitOptions.RemoveEmptyEntries);
-                if (words.Length == 0 || words[0].StartsWith("#")) continue;
-                Console.WriteLine("> " + line.Trim());
-                try
+                string read;
+                while ((read = Console.ReadLine()) != null) lines.Add(read);
+                lines.CompleteAdding();
+            }) { IsBackground = true };
+            reader.Start();
+            var clock = Stopwatch.StartNew();
+            long frames = 0;
+            while (true)
+            {
+                if (realTime)
                 {
-                    if (!Run(words)) break;
+                    // Commands wait while a `wait` runs; the frames go on at 60 a second.
+                    if (DateTime.UtcNow >= waitUntil && lines.TryTake(out string next))
+                    {
+                        if (!Execute(next)) break;
+                    }
+                    else if (DateTime.UtcNow >= waitUntil && lines.IsCompleted) break;
+                    long due = (long)(clock.Elapsed.TotalSeconds * 60);
+                    if (frames < due) { Engine.Frame(); frames++; }
+                    else Thread.Sleep(2);
+                    continue;
                 }
-                catch (Exception e) when (e is FormatException || e is IndexOutOfRangeException || e is ArgumentException)
-                {
-                    Console.WriteLine($"! {e.Message}");
-                }
+                if (!lines.TryTake(out string line, Timeout.Infinite)) break;
+                if (!Execute(line)) break;
             }
+            Photon.Pun.PhotonNetwork.LeaveRoom();
             return 0;
+        }
+
+        private static bool Execute(string line)
+        {
+            string[] words = line.Trim().Split(' ', StringSplitOptions.RemoveEmptyEntries);
+            if (words.Length == 0 || words[0].StartsWith("#")) return true;
+            Console.WriteLine("> " + line.Trim());
+            try
+            {
+                return Run(words);
+            }
+            catch (Exception e) when (e is FormatException || e is IndexOutOfRangeException || e is ArgumentException)
+            {
+                Console.WriteLine($"! {e.Message}");
+                return true;
+            }
         }
 
         private static float Number(string word) => float.Parse(word, CultureInfo.InvariantCulture);
@@ -52,7 +98,8 @@ namespace Example
                 case "quit":
                     return false;
                 case "wait":
-                    Engine.Run(Number(w[1]));
+                    if (realTime) waitUntil = DateTime.UtcNow.AddSeconds(Number(w[1]));
+                    else Engine.Run(Number(w[1]));
                     break;
                 case "key":
                     Keyboard.current.Press(Enum.Parse<Key>(w[1], true));

@@ -45,7 +45,8 @@ namespace Example
             SpectateCamera spectate = UnityEngine.Object.FindObjectOfType<SpectateCamera>();
             if (spectate != null && spectate.spectating)
                 Console.WriteLine($"spectate camera: {spectate.currentState} at {P(spectate.transform.position)} looking along {P(spectate.transform.forward)}");
-            GameObject gruffy = GameObject.Find("Gruffy");
+            // Our own Gruffy, or on a guest the host's one as a puppet.
+            GameObject gruffy = GameObject.Find("Gruffy") ?? GameObject.Find("Gruffy (host's)");
             if (gruffy == null)
             {
                 Console.WriteLine("no Gruffy");
@@ -53,12 +54,12 @@ namespace Example
             }
             Transform visual = gruffy.transform.Find("Gruffy Visuals");
             float yaw = (visual != null ? visual : gruffy.transform).eulerAngles.y;
-            string line = $"Gruffy at {P(gruffy.transform.position)} facing {F(yaw)}";
+            string line = $"{gruffy.name} at {P(gruffy.transform.position)} facing {F(yaw)}";
             // The brain is the first script on him; its state is shown when the mod logs its decisions.
             MonoBehaviour brain = gruffy.GetComponents<MonoBehaviour>()[0];
             var stateField = brain.GetType().GetField("state", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
             var debugField = typeof(GruffyAICompanion.Plugin).GetField("DebugLogging", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
-            if (stateField != null && debugField?.GetValue(null) is BepInEx.Configuration.ConfigEntry<bool> debug && debug.Value)
+            if (stateField != null && stateField.DeclaringType.Name == "GruffyBrain" && debugField?.GetValue(null) is BepInEx.Configuration.ConfigEntry<bool> debug && debug.Value)
                 line += $", state {stateField.GetValue(brain)}";
             if (player != null)
             {

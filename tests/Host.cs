@@ -48,6 +48,7 @@ namespace GruffyAICompanion.Tests
             ExtractionPoint.HoldCashOut = null;
             SemiFunc.hostMouseX = SemiFunc.hostMouseY = SemiFunc.hostScrollY = 0f;
             SemiFunc.hostJump = false;
+            Photon.Pun.PhotonNetwork.LeaveRoom();
             HostGame.LoadLevel(kind);
             Engine.Frame();
         }

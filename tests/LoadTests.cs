@@ -33,7 +33,7 @@ namespace GruffyAICompanion.Tests
             Assert.Single(UnityEngine.Object.FindObjectsOfType<GruffyManager>(true));
             // The colour patch took: a null player is answered with Gruffy's gold, a real one with their own colour.
             Assert.Equal(new Color(0.95f, 0.72f, 0.25f), SemiFunc.PlayerGetColorMain(null));
-            Assert.Equal(MetaManager.instance.colors[0].color, SemiFunc.PlayerGetColorMain(PlayerAvatar.instance));
+            Assert.Equal(MetaManager.instance.colors[PlayerAvatar.instance.colorIndex].color, SemiFunc.PlayerGetColorMain(PlayerAvatar.instance));
         }
 
         // A plugin object with its own config file in a folder of its own, bound through BindConfig; the real

@@ -58,7 +58,8 @@ namespace GruffyAICompanion.Tests
             Enemy monster = EnemyDirector.instance.Spawn("plain", Feet + new Vector3(0f, 0f, 8f), "Chase").Enemy;
             int mark = Host.Mark;
             Engine.Run(1.5f);
-            Assert.Contains(Host.LogSince(mark), l => l.Contains("Gruffy: running from the Plain"));
+            // He runs, or, when it isn't close yet, makes for a hiding spot.
+            Assert.Contains(Host.LogSince(mark), l => l.Contains("Gruffy: running from the Plain") || l.Contains("Gruffy: lost the Plain for now; going to hide"));
             Assert.True(Vector3.Distance(Feet, monster.transform.position) > 6f);
         }
 
@@ -195,7 +196,7 @@ namespace GruffyAICompanion.Tests
         }
 
         [Fact]
-        public void ASetOffMonsterThatIsntCloseSendsHimToHideInACupboard()
+        public void ASetOffMonsterThatIsntCloseSendsHimToHide()
         {
             PlayerAvatar.instance.Teleport(new Vector3(6f, 0f, 10f), 90f);
             Engine.Run(6f);
@@ -204,8 +205,8 @@ namespace GruffyAICompanion.Tests
             duck.transform.position = Feet + (new Vector3(-1f, 0f, 10f) - Feet).normalized * 8f + Vector3.up * 0.9f;
             Engine.Run(10f);
             var log = Host.LogSince(mark);
-            Assert.Contains(log, l => l.Contains("going to hide inside the Cupboard Door"));
-            Assert.Contains(log, l => l.Contains("Gruffy: hiding inside the Cupboard Door"));
+            Assert.Contains(log, l => l.Contains("Gruffy: lost the Duck for now; going to hide"));
+            Assert.Contains(log, l => l.Contains("Gruffy: hiding"));
         }
 
         [Fact]

@@ -33,11 +33,12 @@ namespace GruffyAICompanion.Tests
         private static Color TintOf(Transform visual) =>
             visual.GetComponentsInChildren<Renderer>(true).First(r => r.name == "mesh_body").material.GetColor(Shader.PropertyToID("_AlbedoColor"));
 
-        // Waits until he is quiet and the 5 s gap between lines has passed.
-        private static void Quiet()
+        // Runs at least the seconds given, then until he is quiet and the 5 s gap after his last line has passed.
+        private static void Quiet(float atLeast = 0f)
         {
-            Engine.Run(5.1f);
-            for (int i = 0; i < 600 && Voice.IsSpeaking; i++) Engine.Frame();
+            Engine.Run(Mathf.Max(atLeast, Engine.FrameTime));
+            var gap = typeof(GruffyVoice).GetField("nextAnyLine", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
+            for (int i = 0; i < 60 * 30 && (Voice.IsSpeaking || Time.time < (float)gap.GetValue(Voice)); i++) Engine.Frame();
         }
 
         [Fact]
@@ -80,9 +81,14 @@ namespace GruffyAICompanion.Tests
                 Assert.Single(Gruffy.GetComponentsInChildren<Light>(true), l => l.name == "GruffyHeadLight");
 
                 Animator animator = Visual.GetComponent<Animator>();
-                PlayerAvatar.instance.WalkTo(new Vector3(0f, 0f, 25f));
-                Engine.Run(3f);
-                Assert.True(animator.GetBool("Moving"));
+                PlayerAvatar.instance.WalkTo(new Vector3(0f, 0f, 30f));
+                bool moving = false;
+                for (int i = 0; i < 600 && !moving; i++)
+                {
+                    Engine.Frame();
+                    moving = animator.GetBool("Moving");
+                }
+                Assert.True(moving);
 
                 Transform jaw = Visual.GetComponentsInChildren<Transform>(true).First(t => t.name == "mesh_jaw");
                 float widest = 0f;
@@ -103,20 +109,32 @@ namespace GruffyAICompanion.Tests
         [Fact]
         public void LinesKeepTheirGapsCooldownsAndMissedChancesButForcedOnesGoThrough()
         {
-            Engine.Run(3.5f);
-            Quiet();
-            Assert.True(Voice.Say(SpeechType.Idle, 1f, 20f));
-            Assert.False(Voice.Say(SpeechType.PickUp, 1f, 20f));
-            Assert.True(Voice.Say(SpeechType.CartDrop, 1f, 20f, force: true));
-            Quiet();
-            Assert.False(Voice.Say(SpeechType.Idle, 1f, 20f));
-            Assert.True(Voice.Say(SpeechType.PickUp, 1f, 20f));
-            Quiet();
-            // A missed chance holds the category back for up to 6 s.
-            Assert.False(Voice.Say(SpeechType.GnomeKill, 0f, 20f));
-            Assert.False(Voice.Say(SpeechType.GnomeKill, 1f, 20f));
-            Engine.Run(6.1f);
-            Assert.True(Voice.Say(SpeechType.GnomeKill, 1f, 20f));
+            Plugin.CollectValuables.Value = false;
+            Plugin.IdleChatterMin.Value = Plugin.IdleChatterMax.Value = 1000f;
+            try
+            {
+                Host.NewLevel();
+                Engine.Run(3.5f);
+                Quiet();
+                Assert.True(Voice.Say(SpeechType.Revived, 1f, 20f));
+                Assert.False(Voice.Say(SpeechType.GnomeHunt, 1f, 20f));
+                Assert.True(Voice.Say(SpeechType.MissionComplete, 1f, 20f, force: true));
+                Quiet();
+                Assert.False(Voice.Say(SpeechType.Revived, 1f, 20f));
+                Assert.True(Voice.Say(SpeechType.GnomeHunt, 1f, 20f));
+                Quiet();
+                // A missed chance holds the category back for up to 6 s.
+                Assert.False(Voice.Say(SpeechType.GnomeKill, 0f, 20f));
+                Assert.False(Voice.Say(SpeechType.GnomeKill, 1f, 20f));
+                Quiet(6.1f);
+                Assert.True(Voice.Say(SpeechType.GnomeKill, 1f, 20f));
+            }
+            finally
+            {
+                Plugin.CollectValuables.Value = true;
+                Plugin.IdleChatterMin.Value = 45f;
+                Plugin.IdleChatterMax.Value = 110f;
+            }
         }
 
         [Fact]

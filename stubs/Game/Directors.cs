@@ -47,6 +47,8 @@ public class RunManager : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Update()
     {
+        // Only the host (or a single player) decides; the guests follow the level it loads.
+        if (!SemiFunc.IsMasterClientOrSingleplayer()) return;
         if (restarting)
         {
             restartTimer -= Time.deltaTime;

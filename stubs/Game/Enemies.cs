@@ -83,6 +83,7 @@ public class EnemyDirector : MonoBehaviour
             hurt.playerLogic = true;
             hurt.playerDamage = kind == "plain" ? 30 : 50;
             hurt.enemyHost = enemy;
+            enemy.attack = hurt.gameObject;
         }
         MonoBehaviour kindPart = null;
         switch (kind)
@@ -123,7 +124,8 @@ public class EnemyParent : MonoBehaviour
 
 /// <summary>
 /// A monster: it roams the navmesh, walks to what it investigates (then looks about for a while), chases the living
-/// player at its chase speed, stands still while stunned, and is gone once dead. It moves its body by setting the
+/// player at its chase speed, stands still while stunned, and is gone once dead. Its attack is out only while it
+/// chases or investigates. It moves its body by setting the
 /// body's velocity, so while stunned the body is the physics' to throw about.
 /// </summary>
 public class Enemy : MonoBehaviour
@@ -152,6 +154,8 @@ public class Enemy : MonoBehaviour
     public EnemyNavMeshAgent NavMeshAgent;
 
     public Vector3 investigatePoint;
+    /// <summary>Its attack, out only while it goes for something (chasing or investigating).</summary>
+    public GameObject attack;
     private EnemyState stateBeforeStun = EnemyState.Roam;
     private float stateTimer;
     private Vector3 roamTarget;
@@ -191,6 +195,9 @@ public class Enemy : MonoBehaviour
     {
         Rigidbody rb = Rigidbody.rb;
         stateTimer -= Time.deltaTime;
+        if (attack != null)
+            attack.SetActive(CurrentState == EnemyState.Chase || CurrentState == EnemyState.ChaseBegin
+                             || CurrentState == EnemyState.ChaseSlow || CurrentState == EnemyState.Investigate);
         if (CurrentState == EnemyState.Stunned)
         {
             if (stateTimer <= 0f) CurrentState = stateBeforeStun == EnemyState.Stunned ? EnemyState.Roam : stateBeforeStun;

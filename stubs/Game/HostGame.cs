@@ -22,6 +22,7 @@ public static class HostGame
             managers.AddComponent<GameplayManager>();
             managers.AddComponent<AssetManager>().physDisabledPosition = new Vector3(0f, -1000f, 0f);
             managers.AddComponent<Materials>();
+            managers.AddComponent<NetworkGame>();
             managers.AddComponent<CameraAim>().AimSpeedMouse = 1f;
             managers.AddComponent<CameraNoise>();
             managers.AddComponent<CameraGlitch>();
@@ -74,7 +75,8 @@ public static class HostGame
         sign.font = new TMPro.TMP_FontAsset { name = "Game Font" };
         sign.text = kind;
 
-        PlayerAvatar player = PlayerAvatar.Spawn("Player", new Vector3(0f, 0f, 0f), Quaternion.identity, true);
+        int actor = Photon.Pun.PhotonNetwork.InRoom ? Photon.Pun.PhotonNetwork.LocalActor : 0;
+        PlayerAvatar player = PlayerAvatar.Spawn(actor > 0 ? "Player " + actor : "Player", new Vector3(0f, 0f, 0f), Quaternion.identity, true, actor);
         director.PlayerList.Add(player);
         var controller = new GameObject("Player Controller").AddComponent<PlayerController>();
         controller.playerAvatarScript = player;
@@ -84,6 +86,7 @@ public static class HostGame
         top.transform.SetParent(spectate.transform, false);
         spectate.TopCamera = top.AddComponent<Camera>();
         director.currentState = GameDirector.gameState.Play;
+        NetworkGame.LevelLoaded(kind);
     }
 
     /// <summary>A box with a box collider, sized by its collider (scale 1), on the given layer.</summary>

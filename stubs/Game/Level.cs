@@ -126,7 +126,10 @@ public class LevelGenerator : MonoBehaviour
         var screen = new GameObject("Truck Screen") { layer = 0 };
         screen.transform.SetParent(transform, false);
         screen.transform.position = new Vector3(0f, 1.5f, -5.5f);
-        screen.AddComponent<TruckScreenText>().photonView = screen.AddComponent<Photon.Pun.PhotonView>();
+        // A scene view: the same id on every client.
+        var view = screen.AddComponent<Photon.Pun.PhotonView>();
+        view.ViewID = view.sceneViewId = 1;
+        screen.AddComponent<TruckScreenText>().photonView = view;
         Cart(new Vector3(2.5f, 0f, -2f));
         ValuableObject.Create("Gold Watch", ValuableVolume.Tiny, 350, new Vector3(4.5f, 0f, 7.5f), transform);
         ValuableObject.Create("Porcelain Vase", ValuableVolume.Small, 1200, new Vector3(7.5f, 0f, 12.5f), transform);

@@ -20,6 +20,8 @@ public class PlayerAvatar : MonoBehaviour
     public string playerName;
     /// <summary>Index of the player's colour in MetaManager.colors.</summary>
     public int colorIndex;
+    /// <summary>The player's actor number in a multiplayer room (0 offline).</summary>
+    public int actorNumber;
 
     public PlayerAvatarVisuals playerAvatarVisuals;
     public PlayerDeathHead playerDeathHead;
@@ -37,7 +39,7 @@ public class PlayerAvatar : MonoBehaviour
     }
 
     /// <summary>Host entry: builds a player avatar shaped like the game's prefab at the given pose.</summary>
-    public static PlayerAvatar Spawn(string name, Vector3 position, Quaternion rotation, bool local)
+    public static PlayerAvatar Spawn(string name, Vector3 position, Quaternion rotation, bool local, int actor = 0)
     {
         var root = new GameObject(name) { layer = LayerMask.NameToLayer("Player") };
         root.SetActive(false);
@@ -45,6 +47,8 @@ public class PlayerAvatar : MonoBehaviour
         var avatar = root.AddComponent<PlayerAvatar>();
         avatar.isLocal = local;
         avatar.playerName = name;
+        avatar.actorNumber = actor;
+        avatar.colorIndex = actor > 0 && MetaManager.instance != null ? (actor - 1) % MetaManager.instance.colors.Count : 0;
         var body = root.AddComponent<Rigidbody>();
         body.isKinematic = true;
         var collider = root.AddComponent<BoxCollider>();
@@ -133,6 +137,7 @@ public class PlayerAvatar : MonoBehaviour
         playerAvatarVisuals.gameObject.SetActive(true);
         playerDeathHead.Park();
         Debug.Log($"{playerName} was revived.");
+        NetworkGame.Revived(this, at);
     }
 
     private void Update()
@@ -211,7 +216,8 @@ public class PlayerDeathHead : MonoBehaviour
         head.physGrabObject.rb = rb;
         head.roomVolumeCheck = go.AddComponent<RoomVolumeCheck>();
         head.physGrabObject.roomVolumeCheck = head.roomVolumeCheck;
-        go.AddComponent<Photon.Pun.PhotonView>();
+        // Each player's head has the same view id on every client.
+        go.AddComponent<Photon.Pun.PhotonView>().ViewID = avatar.actorNumber > 0 ? avatar.actorNumber * 1000 + 1 : 0;
         head.Park();
         go.SetActive(true);
         return head;

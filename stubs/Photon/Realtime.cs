@@ -1,5 +1,5 @@
-// Stand-in for the networking library's realtime layer (room, player, client with its event stream, event
-// options and receiver groups), written from how the mod calls it; plain data for now.
+// Stand-in for the networking library's realtime layer: the room, its players, the client whose EventReceived
+// delivers events, event options and receiver groups.
 using System;
 using ExitGames.Client.Photon;
 
@@ -13,11 +13,15 @@ namespace Photon.Realtime
     public class Player
     {
         public int ActorNumber;
+        public Player(int actorNumber) { ActorNumber = actorNumber; }
     }
 
     public class LoadBalancingClient
     {
         public event Action<EventData> EventReceived;
+
+        /// <summary>Hands an arrived event to the listeners (the transport calls it on the main thread).</summary>
+        public void Deliver(EventData data) => EventReceived?.Invoke(data);
     }
 
     public class RaiseEventOptions

@@ -17,6 +17,11 @@ public class AudioManager : MonoBehaviour
 public class AudioListenerFollow : MonoBehaviour
 {
     public Transform TargetPositionTransform;
+
+    private void LateUpdate()
+    {
+        if (TargetPositionTransform != null) transform.position = TargetPositionTransform.position;
+    }
 }
 
 public class Materials : MonoBehaviour

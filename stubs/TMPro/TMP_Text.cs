@@ -1,5 +1,5 @@
 // Stand-in for the text rendering library's text components, font asset and alignment options, written from how
-// the mod and the menu library use them; plain data for now.
+// the mod and the menu library use them: plain text objects (a text component gets a RectTransform).
 using UnityEngine;
 
 namespace TMPro

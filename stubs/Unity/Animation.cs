@@ -75,17 +75,6 @@ namespace UnityEngine
 
         public void SetBool(string name, bool value) => Set(name, value ? 1f : 0f);
         public bool GetBool(string name) => Values.TryGetValue(name, out float v) && v != 0f;
-        public void SetFloat(string name, float value) => Set(name, value);
-        public float GetFloat(string name) => Values.TryGetValue(name, out float v) ? v : 0f;
-        public void SetInteger(string name, int value) => Set(name, value);
         public void SetTrigger(string name) => Set(name, 1f);
-        public void ResetTrigger(string name) => Set(name, 0f);
-        /// <summary>Host entry: true once a trigger was set; reading it consumes it, as a transition would.</summary>
-        public bool ConsumeTrigger(string name)
-        {
-            bool set = GetBool(name);
-            ResetTrigger(name);
-            return set;
-        }
     }
 }

@@ -425,6 +425,5 @@ namespace UnityEngine
         public static void LogWarning(object message) => Sink(LogType.Warning, message?.ToString());
         public static void LogError(object message) => Sink(LogType.Error, message?.ToString());
         public static void LogException(Exception e) => Sink(LogType.Exception, e.ToString());
-        public static void DrawLine(Vector3 a, Vector3 b, Color c = default, float duration = 0f) { }
     }
 }

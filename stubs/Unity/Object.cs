@@ -6,7 +6,7 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum HideFlags { None = 0, HideInHierarchy = 1, DontSave = 52, HideAndDontSave = 61 }
+    public enum HideFlags { None = 0, HideAndDontSave = 61 }
 
     [AttributeUsage(AttributeTargets.Field)]
     public sealed class SerializeField : Attribute { }
@@ -257,8 +257,6 @@ namespace UnityEngine
     {
         [NonSerialized] internal bool awakened;
         [NonSerialized] internal bool started;
-
-        public static void print(object message) => Debug.Log(message);
     }
 
     public class Transform : Component
@@ -297,8 +295,6 @@ namespace UnityEngine
                 return t;
             }
         }
-        public int childCount => children.Count;
-        public Transform GetChild(int index) => children[index];
         public Transform Find(string childName)
         {
             foreach (Transform c in children)
@@ -337,12 +333,9 @@ namespace UnityEngine
         }
         public Vector3 TransformDirection(Vector3 d) => rotation * d;
         public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
-        public Vector3 TransformVector(Vector3 v) => TransformPoint(v) - TransformPoint(Vector3.zero);
         private static float Div(float a, float b) => Math.Abs(b) < 1e-12f ? 0f : a / b;
 
         public void SetPositionAndRotation(Vector3 p, Quaternion r) { position = p; rotation = r; }
-        public void Translate(Vector3 v) => position += v;
-        public void Rotate(float x, float y, float z) => localRotation = localRot * Quaternion.Euler(x, y, z);
         public void LookAt(Transform target) => LookAt(target.position);
         public void LookAt(Vector3 target)
         {

@@ -5,7 +5,7 @@
 //   all), QueryTriggerInteraction (Ignore skips triggers, UseGlobal and Collide include them) and skip disabled
 //   colliders and those on inactive objects. A ray or sweep starting inside a collider doesn't hit it, except that
 //   SphereCastNonAlloc reports such a collider at distance 0. A sphere sweep meets a box as the box grown by the
-//   radius. Multiple hits come nearest first. Capsule and mesh colliders take part in nothing.
+//   radius. Multiple hits come nearest first.
 // - Rigidbody: each fixed step (Engine.PhysicsStep) every active non-kinematic body takes gravity, its forces and
 //   drag, then moves and turns. Its own colliders (as world AABBs) are pushed out of static colliders (non-trigger,
 //   enabled, active, with no Rigidbody above them) along the shallowest axis (a push of up to 5 cm upward is
@@ -38,7 +38,6 @@ namespace UnityEngine
         public static implicit operator int(LayerMask mask) => mask.value;
         public static implicit operator LayerMask(int v) => new LayerMask { value = v };
         public static int NameToLayer(string name) => Array.IndexOf(names, name);
-        public static string LayerToName(int layer) => layer >= 0 && layer < names.Length ? names[layer] : "";
         public static int GetMask(params string[] layerNames)
         {
             int mask = 0;
@@ -265,15 +264,6 @@ namespace UnityEngine
         }
     }
 
-    public class CapsuleCollider : Collider
-    {
-        public Vector3 center;
-        public float radius = 0.5f;
-        public float height = 2f;
-    }
-
-    public class MeshCollider : Collider { }
-
     public class Joint : Component { }
 
     public class Rigidbody : Component
@@ -358,24 +348,7 @@ namespace UnityEngine
             }
         }
 
-        public void AddTorque(Vector3 torque, ForceMode mode = ForceMode.Force)
-        {
-            if (isKinematic) return;
-            Vector3 dw = Change(torque, mode);
-            if (hinged)
-            {
-                Vector3 n = hingeAxis.normalized;
-                dw = n * (Vector3.Dot(dw, n) / HingeInertia());
-            }
-            else dw /= Inertia();
-            if (mode == ForceMode.Force || mode == ForceMode.Acceleration) pendingSpin += dw;
-            else angularVelocity += dw;
-        }
-
-        public void MovePosition(Vector3 p) => position = p;
-        public void MoveRotation(Quaternion r) => rotation = r;
         public void WakeUp() { }
-        public void Sleep() { }
 
         // The velocity change a force makes: continuous modes over one fixed step, per unit mass unless Acceleration.
         private Vector3 Change(Vector3 f, ForceMode mode)

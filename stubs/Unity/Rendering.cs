@@ -74,7 +74,6 @@ namespace UnityEngine
     }
 
     public class MeshRenderer : Renderer { }
-    public class SkinnedMeshRenderer : Renderer { }
     public class ParticleSystemRenderer : Renderer { }
 
     public class LineRenderer : Renderer
@@ -91,7 +90,6 @@ namespace UnityEngine
             set => Array.Resize(ref points, Math.Max(0, value));
         }
         public void SetPosition(int index, Vector3 position) => points[index] = position;
-        public Vector3 GetPosition(int index) => points[index];
     }
 
     public enum LightType { Spot, Directional, Point, Area }
@@ -140,7 +138,6 @@ namespace UnityEngine
     {
         public static bool fog;
         public static float fogStartDistance;
-        public static float fogEndDistance = 300f;
     }
 
     public class AudioClip : Object { }

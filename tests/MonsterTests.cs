@@ -55,12 +55,14 @@ namespace GruffyAICompanion.Tests
         public void AChasingMonsterSendsHimRunningAwayFromIt()
         {
             Engine.Run(6f);
-            Enemy monster = EnemyDirector.instance.Spawn("plain", Feet + new Vector3(0f, 0f, 8f), "Chase").Enemy;
+            Vector3 start = Feet;
+            Enemy monster = EnemyDirector.instance.Spawn("plain", start + new Vector3(0f, 0f, 6f), "Chase").Enemy;
             int mark = Host.Mark;
-            Engine.Run(1.5f);
-            // He runs, or, when it isn't close yet, makes for a hiding spot.
-            Assert.Contains(Host.LogSince(mark), l => l.Contains("Gruffy: running from the Plain") || l.Contains("Gruffy: lost the Plain for now; going to hide"));
-            Assert.True(Vector3.Distance(Feet, monster.transform.position) > 6f);
+            Engine.Run(0.5f);
+            Assert.Contains(Host.LogSince(mark), l => l.Contains("Gruffy: running from the Plain"));
+            var goal = (Vector3)typeof(GruffyBrain).GetField("fleeGoal", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(Gruffy);
+            Vector3 threat = monster.transform.position;
+            Assert.True(Vector3.Distance(goal, threat) > Vector3.Distance(start, threat));
         }
 
         [Fact]

@@ -276,9 +276,16 @@ namespace GruffyAICompanion.Tests
                 Assert.True(steps.Count >= 5);
                 Assert.Contains(steps, s => Vector3.Distance(s, Gruffy.transform.position) < 4f);
 
+                // Once he has stood still a moment, a sprinting step of his right by a monster sends it to look.
+                Animator animator = Visual.GetComponent<Animator>();
+                for (float still = 0f, t = 0f; still < 0.5f && t < 20f; t += Engine.FrameTime)
+                {
+                    Engine.Frame();
+                    still = animator.GetBool("Moving") ? 0f : still + Engine.FrameTime;
+                }
                 Enemy monster = EnemyDirector.instance.Spawn("plain", new Vector3(-10f, 0f, 12f)).Enemy;
                 monster.CurrentState = EnemyState.Roam;
-                monster.transform.position = Gruffy.transform.position + new Vector3(0.5f, 0.9f, 0f);
+                monster.transform.position = Visual.position + new Vector3(0.5f, 0.9f, 0f);
                 Visual.GetComponent<GruffyAnimationEvents>().FootstepMedium();
                 Assert.Equal(EnemyState.Investigate, monster.CurrentState);
             }

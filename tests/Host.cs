@@ -1,5 +1,5 @@
-// Plays the host for the tests: loads MenuLib's stand-in and the mod once per test run through the chainloader,
-// in a fresh game folder, and records every log line.
+// Plays the host for the tests: loads the MenuLib and confirm-button stand-ins and the mod once per test run through
+// the chainloader, in a fresh game folder, and records every log line.
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -6,7 +6,7 @@ namespace GruffyAICompanion.Tests
 {
     public class CollectTests
     {
-        public CollectTests() => Host.NewLevel();
+        public CollectTests() => Host.Fresh();
 
         private static ValuableObject Valuable(string name) =>
             ValuableDirector.instance.valuableList.First(v => v != null && v.name == name);
@@ -37,23 +37,19 @@ namespace GruffyAICompanion.Tests
         public void StandingInARoomHeScoutsOtherRoomsAndLooksInsideACupboard()
         {
             Debugging(true);
-            try
+            OnlyKeep();
+            PlayerAvatar.instance.Teleport(new Vector3(7f, 0f, 10f), 90f);
+            int mark = Host.Mark;
+            bool opened = false;
+            for (int i = 0; i < 120; i++)
             {
-                OnlyKeep();
-                PlayerAvatar.instance.Teleport(new Vector3(7f, 0f, 10f), 90f);
-                int mark = Host.Mark;
-                bool opened = false;
-                for (int i = 0; i < 120; i++)
-                {
-                    Engine.Run(0.5f);
-                    opened |= Object.FindObjectsOfType<PhysGrabHinge>().Any(h => !h.closed);
-                }
-                var log = Host.LogSince(mark);
-                Assert.Contains(log, l => l.Contains("Gruffy is going to search"));
-                Assert.Contains(log, l => l.Contains("Gruffy is checking inside Cupboard Door"));
-                Assert.True(opened);
+                Engine.Run(0.5f);
+                opened |= Object.FindObjectsOfType<PhysGrabHinge>().Any(h => !h.closed);
             }
-            finally { Debugging(false); }
+            var log = Host.LogSince(mark);
+            Assert.Contains(log, l => l.Contains("Gruffy is going to search"));
+            Assert.Contains(log, l => l.Contains("Gruffy is checking inside Cupboard Door"));
+            Assert.True(opened);
         }
 
         [Fact]
@@ -61,17 +57,9 @@ namespace GruffyAICompanion.Tests
         {
             Debugging(true);
             Plugin.Scouting.Value = false;
-            try
-            {
-                int mark = Host.Mark;
-                Engine.Run(40f);
-                Assert.DoesNotContain(Host.LogSince(mark), l => l.Contains("Gruffy is going to search"));
-            }
-            finally
-            {
-                Plugin.Scouting.Value = true;
-                Debugging(false);
-            }
+            int mark = Host.Mark;
+            Engine.Run(40f);
+            Assert.DoesNotContain(Host.LogSince(mark), l => l.Contains("Gruffy is going to search"));
         }
 
         [Fact]
@@ -84,59 +72,47 @@ namespace GruffyAICompanion.Tests
             painting.physGrabObject.Teleport(Cart.inCart.position, Quaternion.identity);
             Engine.Run(1f);
             Plugin.CollectSizes.Value = "Tiny";
-            try
-            {
-                Engine.Run(60f);
-                Assert.True(Valuable("Gold Watch").physGrabObject.impactDetector.inCart
-                            || Valuable("Jewelry Box").physGrabObject.impactDetector.inCart);
-                Assert.False(Valuable("Porcelain Vase").physGrabObject.impactDetector.inCart);
-                Assert.True(Vector3.Distance(clockAt, clock.transform.position) < 0.05f);
-                Assert.True(Vector3.Distance(bustAt, bust.transform.position) < 0.05f);
-                Assert.True(painting.physGrabObject.impactDetector.inCart);
-            }
-            finally { Plugin.CollectSizes.Value = "Tiny,Small,Medium"; }
+            Engine.Run(60f);
+            Assert.True(Valuable("Gold Watch").physGrabObject.impactDetector.inCart
+                        || Valuable("Jewelry Box").physGrabObject.impactDetector.inCart);
+            Assert.False(Valuable("Porcelain Vase").physGrabObject.impactDetector.inCart);
+            Assert.True(Vector3.Distance(clockAt, clock.transform.position) < 0.05f);
+            Assert.True(Vector3.Distance(bustAt, bust.transform.position) < 0.05f);
+            Assert.True(painting.physGrabObject.impactDetector.inCart);
         }
 
         [Fact]
         public void ADoorThatWontOpenIsTriedFourTimesThenTheItemIsSetAside()
         {
             Debugging(true);
-            try
-            {
-                PhysGrabHinge door = Object.FindObjectsOfType<PhysGrabHinge>().First(h => h.name.EndsWith("Kitchen"));
-                door.GetComponent<Rigidbody>().hingeMin = 0f;
-                OnlyKeep("Silver Goblet");
-                ValuableObject goblet = Valuable("Silver Goblet");
-                goblet.discovered = true;
-                PlayerAvatar.instance.Teleport(new Vector3(6f, 0f, 8f), 90f);
-                int mark = Host.Mark;
-                Engine.Run(30f);
-                var log = Host.LogSince(mark);
-                Assert.Contains(log, l => l.Contains("Gruffy is opening Cupboard Door Kitchen to reach Silver Goblet (try 4)."));
-                Assert.DoesNotContain(log, l => l.Contains("(try 5)"));
-                Assert.Contains(log, l => l.Contains("Gruffy gave up on Silver Goblet") && l.Contains("blocked True"));
-                Assert.False(goblet.physGrabObject.impactDetector.inCart);
-            }
-            finally { Debugging(false); }
+            PhysGrabHinge door = Object.FindObjectsOfType<PhysGrabHinge>().First(h => h.name.EndsWith("Kitchen"));
+            door.GetComponent<Rigidbody>().hingeMin = 0f;
+            OnlyKeep("Silver Goblet");
+            ValuableObject goblet = Valuable("Silver Goblet");
+            goblet.discovered = true;
+            PlayerAvatar.instance.Teleport(new Vector3(6f, 0f, 8f), 90f);
+            int mark = Host.Mark;
+            Engine.Run(30f);
+            var log = Host.LogSince(mark);
+            Assert.Contains(log, l => l.Contains("Gruffy is opening Cupboard Door Kitchen to reach Silver Goblet (try 4)."));
+            Assert.DoesNotContain(log, l => l.Contains("(try 5)"));
+            Assert.Contains(log, l => l.Contains("Gruffy gave up on Silver Goblet") && l.Contains("blocked True"));
+            Assert.False(goblet.physGrabObject.impactDetector.inCart);
         }
 
         [Fact]
         public void AnUnreachableItemIsLeftAlone()
         {
             Debugging(true);
-            try
-            {
-                OnlyKeep();
-                ValuableObject stray = ValuableObject.Create("Stray Coin", ValuableVolume.Tiny, 100, new Vector3(0f, 0f, -8.5f),
-                    LevelGenerator.Instance.transform);
-                stray.discovered = true;
-                Vector3 at = stray.transform.position;
-                int mark = Host.Mark;
-                Engine.Run(12f);
-                Assert.True(Vector3.Distance(at, stray.transform.position) < 0.05f);
-                Assert.DoesNotContain(Host.LogSince(mark), l => l.Contains("-> Seek"));
-            }
-            finally { Debugging(false); }
+            OnlyKeep();
+            ValuableObject stray = ValuableObject.Create("Stray Coin", ValuableVolume.Tiny, 100, new Vector3(0f, 0f, -8.5f),
+                LevelGenerator.Instance.transform);
+            stray.discovered = true;
+            Vector3 at = stray.transform.position;
+            int mark = Host.Mark;
+            Engine.Run(12f);
+            Assert.True(Vector3.Distance(at, stray.transform.position) < 0.05f);
+            Assert.DoesNotContain(Host.LogSince(mark), l => l.Contains("-> Seek"));
         }
 
         // Gruffy holds the vase with his beam while it is thrown at the wall beside him.
@@ -160,11 +136,7 @@ namespace GruffyAICompanion.Tests
             Assert.Equal(1200, SlamHeldVaseIntoAWall());
             Host.NewLevel();
             Plugin.ProtectCarriedItems.Value = false;
-            try
-            {
-                Assert.True(SlamHeldVaseIntoAWall() < 1200);
-            }
-            finally { Plugin.ProtectCarriedItems.Value = true; }
+            Assert.True(SlamHeldVaseIntoAWall() < 1200);
         }
 
         [Fact]

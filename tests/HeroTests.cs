@@ -7,7 +7,7 @@ namespace GruffyAICompanion.Tests
 {
     public class HeroTests
     {
-        public HeroTests() => Host.NewLevel();
+        public HeroTests() => Host.Fresh();
 
         private static ExtractionPoint Point(string name) =>
             Object.FindObjectsOfType<ExtractionPoint>().First(p => p.name == name);
@@ -121,13 +121,9 @@ namespace GruffyAICompanion.Tests
             Host.NewLevel();
             Engine.Run(3f);
             Plugin.HeroMode.Value = false;
-            try
-            {
-                PlayerAvatar.instance.Die();
-                Engine.Run(1f);
-                Assert.True(RunManager.instance.restarting);
-            }
-            finally { Plugin.HeroMode.Value = true; }
+            PlayerAvatar.instance.Die();
+            Engine.Run(1f);
+            Assert.True(RunManager.instance.restarting);
         }
 
         [Fact]

@@ -53,6 +53,16 @@ namespace GruffyAICompanion.Tests
             Engine.Frame();
         }
 
+        /// <summary>A test's start: every setting back at its default, then a fresh level of the kind.</summary>
+        internal static void Fresh(string kind = Level.KindLevel)
+        {
+            Load();
+            foreach (var field in typeof(Plugin).GetFields(System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic))
+                if (field.GetValue(null) is BepInEx.Configuration.ConfigEntryBase entry)
+                    entry.BoxedValue = entry.DefaultValue;
+            NewLevel(kind);
+        }
+
         /// <summary>Presses a key for one frame.</summary>
         internal static void Press(UnityEngine.InputSystem.Key key)
         {

@@ -9,7 +9,7 @@ namespace GruffyAICompanion.Tests
 {
     public class HotkeyMenuTests
     {
-        public HotkeyMenuTests() => Host.NewLevel(Level.KindLobby);
+        public HotkeyMenuTests() => Host.Fresh(Level.KindLobby);
 
         private static string ConfigText() =>
             File.ReadAllText(Path.Combine(Host.GameDir, "BepInEx", "config", "gruffy.aicompanion.cfg"));
@@ -37,16 +37,12 @@ namespace GruffyAICompanion.Tests
             ChatManager.instance.chatActive = false;
 
             Plugin.ToggleKey.Value = Key.None;
-            try
-            {
-                Host.Press(Key.F8);
-                Host.Press(Key.None);
-                Assert.True(Plugin.GruffyEnabled.Value);
-                Plugin.ToggleKey.Value = Key.F6;
-                Host.Press(Key.F6);
-                Assert.False(Plugin.GruffyEnabled.Value);
-            }
-            finally { Plugin.ToggleKey.Value = Key.F8; }
+            Host.Press(Key.F8);
+            Host.Press(Key.None);
+            Assert.True(Plugin.GruffyEnabled.Value);
+            Plugin.ToggleKey.Value = Key.F6;
+            Host.Press(Key.F6);
+            Assert.False(Plugin.GruffyEnabled.Value);
         }
 
         [Fact]
@@ -70,13 +66,8 @@ namespace GruffyAICompanion.Tests
         {
             Assert.Equal(new Vector3(126f, 124f, 0f), OpenMenu(MenuPage.Kind.Escape).transform.localPosition);
             Assert.Equal(new Vector3(186f, 70f, 0f), OpenMenu(MenuPage.Kind.Lobby).transform.localPosition);
-            Vector2 before = Plugin.MainMenuButtonPos.Value;
             Plugin.MainMenuButtonPos.Value = new Vector2(400f, -20f);
-            try
-            {
-                Assert.Equal(new Vector3(400f, -20f, 0f), OpenMenu(MenuPage.Kind.Main).transform.localPosition);
-            }
-            finally { Plugin.MainMenuButtonPos.Value = before; }
+            Assert.Equal(new Vector3(400f, -20f, 0f), OpenMenu(MenuPage.Kind.Main).transform.localPosition);
         }
 
         [Fact]

@@ -7,7 +7,7 @@ namespace GruffyAICompanion.Tests
 {
     public class MonsterTests
     {
-        public MonsterTests() => Host.NewLevel();
+        public MonsterTests() => Host.Fresh();
 
         private static GruffyBrain Gruffy => GruffyManager.Current;
         private static Vector3 Feet => Gruffy.transform.position;
@@ -69,15 +69,11 @@ namespace GruffyAICompanion.Tests
         public void WithFleeingOffHeStays()
         {
             Plugin.FleeFromEnemies.Value = false;
-            try
-            {
-                Engine.Run(6f);
-                EnemyDirector.instance.Spawn("plain", Feet + new Vector3(0f, 0f, 8f), "Chase");
-                int mark = Host.Mark;
-                Engine.Run(3f);
-                Assert.False(Fled(mark));
-            }
-            finally { Plugin.FleeFromEnemies.Value = true; }
+            Engine.Run(6f);
+            EnemyDirector.instance.Spawn("plain", Feet + new Vector3(0f, 0f, 8f), "Chase");
+            int mark = Host.Mark;
+            Engine.Run(3f);
+            Assert.False(Fled(mark));
         }
 
         [Fact]
@@ -97,31 +93,27 @@ namespace GruffyAICompanion.Tests
         public void AttacksTakeHimDownAndHisCashedOutHeadRevivesHimAtHalfHealth()
         {
             Plugin.FleeFromEnemies.Value = false;
-            try
-            {
-                Engine.Run(3f);
-                Enemy monster = EnemyDirector.instance.Spawn("plain", Feet + new Vector3(0f, 0f, 2f)).Enemy;
-                int mark = Host.Mark;
-                for (int i = 0; i < 40 && !Host.LogSince(mark).Any(l => l.Contains("Gruffy died.")); i++) Engine.Run(1f);
-                var log = Host.LogSince(mark);
-                Assert.Contains(log, l => l.Contains("hit Gruffy (30 damage"));
-                Assert.Contains(log, l => l.Contains("Gruffy took 22 damage (78/100 left)."));
-                Assert.Contains(log, l => l.Contains("Gruffy died."));
-                monster.Health.Hurt(1000);
+            Engine.Run(3f);
+            Enemy monster = EnemyDirector.instance.Spawn("plain", Feet + new Vector3(0f, 0f, 2f)).Enemy;
+            int mark = Host.Mark;
+            for (int i = 0; i < 40 && !Host.LogSince(mark).Any(l => l.Contains("Gruffy died.")); i++) Engine.Run(1f);
+            var log = Host.LogSince(mark);
+            Assert.Contains(log, l => l.Contains("hit Gruffy (30 damage"));
+            Assert.Contains(log, l => l.Contains("Gruffy took 22 damage (78/100 left)."));
+            Assert.Contains(log, l => l.Contains("Gruffy died."));
+            monster.Health.Hurt(1000);
 
-                Engine.Run(1f);
-                PlayerDeathHead head = Object.FindObjectsOfType<PlayerDeathHead>().Single(h => h.name == "Gruffy Death Head");
-                Assert.True(head.triggered);
-                ExtractionPoint library = Object.FindObjectsOfType<ExtractionPoint>().First(p => p.name == "Extraction Library");
-                head.physGrabObject.Teleport(library.transform.position + Vector3.up * 0.5f, Quaternion.identity);
-                library.OnClick();
-                ValuableObject.Create("Gold Bar", ValuableVolume.Small, 2500, library.transform.position + Vector3.right, LevelGenerator.Instance.transform);
-                Engine.Run(8f);
-                Assert.Contains(Host.LogSince(mark), l => l.Contains("Gruffy was revived."));
-                Assert.True(Gruffy.IsAlive);
-                Assert.Equal(50, Health);
-            }
-            finally { Plugin.FleeFromEnemies.Value = true; }
+            Engine.Run(1f);
+            PlayerDeathHead head = Object.FindObjectsOfType<PlayerDeathHead>().Single(h => h.name == "Gruffy Death Head");
+            Assert.True(head.triggered);
+            ExtractionPoint library = Object.FindObjectsOfType<ExtractionPoint>().First(p => p.name == "Extraction Library");
+            head.physGrabObject.Teleport(library.transform.position + Vector3.up * 0.5f, Quaternion.identity);
+            library.OnClick();
+            ValuableObject.Create("Gold Bar", ValuableVolume.Small, 2500, library.transform.position + Vector3.right, LevelGenerator.Instance.transform);
+            Engine.Run(8f);
+            Assert.Contains(Host.LogSince(mark), l => l.Contains("Gruffy was revived."));
+            Assert.True(Gruffy.IsAlive);
+            Assert.Equal(50, Health);
         }
 
         [Fact]
@@ -143,14 +135,10 @@ namespace GruffyAICompanion.Tests
             Host.NewLevel();
             Engine.Run(6f);
             Plugin.SmashGnomes.Value = false;
-            try
-            {
-                Standing("gnome", Feet + new Vector3(0f, 0f, 5f));
-                mark = Host.Mark;
-                Engine.Run(2f);
-                Assert.True(Fled(mark));
-            }
-            finally { Plugin.SmashGnomes.Value = true; }
+            Standing("gnome", Feet + new Vector3(0f, 0f, 5f));
+            mark = Host.Mark;
+            Engine.Run(2f);
+            Assert.True(Fled(mark));
         }
 
         // Keeps the standing monster at the offset from him and watches for a flee over the next half second.
@@ -169,32 +157,28 @@ namespace GruffyAICompanion.Tests
         public void TheTriggerReachIsTheSettingButShorterInHeroModeAndWhenBrave()
         {
             Plugin.FleeTriggerDistance.Value = 6f;
-            try
-            {
-                Engine.Run(6f);
-                Enemy duck = Standing("duck", new Vector3(-10f, 0f, 12f), "ChaseNavmesh");
-                Assert.False(FleesFrom(duck, new Vector3(0f, 0f, 8f)));
-                Assert.True(FleesFrom(duck, new Vector3(0f, 0f, 5f)));
+            Engine.Run(6f);
+            Enemy duck = Standing("duck", new Vector3(-10f, 0f, 12f), "ChaseNavmesh");
+            Assert.False(FleesFrom(duck, new Vector3(0f, 0f, 8f)));
+            Assert.True(FleesFrom(duck, new Vector3(0f, 0f, 5f)));
 
-                // Last standing he only runs within 70% of the setting; then panic makes him brave.
-                Host.NewLevel();
-                Engine.Run(6f);
-                PlayerAvatar.instance.Die();
-                Engine.Run(0.5f);
-                duck = Standing("duck", new Vector3(-10f, 0f, 12f), "ChaseNavmesh");
-                Assert.False(FleesFrom(duck, new Vector3(0f, 0f, 5f)));
-                int mark = Host.Mark;
-                Assert.True(FleesFrom(duck, new Vector3(0f, 0f, 3.5f)));
-                // It keeps at his heels: panic builds while it does.
-                for (float t = 0f; t < 7f; t += Engine.FrameTime)
-                {
-                    duck.transform.position = Feet + new Vector3(0f, 0.9f, 3.5f);
-                    Engine.Frame();
-                }
-                Assert.Contains(Host.LogSince(mark), l => l.Contains("[hero] Gruffy: got brave; back to work"));
-                Assert.False(FleesFrom(duck, new Vector3(0f, 0f, 3.5f)));
+            // Last standing he only runs within 70% of the setting; then panic makes him brave.
+            Host.NewLevel();
+            Engine.Run(6f);
+            PlayerAvatar.instance.Die();
+            Engine.Run(0.5f);
+            duck = Standing("duck", new Vector3(-10f, 0f, 12f), "ChaseNavmesh");
+            Assert.False(FleesFrom(duck, new Vector3(0f, 0f, 5f)));
+            int mark = Host.Mark;
+            Assert.True(FleesFrom(duck, new Vector3(0f, 0f, 3.5f)));
+            // It keeps at his heels: panic builds while it does.
+            for (float t = 0f; t < 7f; t += Engine.FrameTime)
+            {
+                duck.transform.position = Feet + new Vector3(0f, 0.9f, 3.5f);
+                Engine.Frame();
             }
-            finally { Plugin.FleeTriggerDistance.Value = 9f; }
+            Assert.Contains(Host.LogSince(mark), l => l.Contains("[hero] Gruffy: got brave; back to work"));
+            Assert.False(FleesFrom(duck, new Vector3(0f, 0f, 3.5f)));
         }
 
         [Fact]
@@ -218,31 +202,23 @@ namespace GruffyAICompanion.Tests
             PlayerAway();
             Enemy host = Standing("plain", new Vector3(-10f, 0f, 12f));
             Plugin.FleeFromEnemies.Value = false;
-            try
-            {
-                int mark = Host.Mark;
-                HurtCollider hurt = AttackOnHim(host, 1);
-                RunUnder(hurt, 1.3f);
-                Assert.Single(Host.LogSince(mark), l => l.Contains("Gruffy took 1 damage (99/100 left)."));
-                RunUnder(hurt, 1.5f);
-                Assert.Contains(Host.LogSince(mark), l => l.Contains("Gruffy took 1 damage (98/100 left)."));
-                Object.Destroy(hurt.gameObject);
+            int mark = Host.Mark;
+            HurtCollider hurt = AttackOnHim(host, 1);
+            RunUnder(hurt, 1.3f);
+            Assert.Single(Host.LogSince(mark), l => l.Contains("Gruffy took 1 damage (99/100 left)."));
+            RunUnder(hurt, 1.5f);
+            Assert.Contains(Host.LogSince(mark), l => l.Contains("Gruffy took 1 damage (98/100 left)."));
+            Object.Destroy(hurt.gameObject);
 
-                Plugin.GruffyCanDie.Value = false;
-                hurt = AttackOnHim(host, 500, kill: true);
-                RunUnder(hurt, 2f);
-                Assert.True(Gruffy.IsAlive);
-                Plugin.GruffyCanDie.Value = true;
-                RunUnder(hurt, 1f);
-                Assert.Contains(Host.LogSince(mark), l => l.Contains("instant kill"));
-                Assert.Contains(Host.LogSince(mark), l => l.Contains("Gruffy took 98 damage (0/100 left)."));
-                Assert.False(Gruffy.IsAlive);
-            }
-            finally
-            {
-                Plugin.FleeFromEnemies.Value = true;
-                Plugin.GruffyCanDie.Value = true;
-            }
+            Plugin.GruffyCanDie.Value = false;
+            hurt = AttackOnHim(host, 500, kill: true);
+            RunUnder(hurt, 2f);
+            Assert.True(Gruffy.IsAlive);
+            Plugin.GruffyCanDie.Value = true;
+            RunUnder(hurt, 1f);
+            Assert.Contains(Host.LogSince(mark), l => l.Contains("instant kill"));
+            Assert.Contains(Host.LogSince(mark), l => l.Contains("Gruffy took 98 damage (0/100 left)."));
+            Assert.False(Gruffy.IsAlive);
         }
 
         [Fact]
@@ -266,25 +242,21 @@ namespace GruffyAICompanion.Tests
             PlayerAway();
             Enemy host = Standing("plain", new Vector3(-10f, 0f, 12f));
             Plugin.FleeFromEnemies.Value = false;
-            try
-            {
-                HurtCollider hurt = AttackOnHim(host, 100, kill: true);
-                RunUnder(hurt, 2f);
-                Assert.False(Gruffy.IsAlive);
-                hurt.gameObject.SetActive(false);
-                PlayerDeathHead head = Object.FindObjectsOfType<PlayerDeathHead>().Single(h => h.name == "Gruffy Death Head");
-                head.physGrabObject.Teleport(new Vector3(2f, 0.5f, -4f), Quaternion.identity);
-                Engine.Run(3f);
-                Assert.False(Gruffy.IsAlive);
-                RoundDirector.instance.extractionPointsCompleted = 2;
-                RoundDirector.instance.allExtractionPointsCompleted = true;
-                Engine.Run(1.8f);
-                Assert.False(Gruffy.IsAlive);
-                Engine.Run(0.5f);
-                Assert.True(Gruffy.IsAlive);
-                Assert.Equal(100, Health);
-            }
-            finally { Plugin.FleeFromEnemies.Value = true; }
+            HurtCollider hurt = AttackOnHim(host, 100, kill: true);
+            RunUnder(hurt, 2f);
+            Assert.False(Gruffy.IsAlive);
+            hurt.gameObject.SetActive(false);
+            PlayerDeathHead head = Object.FindObjectsOfType<PlayerDeathHead>().Single(h => h.name == "Gruffy Death Head");
+            head.physGrabObject.Teleport(new Vector3(2f, 0.5f, -4f), Quaternion.identity);
+            Engine.Run(3f);
+            Assert.False(Gruffy.IsAlive);
+            RoundDirector.instance.extractionPointsCompleted = 2;
+            RoundDirector.instance.allExtractionPointsCompleted = true;
+            Engine.Run(1.8f);
+            Assert.False(Gruffy.IsAlive);
+            Engine.Run(0.5f);
+            Assert.True(Gruffy.IsAlive);
+            Assert.Equal(100, Health);
         }
     }
 }

@@ -15,7 +15,7 @@ namespace GruffyAICompanion.Tests
 
         public NetTests()
         {
-            Host.NewLevel();
+            Host.Fresh();
             TTSVoice.Played += Heard;
         }
 
@@ -153,21 +153,17 @@ namespace GruffyAICompanion.Tests
             Assert.Contains(Host.LogSince(mark), l => l.Contains("Gruffy isn't spawning: you're not the host."));
 
             Plugin.AllowInMultiplayer.Value = false;
-            try
-            {
-                PhotonNetwork.Simulate(1, 1, 2);
-                HostGame.LoadLevel(Level.KindLevel);
-                mark = Host.Mark;
-                Engine.Run(4f);
-                Assert.Null(GruffyManager.Current);
-                Assert.Contains(Host.LogSince(mark), l => l.Contains("other players are in the lobby and AllowInMultiplayer is off"));
+            PhotonNetwork.Simulate(1, 1, 2);
+            HostGame.LoadLevel(Level.KindLevel);
+            mark = Host.Mark;
+            Engine.Run(4f);
+            Assert.Null(GruffyManager.Current);
+            Assert.Contains(Host.LogSince(mark), l => l.Contains("other players are in the lobby and AllowInMultiplayer is off"));
 
-                PhotonNetwork.Simulate(1, 1);
-                HostGame.LoadLevel(Level.KindLevel);
-                Engine.Run(4f);
-                Assert.NotNull(GruffyManager.Current);
-            }
-            finally { Plugin.AllowInMultiplayer.Value = true; }
+            PhotonNetwork.Simulate(1, 1);
+            HostGame.LoadLevel(Level.KindLevel);
+            Engine.Run(4f);
+            Assert.NotNull(GruffyManager.Current);
         }
     }
 }

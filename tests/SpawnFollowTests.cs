@@ -7,7 +7,7 @@ namespace GruffyAICompanion.Tests
 {
     public class SpawnFollowTests
     {
-        public SpawnFollowTests() => Host.NewLevel();
+        public SpawnFollowTests() => Host.Fresh();
 
         private static GruffyBrain Gruffy => GruffyManager.Current;
         private static Vector3 PlayerPos => PlayerAvatar.instance.transform.position;

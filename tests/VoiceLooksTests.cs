@@ -16,7 +16,7 @@ namespace GruffyAICompanion.Tests
 
         public VoiceLooksTests()
         {
-            Host.NewLevel();
+            Host.Fresh();
             TTSVoice.Played += Record;
         }
 
@@ -70,40 +70,36 @@ namespace GruffyAICompanion.Tests
         public void HisBodyIsATintedCopyOfThePlayerWithoutCosmeticsWithAHeadLightAnimatorAndJaw()
         {
             Plugin.ColorIndex.Value = 2;
-            try
+            Engine.Run(3f);
+            Assert.Equal(MetaManager.instance.colors[2].color, TintOf(Visual));
+            Assert.Equal(MetaManager.instance.colors[0].color, TintOf(PlayerAvatar.instance.playerAvatarVisuals.transform));
+            var parts = Visual.GetComponentsInChildren<Transform>(true).Select(t => t.name).ToList();
+            Assert.DoesNotContain("cosmetic_hat", parts);
+            Assert.True(Visual.GetComponentsInChildren<Transform>(true).First(t => t.name == "mesh_head_top").gameObject.activeSelf);
+            Assert.Single(Gruffy.GetComponentsInChildren<Light>(true), l => l.name == "GruffyHeadLight");
+
+            Animator animator = Visual.GetComponent<Animator>();
+            PlayerAvatar.instance.WalkTo(new Vector3(0f, 0f, 30f));
+            bool moving = false;
+            for (int i = 0; i < 600 && !moving; i++)
             {
-                Engine.Run(3f);
-                Assert.Equal(MetaManager.instance.colors[2].color, TintOf(Visual));
-                Assert.Equal(MetaManager.instance.colors[0].color, TintOf(PlayerAvatar.instance.playerAvatarVisuals.transform));
-                var parts = Visual.GetComponentsInChildren<Transform>(true).Select(t => t.name).ToList();
-                Assert.DoesNotContain("cosmetic_hat", parts);
-                Assert.True(Visual.GetComponentsInChildren<Transform>(true).First(t => t.name == "mesh_head_top").gameObject.activeSelf);
-                Assert.Single(Gruffy.GetComponentsInChildren<Light>(true), l => l.name == "GruffyHeadLight");
-
-                Animator animator = Visual.GetComponent<Animator>();
-                PlayerAvatar.instance.WalkTo(new Vector3(0f, 0f, 30f));
-                bool moving = false;
-                for (int i = 0; i < 600 && !moving; i++)
-                {
-                    Engine.Frame();
-                    moving = animator.GetBool("Moving");
-                }
-                Assert.True(moving);
-
-                Transform jaw = Visual.GetComponentsInChildren<Transform>(true).First(t => t.name == "mesh_jaw");
-                float widest = 0f;
-                Voice.SayText("Open wide, say aaah, all of you.");
-                for (int i = 0; i < 60; i++)
-                {
-                    Engine.Frame();
-                    widest = Mathf.Max(widest, Quaternion.Angle(jaw.localRotation, Quaternion.identity));
-                }
-                Assert.True(widest > 10f);
-                for (int i = 0; i < 600 && Voice.IsSpeaking; i++) Engine.Frame();
-                Engine.Run(0.5f);
-                Assert.True(Quaternion.Angle(jaw.localRotation, Quaternion.identity) < 2f);
+                Engine.Frame();
+                moving = animator.GetBool("Moving");
             }
-            finally { Plugin.ColorIndex.Value = -1; }
+            Assert.True(moving);
+
+            Transform jaw = Visual.GetComponentsInChildren<Transform>(true).First(t => t.name == "mesh_jaw");
+            float widest = 0f;
+            Voice.SayText("Open wide, say aaah, all of you.");
+            for (int i = 0; i < 60; i++)
+            {
+                Engine.Frame();
+                widest = Mathf.Max(widest, Quaternion.Angle(jaw.localRotation, Quaternion.identity));
+            }
+            Assert.True(widest > 10f);
+            for (int i = 0; i < 600 && Voice.IsSpeaking; i++) Engine.Frame();
+            Engine.Run(0.5f);
+            Assert.True(Quaternion.Angle(jaw.localRotation, Quaternion.identity) < 2f);
         }
 
         [Fact]
@@ -111,30 +107,21 @@ namespace GruffyAICompanion.Tests
         {
             Plugin.CollectValuables.Value = false;
             Plugin.IdleChatterMin.Value = Plugin.IdleChatterMax.Value = 1000f;
-            try
-            {
-                Host.NewLevel();
-                Engine.Run(3.5f);
-                Quiet();
-                Assert.True(Voice.Say(SpeechType.Revived, 1f, 20f));
-                Assert.False(Voice.Say(SpeechType.GnomeHunt, 1f, 20f));
-                Assert.True(Voice.Say(SpeechType.MissionComplete, 1f, 20f, force: true));
-                Quiet();
-                Assert.False(Voice.Say(SpeechType.Revived, 1f, 20f));
-                Assert.True(Voice.Say(SpeechType.GnomeHunt, 1f, 20f));
-                Quiet();
-                // A missed chance holds the category back for up to 6 s.
-                Assert.False(Voice.Say(SpeechType.GnomeKill, 0f, 20f));
-                Assert.False(Voice.Say(SpeechType.GnomeKill, 1f, 20f));
-                Quiet(6.1f);
-                Assert.True(Voice.Say(SpeechType.GnomeKill, 1f, 20f));
-            }
-            finally
-            {
-                Plugin.CollectValuables.Value = true;
-                Plugin.IdleChatterMin.Value = 45f;
-                Plugin.IdleChatterMax.Value = 110f;
-            }
+            Host.NewLevel();
+            Engine.Run(3.5f);
+            Quiet();
+            Assert.True(Voice.Say(SpeechType.Revived, 1f, 20f));
+            Assert.False(Voice.Say(SpeechType.GnomeHunt, 1f, 20f));
+            Assert.True(Voice.Say(SpeechType.MissionComplete, 1f, 20f, force: true));
+            Quiet();
+            Assert.False(Voice.Say(SpeechType.Revived, 1f, 20f));
+            Assert.True(Voice.Say(SpeechType.GnomeHunt, 1f, 20f));
+            Quiet();
+            // A missed chance holds the category back for up to 6 s.
+            Assert.False(Voice.Say(SpeechType.GnomeKill, 0f, 20f));
+            Assert.False(Voice.Say(SpeechType.GnomeKill, 1f, 20f));
+            Quiet(6.1f);
+            Assert.True(Voice.Say(SpeechType.GnomeKill, 1f, 20f));
         }
 
         [Fact]
@@ -170,57 +157,38 @@ namespace GruffyAICompanion.Tests
             Plugin.DarkJokes.Value = false;
             Plugin.DirtyJokes.Value = false;
             Plugin.CollectValuables.Value = false;
-            try
-            {
-                Host.NewLevel();
-                var lines = ChatterFor(90f);
-                Assert.Contains(lines, l => In("DadJoke", l));
-                Assert.DoesNotContain(lines, l => In("DarkJoke", l) || In("DirtyJoke", l) || In("Idle", l) || In("TrashTalk", l));
+            Host.NewLevel();
+            var lines = ChatterFor(90f);
+            Assert.Contains(lines, l => In("DadJoke", l));
+            Assert.DoesNotContain(lines, l => In("DarkJoke", l) || In("DirtyJoke", l) || In("Idle", l) || In("TrashTalk", l));
 
-                Plugin.DarkJokes.Value = true;
-                Plugin.JokeChance.Value = 0f;
-                lines = ChatterFor(60f);
-                Assert.Contains(lines, l => In("Idle", l) || In("Haunted", l));
-                Assert.DoesNotContain(lines, l => In("DadJoke", l) || In("DarkJoke", l));
+            Plugin.DarkJokes.Value = true;
+            Plugin.JokeChance.Value = 0f;
+            lines = ChatterFor(60f);
+            Assert.Contains(lines, l => In("Idle", l) || In("Haunted", l));
+            Assert.DoesNotContain(lines, l => In("DadJoke", l) || In("DarkJoke", l));
 
-                PlayerAvatar.instance.Die();
-                lines = ChatterFor(60f);
-                Assert.Contains(lines, l => In("TrashTalk", l));
-            }
-            finally
-            {
-                Plugin.IdleChatterMin.Value = 45f;
-                Plugin.IdleChatterMax.Value = 110f;
-                Plugin.JokeChance.Value = 0.4f;
-                Plugin.DarkJokes.Value = true;
-                Plugin.DirtyJokes.Value = true;
-                Plugin.CollectValuables.Value = true;
-            }
+            PlayerAvatar.instance.Die();
+            lines = ChatterFor(60f);
+            Assert.Contains(lines, l => In("TrashTalk", l));
         }
 
         [Fact]
         public void WithoutVoiceOnlySubtitlesAndWithoutSubtitlesOnlyTheVoice()
         {
             Plugin.VoiceEnabled.Value = false;
-            try
-            {
-                Host.NewLevel();
-                Engine.Run(3.5f);
-                Assert.Empty(played);
-                Assert.False(Voice.HasVoice);
-                Assert.True(Gruffy.GetComponentInChildren<TextMeshPro>(true).gameObject.activeSelf);
-            }
-            finally { Plugin.VoiceEnabled.Value = true; }
+            Host.NewLevel();
+            Engine.Run(3.5f);
+            Assert.Empty(played);
+            Assert.False(Voice.HasVoice);
+            Assert.True(Gruffy.GetComponentInChildren<TextMeshPro>(true).gameObject.activeSelf);
 
+            Plugin.VoiceEnabled.Value = true;
             Plugin.ShowSubtitles.Value = false;
-            try
-            {
-                Host.NewLevel();
-                Engine.Run(3.5f);
-                Assert.Single(played);
-                Assert.Null(Gruffy.GetComponentInChildren<TextMeshPro>(true));
-            }
-            finally { Plugin.ShowSubtitles.Value = true; }
+            Host.NewLevel();
+            Engine.Run(3.5f);
+            Assert.Single(played);
+            Assert.Null(Gruffy.GetComponentInChildren<TextMeshPro>(true));
         }
 
         [Fact]
@@ -229,21 +197,12 @@ namespace GruffyAICompanion.Tests
             Plugin.ColorIndex.Value = 99;
             Plugin.CopyPlayerCosmetics.Value = true;
             Plugin.HeadLight.Value = false;
-            try
-            {
-                Host.NewLevel();
-                Engine.Run(3f);
-                Assert.Contains(MetaManager.instance.colors, c => c.color == TintOf(Visual));
-                Transform hat = Visual.GetComponentsInChildren<Transform>(true).Single(t => t.name == "cosmetic_hat");
-                Assert.True(hat.gameObject.activeInHierarchy);
-                Assert.DoesNotContain(Gruffy.GetComponentsInChildren<Light>(true), l => l.name == "GruffyHeadLight");
-            }
-            finally
-            {
-                Plugin.ColorIndex.Value = -1;
-                Plugin.CopyPlayerCosmetics.Value = false;
-                Plugin.HeadLight.Value = true;
-            }
+            Host.NewLevel();
+            Engine.Run(3f);
+            Assert.Contains(MetaManager.instance.colors, c => c.color == TintOf(Visual));
+            Transform hat = Visual.GetComponentsInChildren<Transform>(true).Single(t => t.name == "cosmetic_hat");
+            Assert.True(hat.gameObject.activeInHierarchy);
+            Assert.DoesNotContain(Gruffy.GetComponentsInChildren<Light>(true), l => l.name == "GruffyHeadLight");
         }
 
         [Fact]

@@ -12,7 +12,7 @@ namespace GruffyAICompanion
     {
         /// <summary>
         /// Every size name, used for hero deliveries where the size setting does not apply. Sizes
-        /// are matched by searching the name in this text.
+        /// are matched by whole names of this comma list.
         /// </summary>
         private const string AllSizes = "Tiny,Small,Medium,Big,Wide,Tall,VeryTall";
 
@@ -1251,8 +1251,9 @@ namespace GruffyAICompanion
             {
                 return false;
             }
-            // Sizes match by a case-insensitive search for the size name in the comma list.
-            if (allowedSizes.IndexOf(valuable.volumeType.ToString(), StringComparison.OrdinalIgnoreCase) < 0)
+            // Sizes match whole names of the comma list, ignoring case and spaces around names.
+            if (!Array.Exists(allowedSizes.Split(','),
+                    size => string.Equals(size.Trim(), valuable.volumeType.ToString(), StringComparison.OrdinalIgnoreCase)))
             {
                 return false;
             }
@@ -1336,7 +1337,7 @@ namespace GruffyAICompanion
                         }
                         if (hero)
                         {
-                            HeroStatus("grabbed your head");
+                            HeroStatus("grabbed " + HeadName(carrier.Target.GetComponent<PlayerDeathHead>()) + " head");
                         }
                         return;
                     }

@@ -77,8 +77,8 @@ namespace GruffyAICompanion
                 }
             }
 
-            // Cleared before the null check, so with no source, or a parse that throws, every
-            // category stays empty and Pick returns null.
+            // Cleared before the null check, so with no source every category stays empty and Pick
+            // returns null. A file beside the DLL that fails to parse falls back to the embedded copy.
             Lines.Clear();
             if (json == null)
             {
@@ -103,6 +103,7 @@ namespace GruffyAICompanion
             catch (Exception e)
             {
                 Plugin.Log.LogError($"Failed to parse {source}: {e.Message}");
+                if (source != "built-in lines") Load(null);
             }
         }
 

@@ -79,6 +79,14 @@ namespace GruffyAICompanion.Tests
             Assert.True(Vector3.Distance(clockAt, clock.transform.position) < 0.05f);
             Assert.True(Vector3.Distance(bustAt, bust.transform.position) < 0.05f);
             Assert.True(painting.physGrabObject.impactDetector.inCart);
+
+            // A VeryTall-only list leaves the Tall mirror alone.
+            ValuableObject mirror = Valuable("Grand Mirror");
+            Vector3 mirrorAt = mirror.transform.position;
+            Plugin.CollectSizes.Value = "VeryTall";
+            PlayerAvatar.instance.Teleport(new Vector3(0f, 0f, 38f), 0f);
+            Engine.Run(60f);
+            Assert.True(Vector3.Distance(mirrorAt, mirror.transform.position) < 0.05f);
         }
 
         [Fact]

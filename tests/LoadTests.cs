@@ -115,6 +115,15 @@ namespace GruffyAICompanion.Tests
                 // Without a file beside the DLL the embedded copy serves.
                 GruffyLines.Load(Path.Combine(dir, "nowhere"));
                 Assert.Contains(Host.LogSince(mark), l => l.Contains("Loaded Gruffy's lines from built-in lines (23 categories)"));
+
+                // A file beside the DLL that fails to parse falls back to the embedded copy.
+                File.WriteAllText(Path.Combine(dir, "gruffy_speech.json"), "{\"Greeting\": [\"Hel");
+                mark = Host.Mark;
+                GruffyLines.Load(dir);
+                var broken = Host.LogSince(mark);
+                Assert.Contains(broken, l => l.Contains("Failed to parse"));
+                Assert.Contains(broken, l => l.Contains("Loaded Gruffy's lines from built-in lines (23 categories)"));
+                Assert.NotNull(GruffyLines.Pick(SpeechType.Greeting));
             }
             finally { GruffyLines.Load(Path.GetDirectoryName(typeof(Plugin).Assembly.Location)); }
         }

@@ -105,6 +105,37 @@ namespace Example
                     Keyboard.current.Press(Enum.Parse<Key>(w[1], true));
                     Engine.Frame();
                     break;
+                case "mouse":
+                    SemiFunc.MoveMouse(Number(w[1]), Number(w[2]));
+                    Engine.Frame();
+                    break;
+                case "scroll":
+                    SemiFunc.MoveMouse(0f, 0f, Number(w[1]));
+                    Engine.Frame();
+                    break;
+                case "grab":
+                    PhysGrabObject held = PlayerAvatar.instance.isDisabled ? null : PlayerAvatar.instance.physGrabber.Grab();
+                    Console.WriteLine(held != null ? $"The player grabbed {held.name}." : "Nothing to grab within 3 m.");
+                    break;
+                case "drop":
+                    PhysGrabObject dropped = PlayerAvatar.instance.physGrabber.grabbed;
+                    PlayerAvatar.instance.physGrabber.Release();
+                    Console.WriteLine(dropped != null ? $"The player dropped {dropped.name}." : "The player holds nothing.");
+                    break;
+                case "extract":
+                    string pointName = string.Join(" ", w, 1, w.Length - 1);
+                    ExtractionPoint point = Array.Find(UnityEngine.Object.FindObjectsOfType<ExtractionPoint>(),
+                        p => p.name.Equals(pointName, StringComparison.OrdinalIgnoreCase)
+                             || p.name.Equals("Extraction " + pointName, StringComparison.OrdinalIgnoreCase));
+                    if (point == null)
+                    {
+                        Console.WriteLine("! no extraction point named " + pointName);
+                        break;
+                    }
+                    point.OnClick();
+                    Engine.Frame();
+                    Console.WriteLine($"{point.name}: {point.currentState}, ${point.haulCurrent}/{point.haulGoal}");
+                    break;
                 case "walk":
                     PlayerAvatar.instance.WalkTo(new Vector3(Number(w[1]), 0f, Number(w[2])));
                     break;
@@ -156,7 +187,8 @@ namespace Example
                     break;
                 default:
                     Console.WriteLine("! unknown command: " + w[0] +
-                                      " (wait SECONDS, key NAME, chat on|off, menu main|lobby|escape, click TEXT, walk X Z, crouch on|off," +
+                                      " (wait SECONDS, key NAME, mouse DX DY, scroll N, chat on|off, menu main|lobby|escape, click TEXT," +
+                                      " walk X Z, crouch on|off, grab, drop, extract NAME," +
                                       " level level|shop|lobby, hurt N, die," +
                                       " monster KIND X Z [STATE], where, quit)");
                     break;

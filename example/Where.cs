@@ -10,6 +10,8 @@ namespace Example
         private static string F(float v) => v.ToString("0.0", CultureInfo.InvariantCulture);
         private static string P(Vector3 v) => $"({F(v.x)}, {F(v.y)}, {F(v.z)})";
 
+        private static string Held(PhysGrabObject grab) => grab != null && grab.playerGrabbing.Count > 0 ? ", held by the player" : "";
+
         private static bool FindNamed(Transform root, string name) =>
             Array.Exists(root.GetComponentsInChildren<Transform>(true), t => t.name == name);
 
@@ -23,9 +25,9 @@ namespace Example
                 foreach (ValuableObject v in ValuableDirector.instance.valuableList)
                     Console.WriteLine($"valuable {v.name} ({v.volumeType}, ${v.dollarValueCurrent}) at {P(v.transform.position)}" +
                                       $"{(v.physGrabObject.impactDetector.inCart ? ", in the cart" : "")}" +
-                                      $"{(v.roomVolumeCheck.inExtractionPoint ? ", in an extraction point" : "")}{(v.discovered ? "" : ", undiscovered")}");
+                                      $"{(v.roomVolumeCheck.inExtractionPoint ? ", in an extraction point" : "")}{(v.discovered ? "" : ", undiscovered")}{Held(v.physGrabObject)}");
             foreach (PhysGrabCart cart in UnityEngine.Object.FindObjectsOfType<PhysGrabCart>())
-                Console.WriteLine($"cart at {P(cart.transform.position)}: {cart.itemsInCartCount} items, ${cart.haulCurrent}");
+                Console.WriteLine($"cart at {P(cart.transform.position)}: {cart.itemsInCartCount} items, ${cart.haulCurrent}{Held(cart.physGrabObject)}");
             foreach (PhysGrabHinge hinge in UnityEngine.Object.FindObjectsOfType<PhysGrabHinge>())
                 Console.WriteLine($"{hinge.name}: {(hinge.closed ? "closed" : "open")}");
             foreach (ExtractionPoint point in UnityEngine.Object.FindObjectsOfType<ExtractionPoint>())
@@ -33,7 +35,7 @@ namespace Example
             foreach (PlayerDeathHead head in UnityEngine.Object.FindObjectsOfType<PlayerDeathHead>())
                 if (head.triggered)
                     Console.WriteLine($"{head.name} at {P(head.transform.position)}{(head.roomVolumeCheck.inExtractionPoint ? ", in an extraction point" : "")}" +
-                                      $"{(head.roomVolumeCheck.inTruck ? ", in the truck" : "")}");
+                                      $"{(head.roomVolumeCheck.inTruck ? ", in the truck" : "")}{Held(head.physGrabObject)}");
             if (EnemyDirector.instance != null)
                 foreach (EnemyParent parent in EnemyDirector.instance.enemiesSpawned)
                 {
@@ -43,10 +45,12 @@ namespace Example
                     Console.WriteLine($"monster {parent.enemyName} ({e.CurrentState}{own}) at {P(e.transform.position)}, health {e.Health.health}{(e.Health.dead ? ", dead" : "")}");
                 }
             SpectateCamera spectate = UnityEngine.Object.FindObjectOfType<SpectateCamera>();
-            if (spectate != null && spectate.spectating)
-                Console.WriteLine($"spectate camera: {spectate.currentState} at {P(spectate.transform.position)} looking along {P(spectate.transform.forward)}");
             // Our own Gruffy, or on a guest the host's one as a puppet.
             GameObject gruffy = GameObject.Find("Gruffy") ?? GameObject.Find("Gruffy (host's)");
+            Transform gruffyHead = gruffy != null ? Array.Find(gruffy.GetComponentsInChildren<Transform>(), t => t.name == "TTS") : null;
+            if (spectate != null && spectate.spectating)
+                Console.WriteLine($"spectate camera: {spectate.currentState} at {P(spectate.transform.position)} looking along {P(spectate.transform.forward)}" +
+                                  (gruffyHead != null ? $", {Vector3.Distance(spectate.transform.position, gruffyHead.position):0.00} m from Gruffy's head" : ""));
             if (gruffy == null)
             {
                 Console.WriteLine("no Gruffy");

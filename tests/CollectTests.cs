@@ -63,6 +63,31 @@ namespace GruffyAICompanion.Tests
         }
 
         [Fact]
+        public void HeLeavesWhatThePlayerHoldsAndLetsGoOfWhatThePlayerGrabsFromHim()
+        {
+            OnlyKeep("Gold Watch", "Jewelry Box");
+            ValuableObject watch = Valuable("Gold Watch"), box = Valuable("Jewelry Box");
+            watch.discovered = box.discovered = true;
+            PhysGrabber hands = PlayerAvatar.instance.physGrabber;
+            PlayerAvatar.instance.Teleport(watch.transform.position + new Vector3(-1.5f, 0f, 0f), 0f);
+            Assert.Same(watch.physGrabObject, hands.Grab());
+            Engine.Run(60f);
+            Assert.True(box.physGrabObject.impactDetector.inCart);
+            Assert.False(watch.physGrabObject.impactDetector.inCart);
+
+            hands.Release();
+            GruffyCarrier carrier = GruffyManager.Current.GetComponent<GruffyCarrier>();
+            for (int i = 0; i < 2400 && carrier.Target != watch.physGrabObject; i++) Engine.Frame();
+            Assert.Same(watch.physGrabObject, carrier.Target);
+            PlayerAvatar.instance.Teleport(watch.transform.position + new Vector3(-1f, -watch.transform.position.y, 0f), 0f);
+            Assert.Same(watch.physGrabObject, hands.Grab());
+            Engine.Run(1f);
+            Assert.False(carrier.IsCarrying);
+            Engine.Run(10f);
+            Assert.True(watch.physGrabObject.playerGrabbing.Count > 0 && !watch.physGrabObject.impactDetector.inCart);
+        }
+
+        [Fact]
         public void OnlyAllowedSizesWithinTheCollectRadiusAndNotAlreadyInTheCartAreTaken()
         {
             foreach (ValuableObject v in ValuableDirector.instance.valuableList) v.discovered = true;

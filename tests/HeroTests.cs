@@ -58,12 +58,19 @@ namespace GruffyAICompanion.Tests
             Assert.True(Vector3.Angle(camera.transform.forward, -offset) < 10f);
 
             // The mouse turns it round him.
-            SemiFunc.hostMouseX = 30f;
-            Engine.Run(0.5f);
-            SemiFunc.hostMouseX = 0f;
-            Engine.Run(1f);
+            SemiFunc.MoveMouse(60f, 0f);
+            Engine.Run(1.5f);
             Vector3 turned = camera.transform.position - GruffyManager.Current.SpectateTarget.position;
             Assert.True(Vector3.Angle(new Vector3(offset.x, 0f, offset.z), new Vector3(turned.x, 0f, turned.z)) > 20f);
+
+            // Jump switches to the head's view, and again back to him.
+            Host.Press(UnityEngine.InputSystem.Key.Space);
+            Assert.Equal(SpectateCamera.State.Head, camera.currentState);
+            Engine.Run(0.5f);
+            Host.Press(UnityEngine.InputSystem.Key.Space);
+            Engine.Run(1f);
+            Assert.Equal(SpectateCamera.State.Normal, camera.currentState);
+            Assert.InRange((camera.transform.position - GruffyManager.Current.SpectateTarget.position).magnitude, 0.4f, 6f);
         }
 
         [Fact]
@@ -75,25 +82,18 @@ namespace GruffyAICompanion.Tests
             SpectateCamera camera = Object.FindObjectOfType<SpectateCamera>();
             Vector3 Offset() => camera.transform.position - GruffyManager.Current.SpectateTarget.position;
 
-            SemiFunc.hostMouseY = -1000f;
-            SemiFunc.hostScrollY = 100000f;
-            Engine.Frame();
-            SemiFunc.hostMouseY = SemiFunc.hostScrollY = 0f;
+            SemiFunc.MoveMouse(0f, -1000f, 100000f);
             Engine.Run(1.5f);
             Vector3 close = Offset();
             Assert.InRange((float)System.Math.Asin(close.y / close.magnitude) * Mathf.Rad2Deg, 65f, 71f);
             Assert.InRange(close.magnitude, 0.4f, 1.6f);
 
-            SemiFunc.hostMouseY = 1000f;
-            SemiFunc.hostScrollY = -100000f;
+            SemiFunc.MoveMouse(0f, 1000f, -100000f);
             Engine.Frame();
-            SemiFunc.hostMouseY = SemiFunc.hostScrollY = 0f;
             bool pulledIn = false;
             for (int turn = 0; turn < 12; turn++)
             {
-                SemiFunc.hostMouseX = 20f;
-                Engine.Frame();
-                SemiFunc.hostMouseX = 0f;
+                SemiFunc.MoveMouse(20f, 0f);
                 Engine.Run(1.5f);
                 Vector3 far = Offset();
                 Vector3 target = GruffyManager.Current.SpectateTarget.position;

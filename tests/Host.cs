@@ -46,8 +46,6 @@ namespace GruffyAICompanion.Tests
             if (ChatManager.instance != null) ChatManager.instance.chatActive = false;
             // The confirm-button mod is loaded, but only the tests of it make a met goal wait for its button.
             ExtractionPoint.HoldCashOut = null;
-            SemiFunc.hostMouseX = SemiFunc.hostMouseY = SemiFunc.hostScrollY = 0f;
-            SemiFunc.hostJump = false;
             Photon.Pun.PhotonNetwork.LeaveRoom();
             HostGame.LoadLevel(kind);
             Engine.Frame();

@@ -5,7 +5,7 @@ using UnityEngine;
 
 /// <summary>
 /// The camera while the local player is dead: it takes the main camera, waits 3 s on the death (StateDeath), then
-/// orbits the player's own head (StateNormal) until jump switches to the head's view (StateHead).
+/// orbits the player's own head (StateNormal) until jump switches to the head's view (StateHead) and back.
 /// </summary>
 public class SpectateCamera : MonoBehaviour
 {
@@ -97,6 +97,11 @@ public class SpectateCamera : MonoBehaviour
     {
         PlayerDeathHead head = PlayerController.instance.playerAvatarScript.playerDeathHead;
         stateImpulse = false;
+        if (!headOverride && SemiFunc.InputDown(InputKey.Jump))
+        {
+            UpdateState(State.Normal);
+            return;
+        }
         head.SpectatedSet(true);
         transform.SetPositionAndRotation(head.transform.position + Vector3.up * 0.2f, head.transform.rotation);
     }

@@ -1,5 +1,6 @@
 // Stand-in for the host game's grabbable physics objects: PhysGrabObject with its timed overrides (zero gravity,
-// indestructible, material) and Teleport; the impact detector that knows whether its object lies in a cart; carts
+// indestructible, material) and Teleport; the player's grab beam, which the host uses to grab and drop; the impact
+// detector that knows whether its object lies in a cart; carts
 // that count and carry what lies in their loading box; hinged doors and lids that read closed near their rest pose;
 // and valuables that the player discovers by coming near and that break on hard impacts unless indestructible.
 using System.Collections.Generic;
@@ -63,9 +64,59 @@ public class PhysGrabObjectImpactDetector : MonoBehaviour
     public PhysGrabCart cart;
 }
 
+/// <summary>
+/// The player's grab beam: the host grabs the nearest grabbable object within 3 m of the player, which is then in
+/// its playerGrabbing list and carried in front of the player until the host drops it (or the player dies).
+/// </summary>
 public class PhysGrabber : MonoBehaviour
 {
+    public const float Reach = 3f;
+
     public PhysGrabBeam physGrabBeamComponent;
+    public PhysGrabObject grabbed;
+
+    private PlayerAvatar Player => GetComponentInParent<PlayerAvatar>();
+
+    /// <summary>Host entry: grabs the nearest grabbable object in reach (not a hinged door or lid); null when none is.</summary>
+    public PhysGrabObject Grab()
+    {
+        Release();
+        Vector3 from = Player.transform.position;
+        float best = Reach;
+        foreach (PhysGrabObject grab in FindObjectsOfType<PhysGrabObject>())
+        {
+            if (grab.rb == null || grab.rb.isKinematic || grab.dead || grab.GetComponent<PhysGrabHinge>() != null) continue;
+            Vector3 to = grab.rb.worldCenterOfMass - from;
+            to.y = 0f;
+            if (to.magnitude > best) continue;
+            best = to.magnitude;
+            grabbed = grab;
+        }
+        if (grabbed != null) grabbed.playerGrabbing.Add(this);
+        return grabbed;
+    }
+
+    /// <summary>Host entry: lets the held object go where it is.</summary>
+    public void Release()
+    {
+        if (grabbed != null) grabbed.playerGrabbing.Remove(this);
+        grabbed = null;
+    }
+
+    // A held object is pulled to a point in front of the player, at chest height, below the speed that breaks
+    // valuables; a cart stays on its wheels.
+    private void FixedUpdate()
+    {
+        if (grabbed == null) return;
+        if (Player.isDisabled || !grabbed.gameObject.activeInHierarchy) { Release(); return; }
+        bool cart = grabbed.GetComponent<PhysGrabCart>() != null;
+        Transform player = Player.transform;
+        Vector3 error = player.position + player.forward * (cart ? 1.5f : 1f) + Vector3.up - grabbed.rb.worldCenterOfMass;
+        Vector3 velocity = Vector3.ClampMagnitude(error * 10f, 4f);
+        if (cart) velocity.y = grabbed.rb.velocity.y;
+        else grabbed.OverrideZeroGravity(0.1f);
+        grabbed.rb.velocity = velocity;
+    }
 }
 
 public class PhysGrabBeam : MonoBehaviour

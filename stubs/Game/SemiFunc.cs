@@ -135,14 +135,25 @@ public static class SemiFunc
     public static void LightManagerSetCullTargetTransform(Transform target) => lightCullTarget = target;
     public static void UIShowSpectate() => spectateUiFrame = Time.frameCount;
 
-    /// <summary>Host entries: the mouse movement, scroll and jump key the player gives this frame.</summary>
-    public static float hostMouseX, hostMouseY, hostScrollY;
-    public static bool hostJump;
+    private static float mouseX, mouseY, scrollY;
+    private static int mouseFrame = -1;
 
-    public static float InputMouseX() => hostMouseX;
-    public static float InputMouseY() => hostMouseY;
-    public static float InputScrollY() => hostScrollY;
-    public static bool InputDown(InputKey key) => key == InputKey.Jump && hostJump;
+    /// <summary>Host entry: the player's mouse movement and scroll during the next frame only.</summary>
+    public static void MoveMouse(float x, float y, float scroll = 0f)
+    {
+        mouseX = x;
+        mouseY = y;
+        scrollY = scroll;
+        mouseFrame = Time.frameCount + 1;
+    }
+
+    public static float InputMouseX() => Time.frameCount == mouseFrame ? mouseX : 0f;
+    public static float InputMouseY() => Time.frameCount == mouseFrame ? mouseY : 0f;
+    public static float InputScrollY() => Time.frameCount == mouseFrame ? scrollY : 0f;
+
+    /// <summary>The game's binding of jump is the Space key.</summary>
+    public static bool InputDown(InputKey key) =>
+        key == InputKey.Jump && UnityEngine.InputSystem.Keyboard.current[UnityEngine.InputSystem.Key.Space].wasPressedThisFrame;
 
     public static int LayerMaskGetVisionObstruct() => LayerMask.GetMask("Default", "PhysGrabObjectHinge");
 }

@@ -1,8 +1,8 @@
 // Stand-in for the host game's grabbable physics objects: PhysGrabObject with its timed overrides (zero gravity,
 // indestructible, material) and Teleport; the player's grab beam, which the host uses to grab and drop; the impact
-// detector that knows whether its object lies in a cart; carts
-// that count and carry what lies in their loading box; hinged doors and lids that read closed near their rest pose;
-// and valuables that the player discovers by coming near and that break on hard impacts unless indestructible.
+// detector that knows whether its object lies in a cart; carts that count and carry what lies in their loading box;
+// hinged doors and lids that read closed near their rest pose; and valuables that the player discovers by coming
+// near and that break on hard impacts unless indestructible.
 using System.Collections.Generic;
 using UnityEngine;
 

@@ -29,8 +29,31 @@ namespace Example
                 plugins.Add(typeof(com.github.zehsteam.ExtractionPointConfirmButton.ConfirmButtonPlugin));
             plugins.Add(typeof(GruffyAICompanion.Plugin));
             int host = Array.IndexOf(args, "--host"), join = Array.IndexOf(args, "--join");
-            if (host >= 0) Photon.Pun.PhotonNetwork.HostRoom(int.Parse(args[host + 1]));
-            else if (join >= 0) Photon.Pun.PhotonNetwork.JoinRoom(int.Parse(args[join + 1]));
+            int flag = host >= 0 ? host : join;
+            if (flag >= 0)
+            {
+                // A failed host or join is one plain line and exit code 1.
+                if (flag + 1 >= args.Length || !int.TryParse(args[flag + 1], out int port) || port < 1 || port > 65535)
+                {
+                    Console.WriteLine($"{args[flag]} needs a port number (1 to 65535).");
+                    return 1;
+                }
+                try
+                {
+                    if (host >= 0) Photon.Pun.PhotonNetwork.HostRoom(port);
+                    else Photon.Pun.PhotonNetwork.JoinRoom(port);
+                }
+                catch (System.Net.Sockets.SocketException e)
+                {
+                    Console.WriteLine(host >= 0 ? $"Can't host on port {port}: {e.Message}." : $"Nobody hosts on port {port}.");
+                    return 1;
+                }
+                catch (System.IO.IOException)
+                {
+                    Console.WriteLine($"Port {port} answered, but no room welcomed this player within 10 s.");
+                    return 1;
+                }
+            }
             if (Photon.Pun.PhotonNetwork.InRoom)
                 Console.WriteLine($"In the room as player {Photon.Pun.PhotonNetwork.LocalActor}" +
                                   $"{(Photon.Pun.PhotonNetwork.IsMasterClient ? " (host)" : "")}.");

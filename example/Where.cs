@@ -35,7 +35,7 @@ namespace Example
             foreach (PlayerDeathHead head in UnityEngine.Object.FindObjectsOfType<PlayerDeathHead>())
                 if (head.triggered)
                     Console.WriteLine($"{head.name} at {P(head.transform.position)}{(head.roomVolumeCheck.inExtractionPoint ? ", in an extraction point" : "")}" +
-                                      $"{(head.roomVolumeCheck.inTruck ? ", in the truck" : "")}{Held(head.physGrabObject)}");
+                                      $"{(head.roomVolumeCheck.inTruck ? ", in the truck" : "")}{Held(head.physGrabObject)}, eyes {head.eyeColor}");
             if (EnemyDirector.instance != null)
                 foreach (EnemyParent parent in EnemyDirector.instance.enemiesSpawned)
                 {

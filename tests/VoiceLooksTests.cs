@@ -44,9 +44,11 @@ namespace GruffyAICompanion.Tests
         [Fact]
         public void HisGreetingIsSpokenThroughACopyOfTheGameVoiceAndShownAsAFadingSubtitle()
         {
+            Plugin.VoiceVolume.Value = 0.3f;
             Engine.Run(3.3f);
             var greeting = played.Single();
             Assert.Equal("Gruffy Voice", greeting.voice.name);
+            Assert.Equal(0.3f, greeting.voice.GetComponent<AudioSource>().volume, 3);
             Assert.NotSame(Resources.Load<GameObject>("Voice").GetComponent<PlayerVoiceChat>().TTSprefab, greeting.voice.gameObject);
             Assert.Equal(150, greeting.pitch);
             Assert.Equal(14, greeting.ms);

@@ -65,7 +65,8 @@ public class Sound
 
 /// <summary>
 /// The game's text-to-speech voice: TTSSpeakNow has each of its Speech voices say the text (even while this
-/// component is disabled) and plays it, which the stand-in shows by printing the line with the voice's pitch.
+/// component is disabled) and plays it, which the stand-in shows by printing the line with the voice's pitch, speed
+/// and the volume of its audio source.
 /// </summary>
 public class TTSVoice : MonoBehaviour
 {
@@ -79,7 +80,9 @@ public class TTSVoice : MonoBehaviour
         foreach (Speech voice in voices)
             if (voice != null) voice.Speak(text);
         Speech main = voices[0];
-        System.Console.WriteLine($"[voice {main.voiceBaseFrequency} Hz, {main.msPerSpeechFrame} ms/frame] {name}: \"{text}\"");
+        AudioSource source = GetComponent<AudioSource>();
+        System.Console.WriteLine($"[voice {main.voiceBaseFrequency} Hz, {main.msPerSpeechFrame} ms/frame, volume " +
+                                 $"{(source != null ? source.volume : 0f):0.00}] {name}: \"{text}\"");
         Played?.Invoke(this, text, main.voiceBaseFrequency, main.msPerSpeechFrame);
     }
 }

@@ -36,10 +36,32 @@ public class EnemyDirector : MonoBehaviour
 
     /// <summary>
     /// Host entry: a monster of a kind (plain, gnome, duck, tricycle, elsa, birthdayboy, hearthugger) at the point, in
-    /// a state: an EnemyState name, or that kind's own state name (a chasing, attacking or angry one makes it chase).
+    /// a state: that kind's own state name, looked up first (a chasing, attacking or angry one makes it chase), or else
+    /// an EnemyState name. An unknown kind or state builds nothing.
     /// </summary>
     public EnemyParent Spawn(string kind, Vector3 at, string state = null)
     {
+        // The kind and the state are checked before anything is built; the kind's own states are looked up first.
+        System.Type kindType;
+        switch (kind)
+        {
+            case "gnome": kindType = typeof(EnemyGnome); break;
+            case "duck": kindType = typeof(EnemyDuck); break;
+            case "tricycle": kindType = typeof(EnemyTricycle); break;
+            case "elsa": kindType = typeof(EnemyElsa); break;
+            case "birthdayboy": kindType = typeof(EnemyBirthdayBoy); break;
+            case "hearthugger": kindType = typeof(EnemyHeartHugger); break;
+            case "plain": kindType = null; break;
+            default: throw new System.ArgumentException("unknown monster kind " + kind);
+        }
+        System.Reflection.FieldInfo kindStateField = kindType?.GetField("currentState");
+        object kindState = null;
+        EnemyState generic = EnemyState.Roam;
+        if (!string.IsNullOrEmpty(state)
+            && (kindStateField == null || !System.Enum.TryParse(kindStateField.FieldType, state, true, out kindState))
+            && !System.Enum.TryParse(state, true, out generic))
+            throw new System.ArgumentException($"no state {state} for a {kind}");
+
         var root = new GameObject("Enemy - " + kind);
         root.SetActive(false);
         root.transform.SetParent(transform, false);
@@ -85,28 +107,14 @@ public class EnemyDirector : MonoBehaviour
             hurt.enemyHost = enemy;
             enemy.attack = hurt.gameObject;
         }
-        MonoBehaviour kindPart = null;
-        switch (kind)
+        Component kindPart = kindType != null ? go.AddComponent(kindType) : null;
+        if (kindPart is EnemyGnome gnomePart) gnomePart.enemy = enemy;
+        enemy.CurrentState = generic;
+        if (kindState != null)
         {
-            case "gnome": kindPart = go.AddComponent<EnemyGnome>(); ((EnemyGnome)kindPart).enemy = enemy; break;
-            case "duck": kindPart = go.AddComponent<EnemyDuck>(); break;
-            case "tricycle": kindPart = go.AddComponent<EnemyTricycle>(); break;
-            case "elsa": kindPart = go.AddComponent<EnemyElsa>(); break;
-            case "birthdayboy": kindPart = go.AddComponent<EnemyBirthdayBoy>(); break;
-            case "hearthugger": kindPart = go.AddComponent<EnemyHeartHugger>(); break;
-            case "plain": break;
-            default: throw new System.ArgumentException("unknown monster kind " + kind);
-        }
-        enemy.CurrentState = EnemyState.Roam;
-        if (!string.IsNullOrEmpty(state))
-        {
-            if (System.Enum.TryParse(state, true, out EnemyState generic)) enemy.CurrentState = generic;
-            else if (kindPart != null && enemy.SetKindState(kindPart, state))
-            {
-                if (System.Text.RegularExpressions.Regex.IsMatch(state, "Chase|Attack|Angry|Aggro|Big|Notice|Seek|Lure|Chomp"))
-                    enemy.CurrentState = EnemyState.Chase;
-            }
-            else throw new System.ArgumentException($"no state {state} for a {kind}");
+            kindStateField.SetValue(kindPart, kindState);
+            if (System.Text.RegularExpressions.Regex.IsMatch(kindState.ToString(), "Chase|Attack|Angry|Aggro|Big|Notice|Seek|Lure|Chomp"))
+                enemy.CurrentState = EnemyState.Chase;
         }
         parent.Spawned = true;
         enemiesSpawned.Add(parent);
@@ -181,14 +189,6 @@ public class Enemy : MonoBehaviour
         }
         CurrentState = EnemyState.Stunned;
         stateTimer = Mathf.Max(stateTimer, time);
-    }
-
-    internal bool SetKindState(MonoBehaviour kind, string state)
-    {
-        System.Reflection.FieldInfo field = kind.GetType().GetField("currentState");
-        if (field == null || !System.Enum.IsDefined(field.FieldType, state)) return false;
-        field.SetValue(kind, System.Enum.Parse(field.FieldType, state));
-        return true;
     }
 
     private void Update()

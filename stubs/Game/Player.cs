@@ -182,7 +182,8 @@ public class PlayerHealth : MonoBehaviour
 
 /// <summary>
 /// A player's death head: parked out of the world while the player lives; dropped (triggered) as a grabbable head
-/// when they die. It sets itself up shortly after it wakes.
+/// when they die. It sets itself up (its player's colour in its eyes) shortly after it wakes, and lights its eyes again
+/// when it comes into an extraction point or the truck.
 /// </summary>
 public class PlayerDeathHead : MonoBehaviour
 {
@@ -202,6 +203,7 @@ public class PlayerDeathHead : MonoBehaviour
     public Vector3 triggeredPosition;
     public Quaternion triggeredRotation;
     [System.NonSerialized] private float setupTimer;
+    [System.NonSerialized] private bool wasInZone;
 
     internal static PlayerDeathHead Build(PlayerAvatar avatar)
     {
@@ -235,6 +237,10 @@ public class PlayerDeathHead : MonoBehaviour
             }
         }
         inExtractionPoint = triggered && roomVolumeCheck != null && roomVolumeCheck.inExtractionPoint;
+        // Coming into an extraction point or the truck lights its eyes in its player's colour.
+        bool inZone = inExtractionPoint || (triggered && roomVolumeCheck != null && roomVolumeCheck.inTruck);
+        if (inZone && !wasInZone) eyeColor = SemiFunc.PlayerGetColorMain(playerAvatar);
+        wasInZone = inZone;
     }
 
     /// <summary>Drops the head, live and grabbable, at its triggered pose.</summary>

@@ -1,7 +1,7 @@
 // Stand-in for the speech synthesiser of the host game's text-to-speech voice. Speak makes it talk for as long as
 // the text takes at its msPerSpeechFrame (six speech frames a letter), at its voiceBaseFrequency; while it talks,
 // isTalking() is true and getCurrentLoudness() follows the letter being spoken (vowels loud, consonants softer,
-// nothing between words).
+// nothing between words), and the audio source beside it is playing.
 using UnityEngine;
 
 namespace Strobotnik.Klattersynth
@@ -26,12 +26,21 @@ namespace Strobotnik.Klattersynth
         {
             speaking = text ?? "";
             elapsed = 0f;
+            Playing();
         }
 
         private void Update()
         {
             if (speaking.Length > 0) elapsed += Time.deltaTime;
             if (elapsed >= Duration(speaking)) speaking = "";
+            Playing();
+        }
+
+        // The voice's audio source plays while it talks.
+        private void Playing()
+        {
+            AudioSource source = GetComponent<AudioSource>();
+            if (source != null) source.isPlaying = isTalking();
         }
 
         public bool isTalking() => speaking.Length > 0;

@@ -91,9 +91,15 @@ namespace Photon.Pun
                         PlayerJoined?.Invoke(m.actor);
                         break;
                     case Transport.Kind.Left:
-                        Actors.Remove(m.actor);
-                        CurrentRoom.PlayerCount = Actors.Count;
-                        PlayerLeft?.Invoke(m.actor);
+                        // The relay runs in the host's process: when the host leaves, a guest is left alone in the
+                        // room, and the master role passes to it as the library hands it to a player still there.
+                        foreach (int gone in m.actor == MasterActor ? Actors.FindAll(a => a != LocalActor) : new List<int> { m.actor })
+                        {
+                            Actors.Remove(gone);
+                            CurrentRoom.PlayerCount = Actors.Count;
+                            PlayerLeft?.Invoke(gone);
+                        }
+                        if (!Actors.Contains(MasterActor)) MasterActor = LocalActor;
                         break;
                     case Transport.Kind.Event:
                         NetworkingClient.Deliver(new EventData { Code = m.code, CustomData = m.data, Sender = m.actor });

@@ -57,9 +57,20 @@ namespace Photon.Pun
             client.Connect(Resolve(address), port);
             var t = new Transport { server = new Peer { actor = 1, client = client, writer = new BinaryWriter(client.GetStream()) } };
             var reader = new BinaryReader(client.GetStream());
-            Message welcome = ReadMessage(reader);
-            actor = welcome.actor;
-            actors = (int[])welcome.data;
+            // A port that accepts but never welcomes is given up after 10 s (an IOException).
+            client.ReceiveTimeout = 10000;
+            try
+            {
+                Message welcome = ReadMessage(reader);
+                actor = welcome.actor;
+                actors = (int[])welcome.data;
+            }
+            catch
+            {
+                client.Close();
+                throw;
+            }
+            client.ReceiveTimeout = 0;
             new Thread(() => t.ReadLoop(t.server, reader)) { IsBackground = true, Name = "Room guest" }.Start();
             return t;
         }
@@ -110,14 +121,14 @@ namespace Photon.Pun
                 catch (SocketException) { return; }
                 catch (ObjectDisposedException) { return; }
                 var peer = new Peer { actor = nextActor++, client = client, writer = new BinaryWriter(client.GetStream()) };
-                int[] actors;
+                // The welcome goes out before the peer is added, so no broadcast reaches it first.
                 lock (peers)
                 {
-                    actors = new[] { 1 }.Concat(peers.Select(p => p.actor)).Concat(new[] { peer.actor }).ToArray();
+                    int[] actors = new[] { 1 }.Concat(peers.Select(p => p.actor)).Concat(new[] { peer.actor }).ToArray();
+                    Write(peer, new Message { kind = Kind.Welcome, actor = peer.actor, data = actors });
                     foreach (Peer p in peers) Write(p, new Message { kind = Kind.Joined, actor = peer.actor });
                     peers.Add(peer);
                 }
-                Write(peer, new Message { kind = Kind.Welcome, actor = peer.actor, data = actors });
                 inbox.Enqueue(new Message { kind = Kind.Joined, actor = peer.actor });
                 new Thread(() => ReadLoop(peer, new BinaryReader(client.GetStream()))) { IsBackground = true, Name = "Room peer" }.Start();
             }

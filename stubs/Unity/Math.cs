@@ -357,9 +357,8 @@ namespace UnityEngine
 
     public static class Random
     {
-        private static System.Random rng = new System.Random(12345);
-        /// <summary>Host entry: seeds the generator, as Unity's Random.InitState does.</summary>
-        public static void InitState(int seed) => rng = new System.Random(seed);
+        // Seeded anew at each start, as Unity does.
+        private static readonly System.Random rng = new System.Random();
         public static float value => (float)rng.NextDouble();
         public static float Range(float min, float max) => min + (float)rng.NextDouble() * (max - min);
         public static int Range(int min, int max) => max <= min ? min : rng.Next(min, max);

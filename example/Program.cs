@@ -137,8 +137,8 @@ namespace Example
                     Engine.Frame();
                     break;
                 case "grab":
-                    PhysGrabObject held = PlayerAvatar.instance.isDisabled ? null : PlayerAvatar.instance.physGrabber.Grab();
-                    Console.WriteLine(held != null ? $"The player grabbed {held.name}." : "Nothing to grab within 3 m.");
+                    PhysGrabObject held = PlayerAvatar.instance.physGrabber.Grab();
+                    Console.WriteLine(held != null ? $"The player grabbed {held.name}." : $"Nothing to grab within {PhysGrabber.Reach} m.");
                     break;
                 case "drop":
                     PhysGrabObject dropped = PlayerAvatar.instance.physGrabber.grabbed;

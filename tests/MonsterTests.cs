@@ -37,7 +37,12 @@ namespace GruffyAICompanion.Tests
         }
 
         // The player stands well away, so attacks on him don't reach the player.
-        private static void PlayerAway() => PlayerAvatar.instance.Teleport(new Vector3(0f, 0f, 25f), 0f);
+        // The player out of the way, and a monster standing far off whose attack boxes the tests put on him.
+        private static Enemy FarMonsterWithThePlayerAway()
+        {
+            PlayerAvatar.instance.Teleport(new Vector3(0f, 0f, 25f), 0f);
+            return Standing("plain", new Vector3(-10f, 0f, 12f));
+        }
 
         // An attack box of the monster's, on him.
         private static HurtCollider AttackOnHim(Enemy host, int damage, bool kill = false)
@@ -199,8 +204,7 @@ namespace GruffyAICompanion.Tests
         public void HitsAreScaledWithAtLeastOneAndFollowedByInvulnerability()
         {
             Engine.Run(6f);
-            PlayerAway();
-            Enemy host = Standing("plain", new Vector3(-10f, 0f, 12f));
+            Enemy host = FarMonsterWithThePlayerAway();
             Plugin.FleeFromEnemies.Value = false;
             int mark = Host.Mark;
             HurtCollider hurt = AttackOnHim(host, 1);
@@ -225,8 +229,7 @@ namespace GruffyAICompanion.Tests
         public void HeCantBeHurtInHisFirstFiveSeconds()
         {
             Engine.Run(2.2f);
-            PlayerAway();
-            Enemy host = Standing("plain", new Vector3(-10f, 0f, 12f));
+            Enemy host = FarMonsterWithThePlayerAway();
             int mark = Host.Mark;
             HurtCollider hurt = AttackOnHim(host, 30);
             RunUnder(hurt, 4f);
@@ -239,8 +242,7 @@ namespace GruffyAICompanion.Tests
         public void AfterEveryExtractionHisHeadInTheTruckRevivesHimAtFullHealthAfterTwoSeconds()
         {
             Engine.Run(6f);
-            PlayerAway();
-            Enemy host = Standing("plain", new Vector3(-10f, 0f, 12f));
+            Enemy host = FarMonsterWithThePlayerAway();
             Plugin.FleeFromEnemies.Value = false;
             HurtCollider hurt = AttackOnHim(host, 100, kill: true);
             RunUnder(hurt, 2f);

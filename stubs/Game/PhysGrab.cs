@@ -77,10 +77,14 @@ public class PhysGrabber : MonoBehaviour
 
     private PlayerAvatar Player => GetComponentInParent<PlayerAvatar>();
 
-    /// <summary>Host entry: grabs the nearest grabbable object in reach (not a hinged door or lid); null when none is.</summary>
+    /// <summary>
+    /// Host entry: grabs the nearest grabbable object in reach (not a hinged door or lid); null when none is or the
+    /// player is dead.
+    /// </summary>
     public PhysGrabObject Grab()
     {
         Release();
+        if (Player.isDisabled) return null;
         Vector3 from = Player.transform.position;
         float best = Reach;
         foreach (PhysGrabObject grab in FindObjectsOfType<PhysGrabObject>())

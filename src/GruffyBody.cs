@@ -218,8 +218,9 @@ internal class GruffyBody : MonoBehaviour
         Destroy(holder);
         rig.Activate();
         Visual = clone.transform;
-        // Starting previousYaw equal to yaw makes the first frame's turn step zero.
-        yaw = previousYaw = transform.eulerAngles.y;
+        // Starting previousYaw and previousTargetYaw equal to yaw makes the first frame's turn
+        // step and turn difference zero.
+        yaw = previousYaw = previousTargetYaw = transform.eulerAngles.y;
         // The fallback sits 1.5 up in the visual's local space, so it scales with the copied
         // model.
         if (HeadPoint == null)

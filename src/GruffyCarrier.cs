@@ -48,7 +48,8 @@ internal class GruffyCarrier : MonoBehaviour
     internal void SetRemoteBeam(Vector3? point)
     {
         remoteBeam = point;
-        if (beam != null) beam.enabled = point.HasValue;
+        // Clearing the remote point keeps the beam of a carry, tow, yank or hinge pull.
+        if (beam != null) beam.enabled = IsBeamActive;
     }
 
     internal bool IsYanking => yankBody != null;

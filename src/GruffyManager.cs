@@ -110,6 +110,8 @@ namespace GruffyAICompanion
 
         private void Update()
         {
+            // Unscaled time keeps the throttle running every frame, also while the game is paused.
+            errorLogCooldown -= Time.unscaledDeltaTime;
             try
             {
                 HandleHotkey();
@@ -118,10 +120,8 @@ namespace GruffyAICompanion
             }
             catch (Exception e)
             {
-                // Unscaled time keeps the throttle running while the game is paused, and at most
-                // one error is logged per 5 seconds. An exception in HandleHotkey skips both ticks
-                // for that frame.
-                errorLogCooldown -= Time.unscaledDeltaTime;
+                // At most one error is logged per 5 seconds. An exception in HandleHotkey skips
+                // both ticks for that frame.
                 if (errorLogCooldown <= 0f)
                 {
                     errorLogCooldown = 5f;

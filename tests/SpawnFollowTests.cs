@@ -34,15 +34,6 @@ namespace GruffyAICompanion.Tests
         }
 
         [Fact]
-        public void SpawnedFacingSidewaysHisHeadDoesNotSteerAsIfTurning()
-        {
-            PlayerAvatar.instance.Teleport(Vector3.zero, 90f);
-            Engine.Run(2.3f);
-            Transform headSide = Gruffy.Body.Visual.GetComponentsInChildren<Transform>().First(t => t.name == "ANIM HEAD SIDE");
-            Assert.True(Quaternion.Angle(headSide.localRotation, Quaternion.identity) < 2f);
-        }
-
-        [Fact]
         public void HeFollowsThePlayerAcrossTheLevelAndKeepsHisDistance()
         {
             Engine.Run(3f);

@@ -40,7 +40,7 @@ namespace GruffyAICompanion
         private static int PickAgentType(Vector3 near)
         {
             int chosen = -1;
-            float lightRadius = float.MaxValue;
+            float smallestRadius = float.MaxValue;
 
             // Inactive agents count too. On a tie the first type found is kept, since only a
             // strictly smaller radius replaces it.
@@ -51,9 +51,9 @@ namespace GruffyAICompanion
                 if (!NavMesh.SamplePosition(near, out _, 4f, probe)) continue;
 
                 float radius = NavMesh.GetSettingsByID(id).agentRadius;
-                if (radius < lightRadius)
+                if (radius < smallestRadius)
                 {
-                    lightRadius = radius;
+                    smallestRadius = radius;
                     chosen = id;
                 }
             }

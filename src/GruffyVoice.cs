@@ -118,9 +118,9 @@ namespace GruffyAICompanion
                 }
 
                 // Flag the low-pass logic to fetch its references before the voice wakes up.
-                var loBox = voiceObj.GetComponent<AudioLowPassLogic>();
+                var lowPass = voiceObj.GetComponent<AudioLowPassLogic>();
                 // Fetch is set before reparenting, because the reparent is what wakes the voice.
-                if (loBox != null) loBox.Fetch = true;
+                if (lowPass != null) lowPass.Fetch = true;
 
                 // Moving the copy out of the holder here is what lets it survive the holder's
                 // destruction in finally.
@@ -128,10 +128,10 @@ namespace GruffyAICompanion
                 voiceObj.transform.localPosition = Vector3.zero;
                 voiceObj.transform.localRotation = Quaternion.identity;
 
-                if (loBox != null)
+                if (lowPass != null)
                 {
                     // Wire the game's own low-pass rig so Gruffy can sound muffled like other voices.
-                    try { loBox.Setup(); }
+                    try { lowPass.Setup(); }
                     catch (Exception e) { Plugin.Debug("Low-pass setup skipped: " + e.Message); }
                 }
             }

@@ -354,7 +354,7 @@ namespace GruffyAICompanion
                     ? towTarget.handlePoint.position
                     : towTarget.transform.position;
                 HeroStatus("going back for the cart");
-                GoTo(ringSide, LookAroundTime);
+                GoTo(ringSide, 2.5f);
                 sprinting = NoY(ringSide - nav.Position).magnitude > 6f;
                 // Measured from 1 m above his feet to the handle.
                 if (Vector3.Distance(nav.Position + Vector3.up * 1f, ringSide) < 2.6f)
@@ -482,7 +482,7 @@ namespace GruffyAICompanion
             Vector3 navSpot;
             // Tries 3 m behind the player within 2.5 m first, then the player's own spot within 4
             // m.
-            if (!nav.Sample(behind, LookAroundTime, out navSpot) && !nav.Sample(playerPos, 4f, out navSpot))
+            if (!nav.Sample(behind, 2.5f, out navSpot) && !nav.Sample(playerPos, 4f, out navSpot))
             {
                 error = "no navmesh near the player to stand on";
                 return false;
@@ -1002,7 +1002,7 @@ namespace GruffyAICompanion
         /// Searches deadHeads as last filled by DeadHeads. Returns null when no head passes
         /// needsWork.
         /// </summary>
-        private PlayerDeathHead NearestHead(System.Func<PlayerDeathHead, bool> needsWork, Vector3 from)
+        private PlayerDeathHead NearestHead(Func<PlayerDeathHead, bool> needsWork, Vector3 from)
         {
             PlayerDeathHead best = null;
             float bestDistance = float.MaxValue;
@@ -1176,8 +1176,6 @@ namespace GruffyAICompanion
             seekValuable = valuable;
             delivery = where;
             SetState(State.Seek);
-            seekGrab = target;
-            seekValuable = valuable;
         }
 
         private ValuableObject FindValuable(Vector3 around, float radius, string sizes)
@@ -3303,10 +3301,9 @@ namespace GruffyAICompanion
                     StartTow(lootCart);
                     return;
                 }
-                PhysGrabCart stuck;
                 // A stuck loaded cart is unloaded by hand: heads first, then loot within 3 m of
                 // its centre.
-                if (AnyLoadedCartOutside(out stuck) && IsStuckCart(stuck))
+                if (AnyLoadedCartOutside(out PhysGrabCart stuck) && IsStuckCart(stuck))
                 {
                     PlayerDeathHead stuckHead = NearestHead(
                         h => CartHolding(h.physGrabObject) == stuck && IsGrabbable(h.physGrabObject, Time.time),

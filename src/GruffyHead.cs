@@ -190,6 +190,4 @@ internal class GruffyHead
 
         Head = null;
     }
-
-    public GruffyHead() { }
 }

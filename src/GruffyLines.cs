@@ -21,16 +21,16 @@ namespace GruffyAICompanion
             new Dictionary<SpeechType, List<string>>();
 
         // Last line picked per category, so repeated speech doesn't repeat itself.
-        private static readonly System.Collections.Generic.Dictionary<SpeechType, int> LastPicked =
-            new System.Collections.Generic.Dictionary<SpeechType, int>();
+        private static readonly Dictionary<SpeechType, int> LastPicked =
+            new Dictionary<SpeechType, int>();
 
         private static readonly Random Rng = new Random();
 
         // Blend tables: a line is sometimes borrowed from a neighbouring
         // category. Weights are per-draw probabilities; the remainder draws
         // the context's own category.
-        private static readonly System.Collections.Generic.Dictionary<SpeechType, (SpeechType, float)[]> Blends =
-            new System.Collections.Generic.Dictionary<SpeechType, (SpeechType, float)[]>
+        private static readonly Dictionary<SpeechType, (SpeechType, float)[]> Blends =
+            new Dictionary<SpeechType, (SpeechType, float)[]>
             {
                 // Each table's weights add up to 1. For Idle, a roll of 0.5 minus 0.6 drops below
                 // zero and draws Haunted. A roll of 0.7 gives 0.1, then -0.3, and draws Idle.

@@ -20,7 +20,7 @@ namespace GruffyAICompanion
     {
         /// <summary>
         /// Codes 171 to 174 must stay one unbroken block, because OnEvent accepts only StateEvent
-        /// through StateEvent + 3.
+        /// through GoneEvent.
         /// </summary>
         private const byte StateEvent = 171;   // state
         private const byte SayEvent = 172;     // what he just said
@@ -52,7 +52,7 @@ namespace GruffyAICompanion
         /// <summary>
         /// This bit is 256, so the flags no longer fit in a byte. They travel as an int.
         /// </summary>
-        internal const int FlagHero = 256;    // he's covering a sick player's gear
+        internal const int FlagHero = 256;    // he's the last one standing (hero mode)
 
         private static bool listening;
         private static float sendTimer;
@@ -202,7 +202,7 @@ namespace GruffyAICompanion
 
         private static void OnEvent(EventData ev)
         {
-            if (ev.Code < StateEvent || ev.Code > StateEvent + 3)
+            if (ev.Code < StateEvent || ev.Code > GoneEvent)
                 return;
 
             try
